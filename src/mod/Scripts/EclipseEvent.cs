@@ -1,0 +1,8 @@
+public enum EclipseOccultorKind
+{
+    Unknown = 0,
+    AirlessSolid,
+    AtmosphericSolid,
+    GasGiant,
+    Star
+}
