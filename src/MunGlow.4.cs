@@ -129,15 +129,15 @@ public sealed partial class MunGlow : MonoBehaviour {
 	}
 	private readonly Dictionary<string, ConfigNode> pendingBodies = new Dictionary<string, ConfigNode>(StringComparer.Ordinal);
 	private readonly Dictionary<string, ConfigNode> pendingClouds = new Dictionary<string, ConfigNode>(StringComparer.Ordinal);
-	private float HaloScale(CelestialBody body) {
+	private float BodyHaloWidth(CelestialBody body) {
 		HaloSettings halo = Halo(body.name);
 		return halo.Mode == "Off" ? 0f : halo.Size * (halo.Mode == "Original" ? 0.5f : 1f);
 	}
-	private double HaloStrength(CelestialBody body) { return HaloIntensity(body); }
-	private bool ShouldRender(Camera camera) {
+	private double ReflectedLunarMultiplier(CelestialBody body) { return HaloIntensity(body); }
+	private bool ExposureCameraAllowed(Camera camera) {
 		return on && !broken && HighLogic.LoadedSceneIsFlight && !MapView.MapIsEnabled && IsFlightCamera(camera);
 	}
-	private double EclipseDusk() {
+	private double EclipseExposureCoverage() {
 		return cinematicEffects.EclipseStar == null ? 0d : cinematicEffects.EclipseVisualDusk;
 	}
 }

@@ -161,12 +161,6 @@ public sealed partial class MunGlow : MonoBehaviour
 
 	private bool eclipsePresetCacheRussian;
 
-	private Dictionary<Material, Saved> saved;
-
-	private readonly Dictionary<string, HaloSettings> haloDefaults;
-
-	private readonly Dictionary<string, HaloSettings> haloOverrides;
-
     // Halo keys are CelestialBody.name.
     private static HaloSettings ReadHalo(ConfigNode n)
 	{

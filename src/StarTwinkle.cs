@@ -5,8 +5,6 @@ using System.Reflection;
 using UnityEngine;
 using Object = UnityEngine.Object;
 
-namespace MunGlow
-{
     /// <summary>
     /// Puts a sky baked from six textures on the game's galaxy cube, turned to
     /// match the player's skybox, and draws the bright catalogue stars on a
@@ -233,7 +231,7 @@ namespace MunGlow
                     }
                     var size = FaceSizeFor(bytes.Length);
                     if (size == 0) throw new InvalidDataException(file + ": unexpected size " + bytes.Length);
-                    var t = new Texture2D(size, size, TextureFormat.RGBAHalf, true, false);
+                    var t = new Texture2D(size, size, TextureFormat.DXT1, true, false);
                     t.name = "MunGlow sky " + FaceNames[i];
                     t.wrapMode = TextureWrapMode.Clamp;
                     t.filterMode = FilterMode.Trilinear;
@@ -886,4 +884,3 @@ namespace MunGlow
             skyMaterial = null;
         }
     }
-}

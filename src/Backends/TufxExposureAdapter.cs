@@ -10,7 +10,7 @@ public sealed class TufxExposureAdapter
     private readonly Type loaderType = OptionalRenderApi.Find("TUFX.TexturesUnlimitedFXLoader");
     private readonly Type rendererType = OptionalRenderApi.Find("UnityEngine.Rendering.PostProcessing.AutoExposureRenderer");
     public bool Enabled = true;
-    public string Profile = "Preset_TUFX";
+    public string Profile = "Blackrack_TUFX";
     public string Status = "waiting for native exposure";
     public float SpeedUp = 2.4f;
     public float SpeedDown = 0.65f;

@@ -1,0 +1,69 @@
+// Stand-in for KSP's double-precision Vector3d, written for MunGlow's host; not KSP's code.
+using System;
+using System.Globalization;
+using UnityEngine;
+
+public struct Vector3d : IEquatable<Vector3d>
+{
+	public double x, y, z;
+	public Vector3d(double x, double y, double z) { this.x = x; this.y = y; this.z = z; }
+	public Vector3d(double x, double y) { this.x = x; this.y = y; z = 0.0; }
+	public Vector3d(Vector3d v) { x = v.x; y = v.y; z = v.z; }
+
+	public static Vector3d zero => new Vector3d(0.0, 0.0, 0.0);
+	public static Vector3d one => new Vector3d(1.0, 1.0, 1.0);
+	public static Vector3d up => new Vector3d(0.0, 1.0, 0.0);
+	public static Vector3d down => new Vector3d(0.0, -1.0, 0.0);
+	public static Vector3d right => new Vector3d(1.0, 0.0, 0.0);
+	public static Vector3d left => new Vector3d(-1.0, 0.0, 0.0);
+	public static Vector3d forward => new Vector3d(0.0, 0.0, 1.0);
+	public static Vector3d back => new Vector3d(0.0, 0.0, -1.0);
+
+	public double this[int i]
+	{
+		get { switch (i) { case 0: return x; case 1: return y; case 2: return z; default: throw new IndexOutOfRangeException(); } }
+		set { switch (i) { case 0: x = value; break; case 1: y = value; break; case 2: z = value; break; default: throw new IndexOutOfRangeException(); } }
+	}
+	public double sqrMagnitude => x * x + y * y + z * z;
+	public double magnitude => Math.Sqrt(x * x + y * y + z * z);
+	public Vector3d normalized => Normalize(this);
+	public void Normalize() { this = Normalize(this); }
+	public Vector3d xzy => new Vector3d(x, z, y);
+	public static Vector3d Normalize(Vector3d v) { double m = v.magnitude; return m > 1e-5 ? v / m : zero; }
+
+	public static double Dot(Vector3d a, Vector3d b) => a.x * b.x + a.y * b.y + a.z * b.z;
+	public static Vector3d Cross(Vector3d a, Vector3d b) => new Vector3d(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
+	public static double Distance(Vector3d a, Vector3d b) => (a - b).magnitude;
+	public static double SqrMagnitude(Vector3d v) => v.sqrMagnitude;
+	public static Vector3d Scale(Vector3d a, Vector3d b) => new Vector3d(a.x * b.x, a.y * b.y, a.z * b.z);
+	public static Vector3d Lerp(Vector3d a, Vector3d b, double t) { t = Math.Clamp(t, 0.0, 1.0); return a + (b - a) * t; }
+	public static Vector3d Project(Vector3d v, Vector3d n) { double s = Dot(n, n); return s < double.Epsilon ? zero : n * (Dot(v, n) / s); }
+	public static Vector3d Exclude(Vector3d n, Vector3d v) => v - Project(v, n);
+	public static double Angle(Vector3d a, Vector3d b)
+	{
+		double den = Math.Sqrt(a.sqrMagnitude * b.sqrMagnitude);
+		return den < 1e-300 ? 0.0 : Math.Acos(Math.Clamp(Dot(a, b) / den, -1.0, 1.0)) * (180.0 / Math.PI);
+	}
+
+	public static Vector3d operator +(Vector3d a, Vector3d b) => new Vector3d(a.x + b.x, a.y + b.y, a.z + b.z);
+	public static Vector3d operator -(Vector3d a, Vector3d b) => new Vector3d(a.x - b.x, a.y - b.y, a.z - b.z);
+	public static Vector3d operator +(Vector3d a, Vector3 b) => new Vector3d(a.x + b.x, a.y + b.y, a.z + b.z);
+	public static Vector3d operator +(Vector3 a, Vector3d b) => new Vector3d(a.x + b.x, a.y + b.y, a.z + b.z);
+	public static Vector3d operator -(Vector3d a, Vector3 b) => new Vector3d(a.x - b.x, a.y - b.y, a.z - b.z);
+	public static Vector3d operator -(Vector3 a, Vector3d b) => new Vector3d(a.x - b.x, a.y - b.y, a.z - b.z);
+	public static Vector3d operator -(Vector3d a) => new Vector3d(-a.x, -a.y, -a.z);
+	public static Vector3d operator *(Vector3d a, double d) => new Vector3d(a.x * d, a.y * d, a.z * d);
+	public static Vector3d operator *(double d, Vector3d a) => new Vector3d(a.x * d, a.y * d, a.z * d);
+	public static Vector3d operator /(Vector3d a, double d) => new Vector3d(a.x / d, a.y / d, a.z / d);
+	public static bool operator ==(Vector3d a, Vector3d b) => (a - b).sqrMagnitude < 1e-10;
+	public static bool operator !=(Vector3d a, Vector3d b) => !(a == b);
+
+	public static implicit operator Vector3(Vector3d v) => new Vector3((float)v.x, (float)v.y, (float)v.z);
+	public static implicit operator Vector3d(Vector3 v) => new Vector3d(v.x, v.y, v.z);
+
+	public bool Equals(Vector3d o) => x == o.x && y == o.y && z == o.z;
+	public override bool Equals(object o) => o is Vector3d v && Equals(v);
+	public override int GetHashCode() => HashCode.Combine(x, y, z);
+	public override string ToString() => "[" + x.ToString(CultureInfo.InvariantCulture) + ", " + y.ToString(CultureInfo.InvariantCulture) + ", " + z.ToString(CultureInfo.InvariantCulture) + "]";
+	public string ToString(string format) => "[" + x.ToString(format, CultureInfo.InvariantCulture) + ", " + y.ToString(format, CultureInfo.InvariantCulture) + ", " + z.ToString(format, CultureInfo.InvariantCulture) + "]";
+}
