@@ -15,8 +15,6 @@ internal static class MeteorMath {
 		new[] { 1.0, 0.85, 0.65 }, new[] { 1.0, 0.78, 0.35 }, new[] { 0.45, 1.0, 0.55 }, new[] { 0.62, 0.6, 1.0 }, new[] { 1.0, 0.5, 0.25 }
 	};
 
-	private static double Clamp01(double x) { return x < 0 ? 0 : x > 1 ? 1 : x; }
-
 	// SplitMix64 step; Unit maps a hash to [0, 1).
 	private static ulong Mix(ulong x) {
 		x += 0x9E3779B97F4A7C15UL;
@@ -86,7 +84,7 @@ internal static class MeteorMath {
 
 	// Inverse of the truncated cumulative count N(<=m) ~ r^m on [brightest, faintest].
 	internal static double SampleMagnitude(double u, double brightest, double faintest, double populationIndex) {
-		u = Clamp01(u);
+		u = GlowPhysics.Clamp(u, 0, 1);
 		double span = faintest - brightest;
 		if (Math.Abs(populationIndex - 1) < 1e-6 || populationIndex <= 0) return brightest + u * span;
 		double log = Math.Log(populationIndex);
@@ -124,19 +122,19 @@ internal static class MeteorMath {
 
 	// Composition class (index into HeadColours/GlowColours): green and violet need speed, orange and yellow slowness.
 	internal static int ColourClass(double u, double speed, bool oxygen) {
-		double fast = Clamp01((speed - 20) / 50);
+		double fast = GlowPhysics.Clamp((speed - 20) / 50, 0, 1);
 		var weights = new[] { 0.45, 0.05 + 0.25 * (1 - fast), oxygen ? 0.35 * fast : 0, 0.05 + (oxygen ? 0.07 : 0.35) * fast, 0.3 * (1 - fast) };
 		double total = 0;
 		foreach (var w in weights) total += w;
-		double pick = Clamp01(u) * total;
+		double pick = GlowPhysics.Clamp(u, 0, 1) * total;
 		for (int i = 0; i < weights.Length; i++) { pick -= weights[i]; if (pick < 0) return i; }
 		return weights.Length - 1;
 	}
 
 	// Wake colour: oxygen's green line for fast meteors in oxygen air, nitrogen pink-violet for fast ones without, else orange to yellow.
 	internal static double[] TailColour(double u, double speed, bool oxygen) {
-		u = Clamp01(u);
-		double fast = Clamp01((speed - 30) / 40), chance = oxygen ? 0.8 * fast : 0.5 * fast;
+		u = GlowPhysics.Clamp(u, 0, 1);
+		double fast = GlowPhysics.Clamp((speed - 30) / 40, 0, 1), chance = oxygen ? 0.8 * fast : 0.5 * fast;
 		if (u < chance) return oxygen ? new[] { 0.5, 1.0, 0.55 } : new[] { 0.9, 0.55, 1.0 };
 		double t = chance < 1 ? (u - chance) / (1 - chance) : 0;
 		return new[] { 1.0, 0.45 + 0.27 * t, 0.22 + 0.18 * t };
@@ -151,8 +149,7 @@ internal static class MeteorMath {
 
 	// Sun elevation in radians: 0 above -4 degrees, 1 below -16 (astronomical dark), smooth between.
 	internal static double Darkness(double sunElevation) {
-		double t = Clamp01((-sunElevation * 180 / Math.PI - 4) / 12);
-		return t * t * (3 - 2 * t);
+		return GlowPhysics.Smooth(4, 16, -sunElevation * 180 / Math.PI);
 	}
 
 	// Showers recur in blocks of 12 nights: about half the blocks hold one, peaking on one night and
@@ -179,7 +176,7 @@ internal static class MeteorMath {
 	// Meteors per hour: sporadicPerHour * darkness, plus ZHR * sin(radiant altitude) * darkness for a shower
 	// whose radiant is up. localTime (0 noon, 0.5 midnight) is implied by the radiant altitude already.
 	internal static double HourlyRate(Night night, double localTime, double radiantAltitude, double darkness, double sporadicPerHour) {
-		darkness = Clamp01(darkness);
+		darkness = GlowPhysics.Clamp(darkness, 0, 1);
 		double rate = Math.Max(0, sporadicPerHour) * darkness;
 		if (night != null && night.Shower && radiantAltitude > 0) rate += night.Zhr * Math.Sin(Math.Min(Math.PI / 2, radiantAltitude)) * darkness;
 		return rate;

@@ -1,6 +1,5 @@
 // Stand-in for KSP's ConfigNode (the .cfg text format), written for MunGlow's host; not KSP's code.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
@@ -15,36 +14,9 @@ public class ConfigNode
 		public override string ToString() { return name + " = " + value; }
 	}
 
-	public class ValueList : IEnumerable<Value>
-	{
-		readonly List<Value> items = new List<Value>();
-		public int Count { get { return items.Count; } }
-		public Value this[int index] { get { return items[index]; } }
-		public void Add(Value v) { items.Add(v); }
-		public bool Remove(Value v) { return items.Remove(v); }
-		public void RemoveAt(int index) { items.RemoveAt(index); }
-		public int RemoveAll(Predicate<Value> match) { return items.RemoveAll(match); }
-		public void Clear() { items.Clear(); }
-		public IEnumerator<Value> GetEnumerator() { return items.GetEnumerator(); }
-		IEnumerator IEnumerable.GetEnumerator() { return items.GetEnumerator(); }
-	}
-
-	public class ConfigNodeList : IEnumerable<ConfigNode>
-	{
-		readonly List<ConfigNode> items = new List<ConfigNode>();
-		public int Count { get { return items.Count; } }
-		public ConfigNode this[int index] { get { return items[index]; } }
-		public void Add(ConfigNode n) { items.Add(n); }
-		public bool Remove(ConfigNode n) { return items.Remove(n); }
-		public int RemoveAll(Predicate<ConfigNode> match) { return items.RemoveAll(match); }
-		public void Clear() { items.Clear(); }
-		public IEnumerator<ConfigNode> GetEnumerator() { return items.GetEnumerator(); }
-		IEnumerator IEnumerable.GetEnumerator() { return items.GetEnumerator(); }
-	}
-
 	public string name;
-	public ValueList values = new ValueList();
-	public ConfigNodeList nodes = new ConfigNodeList();
+	public readonly List<Value> values = new List<Value>();
+	public readonly List<ConfigNode> nodes = new List<ConfigNode>();
 
 	public ConfigNode() : this("") { }
 	public ConfigNode(string name) { this.name = name ?? ""; }
@@ -79,11 +51,7 @@ public class ConfigNode
 		AddValue(name, value);
 		return true;
 	}
-	public bool SetValue(string name, object value, bool createIfNotFound = false) { return SetValue(name, Text(value), createIfNotFound); }
-	public void RemoveValue(string name) { Value v = FindValue(name); if (v != null) values.Remove(v); }
-	public void RemoveValues(string name) { values.RemoveAll(v => v.name == name); }
 
-	public bool HasNode(string name) { return GetNode(name) != null; }
 	public ConfigNode GetNode(string name) { foreach (ConfigNode n in nodes) if (n.name == name) return n; return null; }
 	public ConfigNode[] GetNodes(string name)
 	{
@@ -91,10 +59,8 @@ public class ConfigNode
 		foreach (ConfigNode n in nodes) if (n.name == name) list.Add(n);
 		return list.ToArray();
 	}
-	public ConfigNode[] GetNodes() { List<ConfigNode> list = new List<ConfigNode>(nodes); return list.ToArray(); }
 	public ConfigNode AddNode(string name) { ConfigNode n = new ConfigNode(name); nodes.Add(n); return n; }
 	public ConfigNode AddNode(ConfigNode node) { nodes.Add(node); return node; }
-	public void RemoveNode(string name) { ConfigNode n = GetNode(name); if (n != null) nodes.Remove(n); }
 	public void RemoveNodes(string name) { nodes.RemoveAll(n => n.name == name); }
 
 	public ConfigNode CreateCopy()

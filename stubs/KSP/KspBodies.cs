@@ -97,7 +97,6 @@ public static class ScaledSpace
 	public const double ScaleFactor = 6000.0;
 	public const double InverseScaleFactor = 1.0 / ScaleFactor;
 	public static Vector3d LocalToScaledSpace(Vector3d localSpacePoint) { return localSpacePoint * InverseScaleFactor; }
-	public static Vector3d ScaledToLocalSpace(Vector3d scaledSpacePoint) { return scaledSpacePoint * ScaleFactor; }
 }
 
 public struct QuaternionD

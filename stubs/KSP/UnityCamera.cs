@@ -8,7 +8,6 @@ using UnityEngine.Rendering;
 namespace UnityEngine
 {
 	[Flags] public enum DepthTextureMode { None = 0, Depth = 1, DepthNormals = 2, MotionVectors = 4 }
-	public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
 
 	/// <summary>One thing a camera drew: a renderer, a queued mesh, a command-buffer blit or draw, or a draw another
 	/// stand-in reported; with a copy of the material's values (and the property block) as they were at that moment.</summary>
@@ -80,7 +79,6 @@ namespace UnityEngine
 		public float farClipPlane { get; set; } = 1000f;
 		public int cullingMask { get; set; } = -1;
 		public float depth { get; set; }
-		public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
 		public bool allowHDR { get; set; } = true;
 		public DepthTextureMode depthTextureMode { get; set; }
 		public bool orthographic { get; set; }
@@ -115,7 +113,6 @@ namespace UnityEngine
 		}
 		/// <summary>The enabled cameras on active objects, in order of depth.</summary>
 		public static Camera[] allCameras { get { return FindObjectsOfType<Camera>().Where(c => c.isActiveAndEnabled).OrderBy(c => c.depth).ThenBy(c => c.GetInstanceID()).ToArray(); } }
-		public static int allCamerasCount { get { return allCameras.Length; } }
 
 		public void AddCommandBuffer(CameraEvent evt, CommandBuffer buffer)
 		{
@@ -124,7 +121,6 @@ namespace UnityEngine
 			list.Add(buffer);
 		}
 		public void RemoveCommandBuffer(CameraEvent evt, CommandBuffer buffer) { List<CommandBuffer> list; if (buffers.TryGetValue(evt, out list)) list.RemoveAll(b => b == buffer); }
-		public CommandBuffer[] GetCommandBuffers(CameraEvent evt) { List<CommandBuffer> list; return buffers.TryGetValue(evt, out list) ? list.ToArray() : new CommandBuffer[0]; }
 
 		/// <summary>For other stand-ins: records a draw they make with that material in this camera's frame (the next one if it is not rendering).</summary>
 		public void RecordDraw(string what, Material material) { Record(new DrawRecord("recorded", what, material, null, -1)); }
@@ -164,8 +160,8 @@ namespace UnityEngine
 					foreach (Renderer r in go.GetComponents<Renderer>()) {
 						if (!r.enabled) continue;
 						Material[] mats = r.sharedMaterials;
-						if (mats.Length == 0) Record(new DrawRecord("renderer", r.name, null, r.block, -1) { Matrix = r.transform.localToWorldMatrix });
-						foreach (Material m in mats) Record(new DrawRecord("renderer", r.name, m, r.block, -1) { Matrix = r.transform.localToWorldMatrix });
+						if (mats.Length == 0) Record(new DrawRecord("renderer", r.name, null, null, -1) { Matrix = r.transform.localToWorldMatrix });
+						foreach (Material m in mats) Record(new DrawRecord("renderer", r.name, m, null, -1) { Matrix = r.transform.localToWorldMatrix });
 					}
 				}
 				foreach (Graphics.QueuedMesh q in Graphics.queue)
@@ -280,7 +276,7 @@ namespace UnityEngine.Rendering
 		}
 		public void DrawRenderer(Renderer renderer, Material material, int submeshIndex, int shaderPass)
 		{
-			commands.Add(c => { if (renderer != null) c.Record("renderer", renderer.name, material, renderer.block, shaderPass); });
+			commands.Add(c => { if (renderer != null) c.Record("renderer", renderer.name, material, null, shaderPass); });
 		}
 		public void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int submeshIndex = 0, int shaderPass = -1)
 		{

@@ -36,8 +36,6 @@ namespace UnityEngine
 		/// <summary>Destroys at once (Unity waits for the end of the frame): OnDestroy runs and the object compares equal to null.</summary>
 		public static void Destroy(Object obj) { if ((object)obj != null && !obj.destroyed) obj.DestroyNow(); }
 		public static void Destroy(Object obj, float delay) { Destroy(obj); }
-		public static void DestroyImmediate(Object obj) { Destroy(obj); }
-		public static void DestroyImmediate(Object obj, bool allowDestroyingAssets) { Destroy(obj); }
 		public static void DontDestroyOnLoad(Object target)
 		{
 			GameObject go = target as GameObject ?? (target as Component)?.gameObject;
@@ -63,17 +61,15 @@ namespace UnityEngine
 		private static readonly List<GameObject> live = new List<GameObject>();
 		internal readonly List<Component> components = new List<Component>();
 		internal bool keptOnLoad;
-		private bool active = true;
 
 		public static IReadOnlyList<GameObject> Live { get { return live; } }
 		public Transform transform { get; private set; }
 		public int layer { get; set; }
 		public string tag { get; set; } = "Untagged";
-		public bool activeSelf { get { return active; } }
-		public bool activeInHierarchy { get { return active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy); } }
+		/// <summary>Nothing deactivates objects in this stand-in: a live object is active.</summary>
+		public bool activeInHierarchy { get { return !destroyed; } }
 		public GameObject gameObject { get { return this; } }
 
-		public GameObject() : this("New Game Object") { }
 		public GameObject(string name, params Type[] components)
 		{
 			this.name = name;
@@ -83,7 +79,6 @@ namespace UnityEngine
 			foreach (Type t in components) AddComponent(t);
 		}
 
-		public void SetActive(bool value) { active = value; }
 		private void Attach(Component c) { c.gameObject = this; components.Add(c); }
 
 		public Component AddComponent(Type type)
@@ -107,7 +102,6 @@ namespace UnityEngine
 		}
 		private static void Collect<T>(GameObject go, bool includeInactive, List<T> r)
 		{
-			if (!includeInactive && !go.activeInHierarchy) return;
 			r.AddRange(go.GetComponents<T>());
 			foreach (Transform child in go.transform.children.ToArray()) Collect(child.gameObject, includeInactive, r);
 		}
@@ -181,7 +175,6 @@ namespace UnityEngine
 				Debug.LogException(e.InnerException);
 			}
 		}
-		internal bool HasMessage(string methodName) { return Message(GetType(), methodName) != null; }
 
 		private static MethodInfo Message(Type type, string methodName)
 		{
@@ -192,8 +185,6 @@ namespace UnityEngine
 			messages[(type, methodName)] = m;
 			return m;
 		}
-
-		public static void print(object message) { Debug.Log(message); }
 	}
 
 	public class Transform : Component
@@ -206,8 +197,6 @@ namespace UnityEngine
 
 		public Transform parent { get { return parentTransform; } set { SetParent(value); } }
 		public Transform root { get { return parentTransform == null ? this : parentTransform.root; } }
-		public int childCount { get { return children.Count; } }
-		public Transform GetChild(int index) { return children[index]; }
 
 		public void SetParent(Transform p) { SetParent(p, true); }
 		public void SetParent(Transform p, bool worldPositionStays)
@@ -246,10 +235,7 @@ namespace UnityEngine
 		}
 		public Vector3 TransformDirection(Vector3 d) { return rotation * d; }
 		public Vector3 InverseTransformDirection(Vector3 d) { return Quaternion.Inverse(rotation) * d; }
-		public Vector3 TransformVector(Vector3 v) { return rotation * Vector3.Scale(lossyScale, v); }
 		public Matrix4x4 localToWorldMatrix { get { return Matrix4x4.TRS(position, rotation, lossyScale); } }
-		public Matrix4x4 worldToLocalMatrix { get { return localToWorldMatrix.inverse; } }
-		public void LookAt(Vector3 worldPosition) { rotation = Quaternion.LookRotation(worldPosition - position, Vector3.up); }
 	}
 
 	public static class Time
@@ -258,7 +244,6 @@ namespace UnityEngine
 		public static float deltaTime { get; internal set; }
 		public static float unscaledTime { get; internal set; }
 		public static float unscaledDeltaTime { get; internal set; }
-		public static float realtimeSinceStartup { get { return unscaledTime; } }
 		public static int frameCount { get; internal set; }
 		public static float timeScale { get; set; } = 1f;
 	}
@@ -295,7 +280,6 @@ namespace UnityEngine
 	public static class Application
 	{
 		public static RuntimePlatform platform { get { return RuntimePlatform.WindowsPlayer; } }
-		public static bool isPlaying { get { return true; } }
 	}
 
 	public static class LayerMask

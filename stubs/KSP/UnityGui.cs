@@ -267,30 +267,22 @@ namespace UnityEngine
 		public static void BeginHorizontal(params GUILayoutOption[] options) { }
 		public static void BeginHorizontal(GUIStyle style, params GUILayoutOption[] options) { }
 		public static void EndHorizontal() { }
-		public static void BeginVertical(params GUILayoutOption[] options) { }
-		public static void BeginVertical(GUIStyle style, params GUILayoutOption[] options) { }
-		public static void EndVertical() { }
 		public static Vector2 BeginScrollView(Vector2 scrollPosition, params GUILayoutOption[] options) { return scrollPosition; }
 		public static void EndScrollView() { }
 		public static void Space(float pixels) { }
-		public static void FlexibleSpace() { }
 
 		public static GUILayoutOption Width(float width) { return new GUILayoutOption("Width", width); }
 		public static GUILayoutOption Height(float height) { return new GUILayoutOption("Height", height); }
-		public static GUILayoutOption MinWidth(float width) { return new GUILayoutOption("MinWidth", width); }
 		public static GUILayoutOption MinHeight(float height) { return new GUILayoutOption("MinHeight", height); }
 		public static GUILayoutOption ExpandWidth(bool expand) { return new GUILayoutOption("ExpandWidth", expand ? 1f : 0f); }
-		public static GUILayoutOption ExpandHeight(bool expand) { return new GUILayoutOption("ExpandHeight", expand ? 1f : 0f); }
 	}
 
 	public static class GUILayoutUtility
 	{
-		static Rect last;
 		public static Rect GetRect(float width, float height, params GUILayoutOption[] options)
 		{
 			foreach (var o in options) { if (o.kind == "Width") width = o.value; else if (o.kind == "Height") height = o.value; }
-			return last = new Rect(0f, 0f, width, height);
+			return new Rect(0f, 0f, width, height);
 		}
-		public static Rect GetLastRect() { return last; }
 	}
 }

@@ -120,7 +120,6 @@ namespace UnityEngine
 		public static void SetGlobalFloat(int id, float value) { globals.Set(IdToName(id), value); }
 		public static void SetGlobalVector(string name, Vector4 value) { globals.Set(name, value); }
 		public static void SetGlobalVector(int id, Vector4 value) { globals.Set(IdToName(id), value); }
-		public static void SetGlobalColor(string name, Color value) { globals.Set(name, value); }
 		public static void SetGlobalMatrix(string name, Matrix4x4 value) { globals.Set(name, value); }
 		public static void SetGlobalMatrix(int id, Matrix4x4 value) { globals.Set(IdToName(id), value); }
 		public static void SetGlobalTexture(string name, Texture value) { globals.Set(name, value); }
@@ -129,7 +128,6 @@ namespace UnityEngine
 		public static float GetGlobalFloat(int id) { return GetGlobalFloat(IdToName(id)); }
 		public static Vector4 GetGlobalVector(string name) { return PropertySheet.Vector(globals.Get(name)); }
 		public static Vector4 GetGlobalVector(int id) { return GetGlobalVector(IdToName(id)); }
-		public static Color GetGlobalColor(string name) { return PropertySheet.Colour(globals.Get(name)); }
 		public static Matrix4x4 GetGlobalMatrix(string name) { return PropertySheet.Matrix(globals.Get(name)); }
 		public static Matrix4x4 GetGlobalMatrix(int id) { return GetGlobalMatrix(IdToName(id)); }
 		public static Texture GetGlobalTexture(string name) { return globals.Get(name) as Texture; }
@@ -212,7 +210,6 @@ namespace UnityEngine
 	public sealed class MaterialPropertyBlock
 	{
 		internal readonly PropertySheet sheet = new PropertySheet();
-		public bool isEmpty { get { return sheet.values.Count == 0; } }
 		public void Clear() { sheet.values.Clear(); }
 		public void SetFloat(string name, float value) { sheet.Set(name, value); }
 		public void SetColor(string name, Color value) { sheet.Set(name, value); }
@@ -266,7 +263,6 @@ namespace UnityEngine
 		public void SetUVs(int channel, List<Vector2> uvs) { if (channel == 0) uv = uvs.ToArray(); }
 		public void SetTriangles(List<int> triangles, int submesh, bool calculateBounds) { SetIndices(triangles.ToArray(), MeshTopology.Triangles, submesh, calculateBounds); }
 		public void SetTriangles(int[] triangles, int submesh) { SetIndices(triangles, MeshTopology.Triangles, submesh, true); }
-		public void SetIndices(int[] indices, MeshTopology topology, int submesh) { SetIndices(indices, topology, submesh, true); }
 		public void SetIndices(int[] indices, MeshTopology topology, int submesh, bool calculateBounds)
 		{
 			if (indices.Any(i => i < 0 || i >= v.Length)) {
@@ -285,16 +281,6 @@ namespace UnityEngine
 			foreach (Vector3 p in v) b.Encapsulate(p);
 			bounds = b;
 		}
-		public void RecalculateNormals()
-		{
-			Vector3[] sum = new Vector3[v.Length];
-			foreach (int[] s in subMeshes)
-				for (int i = 0; i + 2 < s.Length; i += 3) {
-					Vector3 face = Vector3.Cross(v[s[i + 1]] - v[s[i]], v[s[i + 2]] - v[s[i]]);
-					sum[s[i]] += face; sum[s[i + 1]] += face; sum[s[i + 2]] += face;
-				}
-			n = sum.Select(x => x.normalized).ToArray();
-		}
 		public void MarkDynamic() { }
 		public void Clear()
 		{
@@ -312,10 +298,7 @@ namespace UnityEngine
 	public class Renderer : Component
 	{
 		private Material[] mats = new Material[0];
-		private readonly HashSet<Material> instances = new HashSet<Material>();
-		internal MaterialPropertyBlock block;
 		public bool enabled { get; set; } = true;
-		public bool isVisible { get { return enabled && gameObject.activeInHierarchy; } }
 
 		public Material sharedMaterial
 		{
@@ -323,15 +306,6 @@ namespace UnityEngine
 			set { if (mats.Length == 0) mats = new Material[1]; mats[0] = value; }
 		}
 		public Material[] sharedMaterials { get { return (Material[])mats.Clone(); } set { mats = value == null ? new Material[0] : (Material[])value.Clone(); } }
-		/// <summary>As in Unity, the first use makes this renderer its own copy of the material.</summary>
-		public Material material { get { Instance(0); return sharedMaterial; } set { sharedMaterial = value; } }
-		public Material[] materials { get { for (int i = 0; i < mats.Length; i++) Instance(i); return sharedMaterials; } set { sharedMaterials = value; } }
-		private void Instance(int i)
-		{
-			if (i >= mats.Length || mats[i] == null || instances.Contains(mats[i])) return;
-			mats[i] = new Material(mats[i]) { name = mats[i].name + " (Instance)" };
-			instances.Add(mats[i]);
-		}
 
 		/// <summary>World-space box around the mesh bounds (the MeshFilter's), as the transform carries them.</summary>
 		public Bounds bounds
@@ -350,8 +324,6 @@ namespace UnityEngine
 				return world;
 			}
 		}
-		public void SetPropertyBlock(MaterialPropertyBlock properties) { block = properties == null || properties.isEmpty ? null : properties.Copy(); }
-		public void GetPropertyBlock(MaterialPropertyBlock dest) { dest.sheet.CopyFrom(block == null ? null : block.sheet); }
 	}
 
 	public class MeshRenderer : Renderer { }
@@ -439,7 +411,6 @@ namespace UnityEngine
 			return assets.Select(a => a.Value).OfType<T>().Where(a => a != null).Select(a => (T)Loaded(a)).ToArray();
 		}
 		private static Object Loaded(Object asset) { if (asset is Shader s) Shader.Publish(s); return asset; }
-		public string[] GetAllAssetNames() { return assets.Select(a => a.Key.ToLowerInvariant()).ToArray(); }
 
 		/// <summary>Closes the bundle; with true its assets are destroyed too (their objects then compare equal to null).</summary>
 		public void Unload(bool unloadAllLoadedObjects)

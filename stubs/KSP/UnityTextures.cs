@@ -104,18 +104,11 @@ namespace UnityEngine
 			if (!isReadable) throw new UnityException("Texture '" + name + "' is not readable, the texture memory can not be accessed from scripts. You can make the texture readable in the Texture Import Settings.");
 		}
 
-		public void SetPixel(int x, int y, Color color) { if (x >= 0 && y >= 0 && x < w && y < h) Write(x, y, color); }
 		public void SetPixels(Color[] colors)
 		{
 			if (colors == null || colors.Length < w * h) throw new ArgumentException("Array size must be at least width*height");
 			for (int i = 0; i < w * h; i++) Write(i % w, i / w, colors[i]);
 		}
-		public void SetPixels32(Color32[] colors)
-		{
-			if (colors == null || colors.Length < w * h) throw new ArgumentException("Array size must be at least width*height");
-			for (int i = 0; i < w * h; i++) Write(i % w, i / w, colors[i]);
-		}
-		public Color GetPixel(int x, int y) { Readable(); return Texel(x, y); }
 		public Color GetPixelBilinear(float u, float v) { Readable(); return Sample(u, v); }
 		public Color[] GetPixels()
 		{
@@ -243,7 +236,6 @@ namespace UnityEngine
 				: format == RenderTextureFormat.ARGBHalf || format == RenderTextureFormat.RHalf || format == RenderTextureFormat.DefaultHDR ? 16 : 32;
 		}
 
-		public static RenderTexture GetTemporary(int width, int height) { return GetTemporary(width, height, 0, RenderTextureFormat.Default, RenderTextureReadWrite.Default); }
 		public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format, RenderTextureReadWrite readWrite)
 		{
 			RenderTexture t = new RenderTexture(width, height, depthBuffer, format, readWrite) { name = "TempBuffer " + width + "x" + height };

@@ -11,13 +11,6 @@ public struct Vector3d : IEquatable<Vector3d>
 	public Vector3d(Vector3d v) { x = v.x; y = v.y; z = v.z; }
 
 	public static Vector3d zero => new Vector3d(0.0, 0.0, 0.0);
-	public static Vector3d one => new Vector3d(1.0, 1.0, 1.0);
-	public static Vector3d up => new Vector3d(0.0, 1.0, 0.0);
-	public static Vector3d down => new Vector3d(0.0, -1.0, 0.0);
-	public static Vector3d right => new Vector3d(1.0, 0.0, 0.0);
-	public static Vector3d left => new Vector3d(-1.0, 0.0, 0.0);
-	public static Vector3d forward => new Vector3d(0.0, 0.0, 1.0);
-	public static Vector3d back => new Vector3d(0.0, 0.0, -1.0);
 
 	public double this[int i]
 	{
@@ -28,22 +21,10 @@ public struct Vector3d : IEquatable<Vector3d>
 	public double magnitude => Math.Sqrt(x * x + y * y + z * z);
 	public Vector3d normalized => Normalize(this);
 	public void Normalize() { this = Normalize(this); }
-	public Vector3d xzy => new Vector3d(x, z, y);
 	public static Vector3d Normalize(Vector3d v) { double m = v.magnitude; return m > 1e-5 ? v / m : zero; }
 
 	public static double Dot(Vector3d a, Vector3d b) => a.x * b.x + a.y * b.y + a.z * b.z;
 	public static Vector3d Cross(Vector3d a, Vector3d b) => new Vector3d(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
-	public static double Distance(Vector3d a, Vector3d b) => (a - b).magnitude;
-	public static double SqrMagnitude(Vector3d v) => v.sqrMagnitude;
-	public static Vector3d Scale(Vector3d a, Vector3d b) => new Vector3d(a.x * b.x, a.y * b.y, a.z * b.z);
-	public static Vector3d Lerp(Vector3d a, Vector3d b, double t) { t = Math.Clamp(t, 0.0, 1.0); return a + (b - a) * t; }
-	public static Vector3d Project(Vector3d v, Vector3d n) { double s = Dot(n, n); return s < double.Epsilon ? zero : n * (Dot(v, n) / s); }
-	public static Vector3d Exclude(Vector3d n, Vector3d v) => v - Project(v, n);
-	public static double Angle(Vector3d a, Vector3d b)
-	{
-		double den = Math.Sqrt(a.sqrMagnitude * b.sqrMagnitude);
-		return den < 1e-300 ? 0.0 : Math.Acos(Math.Clamp(Dot(a, b) / den, -1.0, 1.0)) * (180.0 / Math.PI);
-	}
 
 	public static Vector3d operator +(Vector3d a, Vector3d b) => new Vector3d(a.x + b.x, a.y + b.y, a.z + b.z);
 	public static Vector3d operator -(Vector3d a, Vector3d b) => new Vector3d(a.x - b.x, a.y - b.y, a.z - b.z);
@@ -65,5 +46,4 @@ public struct Vector3d : IEquatable<Vector3d>
 	public override bool Equals(object o) => o is Vector3d v && Equals(v);
 	public override int GetHashCode() => HashCode.Combine(x, y, z);
 	public override string ToString() => "[" + x.ToString(CultureInfo.InvariantCulture) + ", " + y.ToString(CultureInfo.InvariantCulture) + ", " + z.ToString(CultureInfo.InvariantCulture) + "]";
-	public string ToString(string format) => "[" + x.ToString(format, CultureInfo.InvariantCulture) + ", " + y.ToString(format, CultureInfo.InvariantCulture) + ", " + z.ToString(format, CultureInfo.InvariantCulture) + "]";
 }

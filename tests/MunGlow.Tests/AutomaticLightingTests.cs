@@ -10,14 +10,6 @@ namespace MunGlow.Tests
 	/// <summary>The catalogue, the reflected-light solver, the body discs, the ship light, the keys and the diagnostics.</summary>
 	public class AutomaticLightingTests
 	{
-		private static string After(string log, string command) { int at = log.LastIndexOf("> " + command); return at < 0 ? "" : log.Substring(at); }
-		private static string Section(string log, string command)
-		{
-			string rest = After(log, command);
-			int next = rest.IndexOf("\n> ", 2);
-			return next < 0 ? rest : rest.Substring(0, next);
-		}
-
 		private static List<float[]> ReceiverLights(string frame)
 		{
 			return Regex.Matches(frame, @"light MunGlow reflected receiver light \w+ color=RGBA\(([-\d.E]+), ([-\d.E]+), ([-\d.E]+), [^)]*\) intensity=([-\d.E]+)")
@@ -37,21 +29,21 @@ namespace MunGlow.Tests
 			Assert.Contains("[MunGlow.Auto] 1 stars, 3 reflectors", night);
 			Assert.Contains("[MunGlow.Surface.R3.2] Ready", night);
 			Assert.Contains("[MunGlow.Geometry] Mun; ", night);
-			Assert.True(OverlayBrightness(Section(night, "frame Camera ScaledSpace")) > 0f);
-			List<float[]> lights = ReceiverLights(Section(night, "frame\n"));
+			Assert.True(OverlayBrightness(HostRun.Answers(night, "frame Camera ScaledSpace").Last()) > 0f);
+			List<float[]> lights = ReceiverLights(HostRun.Answers(night, "frame").Last());
 			Assert.NotEmpty(lights);
 			Assert.Matches(@"receiver light Directional [^\n]*dir=\(-0\.5\d+, -0\.7\d+, -0\.3\d+\)", night);
 
 			string day = new HostRun().Play("seconds 3\nframe\nframe Camera ScaledSpace", "--moment day");
-			Assert.Empty(ReceiverLights(Section(day, "frame\n")));
-			Assert.DoesNotContain("MunGlow/ReflectedSurface", Section(day, "frame Camera ScaledSpace"));
+			Assert.Empty(ReceiverLights(HostRun.Answers(day, "frame").Last()));
+			Assert.DoesNotContain("MunGlow/ReflectedSurface", HostRun.Answers(day, "frame Camera ScaledSpace").Last());
 		}
 
 		[Fact]
 		public void AColourGivenInTheSettingsTintsTheMunsLight()
 		{
 			string log = new HostRun("MUN_GLOW\n{\n\tBODY\n\t{\n\t\tname = Mun\n\t\tcolour = 0.2,0.4,1,1\n\t}\n}\n").Play("seconds 3\nframe");
-			float[] mun = ReceiverLights(Section(log, "frame\n")).OrderByDescending(l => l[3]).First();
+			float[] mun = ReceiverLights(HostRun.Answers(log, "frame").Last()).OrderByDescending(l => l[3]).First();
 			Assert.True(mun[2] > mun[0] * 2f, "the Mun's light should be blue: " + string.Join(",", mun));
 		}
 
@@ -60,12 +52,12 @@ namespace MunGlow.Tests
 		{
 			string log = new HostRun().Play("seconds 3\nframe\nkey Alt+K\nframe Camera ScaledSpace\nkey Alt+K\nframe Camera ScaledSpace\n" +
 				"key Alt+J\nseconds 1\nframe\nkey Alt+M\nframe\nframe Camera ScaledSpace\nkey Alt+M\nseconds 1\nframe\nframe Camera ScaledSpace");
-			string[] scaled = Regex.Split(log, @"> frame Camera ScaledSpace").Skip(1).ToArray();
+			string[] scaled = HostRun.Answers(log, "frame Camera ScaledSpace");
 			Assert.DoesNotContain("ReflectedSurface", scaled[0]);
 			Assert.Contains("ReflectedSurface", scaled[1]);
 			Assert.DoesNotContain("ReflectedSurface", scaled[2]);
 			Assert.Contains("ReflectedSurface", scaled[3]);
-			string[] flight = Regex.Split(log, @"> frame\n").Skip(1).ToArray();
+			string[] flight = HostRun.Answers(log, "frame");
 			float[] tinted = ReceiverLights(flight[0]).OrderByDescending(l => l[3]).First();
 			float[] plain = ReceiverLights(flight[1]).OrderByDescending(l => l[3]).First();
 			Assert.NotEqual(tinted[2], plain[2]);
@@ -94,7 +86,7 @@ namespace MunGlow.Tests
 			Assert.Contains("[WRN] [MunGlow.Pack] Pack/pack/Mun: unknown key 'albedoo' in MUN_GLOW_BODY (did you mean 'albedo'?)", log);
 			Assert.Contains("no celestial body named 'Eelo'", log);
 			Assert.Contains("cloud layer 'Kerbin/nothing': no EVE layer", log);
-			Assert.Contains("[Label] 2 planet-pack bodies, 1 cloud-layer overrides from Pack/pack; warnings=3", After(log, "window"));
+			Assert.Contains("[Label] 2 planet-pack bodies, 1 cloud-layer overrides from Pack/pack; warnings=3", HostRun.Answers(log, "window").Last());
 		}
 
 		/// <summary>A small system in this process: the Sun, Kerbin with air, the Mun and a vessel at Kerbin's surface.</summary>

@@ -1,6 +1,7 @@
 using System;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Text.RegularExpressions;
 using UnityEngine;
 using Xunit;
@@ -13,14 +14,6 @@ namespace MunGlow.Tests
 		const string Composite = "shader=MunGlow/SolarEclipseComposite";
 		const string Aureole = "shader=MunGlow/BodyAureole";
 		const string MunRadius = "_MGAngularRadius=0.017", MinmusRadius = "_MGAngularRadius=0.0012";
-
-		static string Last(string output, string command)
-		{
-			int at = output.LastIndexOf("> " + command + "\n", StringComparison.Ordinal);
-			Assert.True(at >= 0, "no output of " + command);
-			int end = output.IndexOf("\n> ", at + 2, StringComparison.Ordinal);
-			return end < 0 ? output.Substring(at) : output.Substring(at, end - at);
-		}
 
 		static double Number(string text, string pattern)
 		{
@@ -37,7 +30,7 @@ namespace MunGlow.Tests
 			HostRun run = new HostRun();
 			run.Write("GameData/Pack/Realism.cfg", "MUNGLOW_REALISM\n{\n\tBODY\n\t{\n\t\tname = Kerbin\n\t\tskyColour = 0,0.5,1\n\t}\n}\n");
 			run.Play("seconds 5\ntoolbar\nclick Eclipse\nwindow\nframe", "--moment eclipse");
-			string window = Last(run.Output, "window"), frame = Last(run.Output, "frame");
+			string window = HostRun.Answers(run.Output, "window").Last(), frame = HostRun.Answers(run.Output, "frame").Last();
 			Assert.Contains("Occulter: Mun", window);
 			double overlap = Number(window, @"Actual overlap: ([0-9.]+)%") / 100.0;
 			Assert.InRange(overlap, 0.5, 1.0);
@@ -62,13 +55,13 @@ namespace MunGlow.Tests
 			HostRun run = new HostRun();
 			run.Play("seconds 5\ntoolbar\nclick Eclipse\nset Simulate eclipse (temporarily) = True\nset Requested overlap = 0.5\nseconds 1\n" +
 				"window\nframe\nclick Exit simulation\nseconds 1\nframe\nclick Save\nframes 2", "--moment day");
-			string window = Last(run.Output, "window"), during = Last(run.Output.Substring(0, run.Output.IndexOf("> click Exit", StringComparison.Ordinal)), "frame");
+			string window = HostRun.Answers(run.Output, "window").Last(), during = HostRun.Answers(run.Output, "frame")[0];
 			Assert.Contains("Shown overlap: 50.00%", window);
 			Assert.Contains("Occulter: Mun", window);
 			Assert.Contains("Actual overlap: 0.00%", window);
 			Assert.Contains(Composite, during);
 			Assert.Equal(0.5, Number(during, @"_MGEclipseObscuration=([0-9.E-]+)"), 3);
-			Assert.DoesNotContain(Composite, Last(run.Output, "frame"));
+			Assert.DoesNotContain(Composite, HostRun.Answers(run.Output, "frame").Last());
 			string settings = run.GameFile("GameData/MunGlow/Settings.cfg");
 			Assert.NotNull(settings);
 			Assert.DoesNotMatch("(?i)preview|simulat", settings);
@@ -81,23 +74,22 @@ namespace MunGlow.Tests
 			run.Play("seconds 5\ntoolbar\nclick Eclipse\nframe\nclick Test: 12 seconds without solar cloud mask\nseconds 6\nwindow\nframe\nseconds 7\nwindow\nframe",
 				"--moment eclipse --mods EVE,Scatterer");
 			Assert.Contains("[MunGlow.CoronaProbe] START", run.Output);
-			string[] frames = Regex.Split(run.Output, "\n> frame\n");
-			string[] windows = Regex.Split(run.Output, "\n> window\n");
+			string[] frames = HostRun.Answers(run.Output, "frame"), windows = HostRun.Answers(run.Output, "window");
 			const string Mask = @"_MGEclipseCloudAttenuation=([0-9.]+)";
-			Assert.Equal(1.0, Number(frames[1], Mask));
-			Assert.Equal(0.0, Number(frames[2], Mask));
-			Assert.Contains("[Button] Stop cloud-mask test", windows[1]);
-			Assert.InRange(Number(windows[1], @"automatic restore in ([0-9.]+) s"), 5.0, 7.0);
-			Assert.Equal(1.0, Number(frames[3], Mask));
-			Assert.Contains("[Button] Test: 12 seconds without solar cloud mask", windows[2]);
-			Assert.DoesNotContain("automatic restore in", windows[2]);
+			Assert.Equal(1.0, Number(frames[0], Mask));
+			Assert.Equal(0.0, Number(frames[1], Mask));
+			Assert.Contains("[Button] Stop cloud-mask test", windows[0]);
+			Assert.InRange(Number(windows[0], @"automatic restore in ([0-9.]+) s"), 5.0, 7.0);
+			Assert.Equal(1.0, Number(frames[2], Mask));
+			Assert.Contains("[Button] Test: 12 seconds without solar cloud mask", windows[1]);
+			Assert.DoesNotContain("automatic restore in", windows[1]);
 		}
 
 		[Fact]
 		public void DuringTheEclipseEveCloudSunlightIsDimmedAndTinted()
 		{
 			HostRun run = new HostRun();
-			string frame = Last(run.Play("seconds 6\nframe", "--moment eclipse --mods EVE,Scatterer"), "frame");
+			string frame = HostRun.Answers(run.Play("seconds 6\nframe", "--moment eclipse --mods EVE,Scatterer"), "frame").Last();
 			Match clouds = Regex.Match(frame, @"draw EVE volume [^\n]*_sunColor=RGBA\(([0-9.E-]+), ([0-9.E-]+), ([0-9.E-]+),[^\n]*useEclipses=0");
 			Assert.True(clouds.Success, "no eclipse-lit EVE volume in the frame");
 			// Scatterer's sunlight is white with the Sun high; about 82 % of the disc is covered.
@@ -113,13 +105,13 @@ namespace MunGlow.Tests
 			const string Rim = @"shader=MunGlow/BodyAureole queue=\d+ _MGAngularRadius=([0-9.]+) [^\n]*_MGUseArrayColumns=3 ";
 			HostRun run = new HostRun();
 			run.Play("seconds 5\nframe\ntoolbar\nclick Glow\nset All visible reflected sources = True\nseconds 1\nframe\nwindow", "--mods EVE,Scatterer");
-			string[] frames = Regex.Split(run.Output, "\n> frame\n");
-			Match brightest = Regex.Match(frames[1], Rim);
+			string[] frames = HostRun.Answers(run.Output, "frame");
+			Match brightest = Regex.Match(frames[0], Rim);
 			Assert.True(brightest.Success, "no night cloud rim");
-			Assert.Single(Regex.Matches(frames[1], Rim));
+			Assert.Single(Regex.Matches(frames[0], Rim));
 			Assert.InRange(double.Parse(brightest.Groups[1].Value, CultureInfo.InvariantCulture), 0.0170, 0.0178); // the Mun, not Minmus
-			Assert.Equal(2, Regex.Matches(frames[2], Rim).Count);
-			Assert.Contains("night cloud rims: Mun, Minmus", Last(run.Output, "window"));
+			Assert.Equal(2, Regex.Matches(frames[1], Rim).Count);
+			Assert.Contains("night cloud rims: Mun, Minmus", HostRun.Answers(run.Output, "window").Last());
 		}
 
 		[Fact]
@@ -127,8 +119,8 @@ namespace MunGlow.Tests
 		{
 			HostRun run = new HostRun();
 			run.Play("seconds 5\nframe\ntoolbar\nclick Bodies\nclick Off\nseconds 1\nframe");
-			string before = Last(run.Output.Substring(0, run.Output.IndexOf("> toolbar", StringComparison.Ordinal)), "frame");
-			string after = Last(run.Output, "frame");
+			string[] frames = HostRun.Answers(run.Output, "frame");
+			string before = frames[0], after = frames[1];
 			// The Mun (angular radius about 0.0174 rad) and Minmus (0.00128 rad) are up.
 			Assert.Equal(2, Regex.Matches(before, Regex.Escape(Aureole)).Count);
 			Assert.DoesNotContain("_MGUseArrayColumns=3", before); // no cloud rims without EVE's clouds
@@ -146,7 +138,7 @@ namespace MunGlow.Tests
 			HostRun run = new HostRun("MUN_GLOW\n{\n\taureoleWidth = 2\n" +
 				"\tCLOUD_HALO\n\t{\n\t\tname = Mun\n\t\tmode = Original\n\t\tsize = 3\n\t}\n" +
 				"\tCLOUD_HALO\n\t{\n\t\tname = Minmus\n\t\tmode = Soft\n\t\tsize = 0.5\n\t}\n}\n");
-			string frame = Last(run.Play("seconds 5\nframe"), "frame");
+			string frame = HostRun.Answers(run.Play("seconds 5\nframe"), "frame").Last();
 			// Original halves the size; Soft keeps it; both times the global width.
 			Assert.Matches(MunRadius + @"\d* [^\n]*_MGHaloWidth=3 ", frame);
 			Assert.Matches(MinmusRadius + @"\d* [^\n]*_MGHaloWidth=1 ", frame);

@@ -13,11 +13,6 @@ namespace MunGlow.Tests
 		// The profile the TUFX stand-in selects for flight: AutoExposure speedUp 3, speedDown 1, Fixed, min -6, max 1, key 0.5.
 		const string OwnExposure = "_KeyValue=0.5 _MaxLuminance=1 _MinLuminance=-6 _SpeedDown=1 _SpeedUp=3 keywords=EYE_ADAPTATION_FIXED";
 
-		// What the flight camera drew in each `frame` command, in order.
-		static string[] Frames(string output)
-		{
-			return output.Split("> frame").Skip(1).Select(s => s.Split("\n> ")[0]).ToArray();
-		}
 		static string Draw(string frame, string effect)
 		{
 			return frame.Split('\n').FirstOrDefault(l => l.StartsWith("draw " + effect + " ", StringComparison.Ordinal));
@@ -32,7 +27,7 @@ namespace MunGlow.Tests
 		{
 			string log = new HostRun().Play("seconds 3\nframe\nkey Alt+M\nframe", "--mods TUFX");
 			Assert.Contains("PPv2=True; nativeExposure=True", log);
-			string[] frames = Frames(log);
+			string[] frames = HostRun.Answers(log, "frame");
 			Assert.Contains("_SpeedDown=0.65 _SpeedUp=2.4 keywords=EYE_ADAPTATION_PROGRESSIVE", Draw(frames[0], "AutoExposure"));
 			Assert.EndsWith(OwnExposure, Draw(frames[1], "AutoExposure"));   // MunGlow off (Alt+M): the profile as TUFX has it
 		}
@@ -42,7 +37,7 @@ namespace MunGlow.Tests
 		{
 			string log = new HostRun("MUN_GLOW\n{\n\texposureProfile = Preset_TUFX\n\tdiagnosticLogging = true\n}\n").Play("seconds 6\nframe", "--mods TUFX");
 			Assert.Contains("exposure=profile preserved: Blackrack_TUFX", log);
-			Assert.EndsWith(OwnExposure, Draw(Frames(log)[0], "AutoExposure"));
+			Assert.EndsWith(OwnExposure, Draw(HostRun.Answers(log, "frame")[0], "AutoExposure"));
 		}
 
 		[Fact]
@@ -50,7 +45,7 @@ namespace MunGlow.Tests
 		{
 			HostRun run = new HostRun();
 			run.Write("GameData/MunGlow/Realism.cfg", "MUNGLOW_REALISM\n{\n\tmaximumEclipseGain = 4\n}\n");
-			string draw = Draw(Frames(run.Play("seconds 5\nframe", "--mods TUFX --moment eclipse"))[0], "AutoExposure");
+			string draw = Draw(HostRun.Answers(run.Play("seconds 5\nframe", "--mods TUFX --moment eclipse"), "frame")[0], "AutoExposure");
 			float min = Value(draw, "_MinLuminance");
 			Assert.InRange(min, -5.99f, (float)Math.Log(0.5 / 4, 2));   // raised from -6, at most to log2(key / gain)
 			Assert.Equal(1f, Value(draw, "_MaxLuminance"));
@@ -61,7 +56,7 @@ namespace MunGlow.Tests
 		{
 			string log = new HostRun("MUN_GLOW\n{\n\tcinematicPostProcessing = true\n\tcinematicTonemapping = true\n\tpreserveTufxProfile = false\n}\n")
 				.Play("seconds 3\nframe\nkey Alt+M\nframe", "--mods TUFX");
-			string[] frames = Frames(log);
+			string[] frames = HostRun.Answers(log, "frame");
 			Assert.EndsWith("_Intensity=0.08 _Threshold=1.1", Draw(frames[0], "Bloom"));
 			Assert.EndsWith("keywords=TONEMAPPING_ACES", Draw(frames[0], "ColorGrading"));
 			Assert.Null(Draw(frames[1], "Bloom"));          // MunGlow off: the effects it added are out of the profile again
@@ -73,7 +68,7 @@ namespace MunGlow.Tests
 		{
 			string log = new HostRun("MUN_GLOW\n{\n\tcinematicPostProcessing = true\n\tdiagnosticLogging = true\n}\n").Play("seconds 6\nframe", "--mods TUFX");
 			Assert.Contains("post=TUFX profile preserved", log);
-			Assert.Null(Draw(Frames(log)[0], "Bloom"));
+			Assert.Null(Draw(HostRun.Answers(log, "frame")[0], "Bloom"));
 		}
 
 		[Fact]
@@ -82,7 +77,7 @@ namespace MunGlow.Tests
 			string log = new HostRun("MUN_GLOW\n{\n\tcinematicPostProcessing = true\n\tdiagnosticLogging = true\n}\n").Play("seconds 6\nframe");
 			Assert.Contains("PPv2=False; nativeExposure=False", log);
 			Assert.Contains("post=unavailable: Post Processing Stack v2 not found", log);
-			Assert.DoesNotContain("PostProcessing/", Frames(log)[0]);
+			Assert.DoesNotContain("PostProcessing/", HostRun.Answers(log, "frame")[0]);
 		}
 
 		static AutoExposure Settings(bool enabled, float min, float max)

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using Xunit;
@@ -27,6 +28,17 @@ namespace MunGlow.Tests
 		}
 
 		public string GameFile(string relative) { string path = Path.Combine(Game, relative); return File.Exists(path) ? File.ReadAllText(path) : null; }
+
+		/// <summary>What the host printed for each typing of a command, in order, each up to the next command.</summary>
+		public static string[] Answers(string log, string command)
+		{
+			List<string> answers = new List<string>();
+			for (int at = log.IndexOf("> " + command + "\n", StringComparison.Ordinal); at >= 0; at = log.IndexOf("> " + command + "\n", at + 1, StringComparison.Ordinal)) {
+				int start = at + command.Length + 3, end = log.IndexOf("\n> ", start - 1, StringComparison.Ordinal);
+				answers.Add(end < 0 ? log.Substring(start) : log.Substring(start, end - start));
+			}
+			return answers.ToArray();
+		}
 
 		public string Play(string script, string options = "")
 		{

@@ -10,11 +10,6 @@ namespace MunGlow.Tests
 		// A planet pack's meteor settings: Kerbin's natural rate a hundred times the usual, so a night of a few seconds shows some.
 		const string Busy = "MUNGLOW_METEORS\n{\n\tBODY\n\t{\n\t\tname = Kerbin\n\t\trate = 100\n\t}\n}\n";
 
-		static string[] Frames(string log)
-		{
-			return Regex.Split(log, @"\n(?=camera Camera 00 frame)").Skip(1).Select(f => f.Split("\n> ")[0]).ToArray();
-		}
-
 		[Fact]
 		public void NaturalMeteorsFallAtNightAndNeverByDay()
 		{
@@ -22,14 +17,14 @@ namespace MunGlow.Tests
 			HostRun night = new HostRun();
 			night.Write("GameData/MunGlow/Meteors.cfg", Busy);
 			string log = night.Play(watch + "\nwarp 10\nseconds 3\n" + string.Concat(Enumerable.Repeat("seconds 2\nframe\n", 5)));
-			string[] frames = Frames(log);
+			string[] frames = HostRun.Answers(log, "frame");
 			Assert.Contains(frames.Take(10), f => f.Contains("material='MunGlow meteor streak'"));
 			Assert.DoesNotContain(frames.Skip(10), f => f.Contains("MunGlow meteor"));
 			Assert.Matches(@"\[Label\] Test buttons.*  (\d+ meteors; )?(sporadic meteors|meteor shower tonight \(ZHR \d+\)|meteor storm tonight)  \[", log);
 			HostRun day = new HostRun();
 			day.Write("GameData/MunGlow/Meteors.cfg", Busy);
 			log = day.Play(watch, "--moment day");
-			Assert.Equal(10, Frames(log).Length);
+			Assert.Equal(10, HostRun.Answers(log, "frame").Length);
 			Assert.DoesNotContain("MunGlow meteor", log.Substring(log.IndexOf("camera Camera 00 frame", StringComparison.Ordinal)));
 		}
 
@@ -39,7 +34,7 @@ namespace MunGlow.Tests
 			string second = "seconds 1\nframe\n";
 			string log = new HostRun().Play("seconds 1\ntoolbar\nset Meteor brightness = 0.30103\nclick Meteor shower, 60 s\n" + second + second + second
 				+ "window\nclick Bolide\nframes 1\nframe\nclick Break-up\n" + string.Concat(Enumerable.Repeat(second, 15)) + "click Stop shower\nseconds 3\nwindow");
-			string[] frames = Frames(log);
+			string[] frames = HostRun.Answers(log, "frame");
 			Assert.Contains(frames.Take(3), f => f.Contains("material='MunGlow meteor streak'"));
 			Assert.Contains("[Button] Stop shower", log);
 			Assert.Contains("material='MunGlow meteor soft glow'", frames[3]); // the bolide's halo
@@ -56,7 +51,7 @@ namespace MunGlow.Tests
 			string second = "seconds 1\nframe\n", glowing = @"meteor soft glow' .*_TintColor=RGBA\([\d.]+, ";
 			string log = new HostRun().Play("seconds 5\ntoolbar\nclick Meteor shower, 60 s\n" + second + second + second + second
 				+ "set Glow on clouds behind meteors (experimental, costly) = True\n" + string.Concat(Enumerable.Repeat(second, 8)), "--mods EVE,Scatterer");
-			string[] frames = Frames(log);
+			string[] frames = HostRun.Answers(log, "frame");
 			Assert.Contains(frames.Take(4), f => f.Contains("meteor streak"));
 			Assert.DoesNotContain(frames.Take(4), f => Regex.IsMatch(f, glowing));
 			Assert.Contains(frames.Skip(4), f => Regex.IsMatch(f, glowing));

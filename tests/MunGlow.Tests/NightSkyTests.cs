@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Text.RegularExpressions;
 using Xunit;
 
@@ -8,21 +9,12 @@ namespace MunGlow.Tests
 {
 	public class NightSkyTests
 	{
-		/// <summary>What the named camera drew in the last frame printed for it.</summary>
-		internal static string LastFrame(string log, string camera)
-		{
-			int at = log.LastIndexOf("camera " + camera + " frame", StringComparison.Ordinal);
-			Assert.True(at >= 0, "no frame of " + camera);
-			int end = log.IndexOf("\n> ", at, StringComparison.Ordinal);
-			return end < 0 ? log.Substring(at) : log.Substring(at, end - at);
-		}
-
 		[Fact]
 		public void BrightStarsFromTheCatalogueAreDrawnAroundTheGalaxyCameraAndTwinkleInAir()
 		{
 			string log = new HostRun("MUN_GLOW\n{\n\tmunglowSky = true\n}\n").Play("seconds 3\nframe GalaxyCamera\ntoolbar\nwindow");
 			Assert.Contains("[MunGlow.Sky] Loaded 20 bright stars, sky textures ok", log);
-			Assert.Contains("material='MunGlow star core'", LastFrame(log, "GalaxyCamera"));
+			Assert.Contains("material='MunGlow star core'", HostRun.Answers(log, "frame GalaxyCamera").Last());
 			Assert.Matches(@"\[Label\] .*[1-9]\d* bright stars in view; twinkling, seeing \d", log);
 		}
 
@@ -33,10 +25,10 @@ namespace MunGlow.Tests
 				+ "set Milky Way brightness = 2\nset Milky Way colour (0 = as the eye sees it) = 0.2\nseconds 1\nframe GalaxyCamera\nwindow\n"
 				+ "click Turn MunGlow sky off (back to your skybox)\nseconds 1\nframe GalaxyCamera");
 			string on = log.Substring(0, log.LastIndexOf("camera GalaxyCamera frame", StringComparison.Ordinal));
-			Assert.Equal(6, Regex.Matches(LastFrame(on, "GalaxyCamera"), @"GalaxyCube\w+ \(renderer\) material='MunGlow sky' .*_Brightness=4 .*_Saturation=0\.2 ").Count);
+			Assert.Equal(6, Regex.Matches(HostRun.Answers(log, "frame GalaxyCamera")[0], @"GalaxyCube\w+ \(renderer\) material='MunGlow sky' .*_Brightness=4 .*_Saturation=0\.2 ").Count);
 			// The host's skybox is blank: the turn is searched for against the Milky Way reference and the home pole kept.
 			Assert.Contains("no real Milky Way found in your skybox (match 0.00); pole over the home planet", on);
-			string off = LastFrame(log, "GalaxyCamera");
+			string off = HostRun.Answers(log, "frame GalaxyCamera").Last();
 			Assert.DoesNotContain("MunGlow", off);
 			foreach (string face in new[] { "XP", "XN", "YP", "YN", "ZP", "ZN" }) Assert.Contains("GalaxyCube" + face + " (renderer) material='Galaxy " + face + "'", off);
 		}

@@ -8,19 +8,6 @@ namespace MunGlow.Tests
 	/// <summary>The settings window as a player uses it, typed through the host, with what it writes into the game folder.</summary>
 	public class SettingsWindowTests
 	{
-		// What the host printed for the n-th (0-based) typing of a command, up to the next command.
-		private static string Answer(string log, string command, int n = 0)
-		{
-			int at = -1;
-			for (int i = 0; i <= n; i++) {
-				at = log.IndexOf("> " + command + "\n", at + 1, StringComparison.Ordinal);
-				Assert.True(at >= 0, "the host never answered \"" + command + "\" #" + n);
-			}
-			at += command.Length + 3;
-			int end = log.IndexOf("\n> ", at, StringComparison.Ordinal);
-			return end < 0 ? log.Substring(at) : log.Substring(at, end - at);
-		}
-
 		private const string WithEve = "--mods EVE,Scatterer";
 
 		private const string Settings43 = "MUN_GLOW\n{\n\tschemaVersion = 0.6\n\tsolarEclipseLightingRevision = 43\n" +
@@ -33,20 +20,20 @@ namespace MunGlow.Tests
 			string log = run.Play("frames 2\nwindow\ntoolbar\nframes 1\nwindow\ntoolbar\nmouse 100 900\nlocks\nmouse 1500 500\nlocks\n" +
 				"mouse 100 900\nset Disc brightness = 2.5\nclick x\nframes 1\nwindow\nclick Back\nframes 1\nwindow\n" +
 				"click x\nclick Close\nframes 1\nwindow\nlocks\nkey Alt+N\nframes 1\nwindow\nkey Alt+N\nframes 1\nwindow");
-			Assert.Contains("[Window] MunGlow", Answer(log, "window", 0));               // panelStartsOpen
-			Assert.DoesNotContain("[Window]", Answer(log, "window", 1));                // the button closes it
-			Assert.Contains("MunGlow.Settings", Answer(log, "locks", 0));               // pointer over the window
-			Assert.DoesNotContain("MunGlow.Settings", Answer(log, "locks", 1));         // pointer elsewhere
-			string asked = Answer(log, "window", 2);
+			Assert.Contains("[Window] MunGlow", HostRun.Answers(log, "window")[0]);               // panelStartsOpen
+			Assert.DoesNotContain("[Window]", HostRun.Answers(log, "window")[1]);                // the button closes it
+			Assert.Contains("MunGlow.Settings", HostRun.Answers(log, "locks")[0]);               // pointer over the window
+			Assert.DoesNotContain("MunGlow.Settings", HostRun.Answers(log, "locks")[1]);         // pointer elsewhere
+			string asked = HostRun.Answers(log, "window")[2];
 			Assert.Contains("[Label] Unsaved changes", asked);
 			Assert.Contains("[Button] Save and close", asked);
 			Assert.Contains("[Button] Close", asked);
 			Assert.Contains("[Button] Back", asked);
-			Assert.Contains("[Slider] Disc brightness = 2.5", Answer(log, "window", 3)); // Back keeps it open
-			Assert.DoesNotContain("[Window]", Answer(log, "window", 4));                // Close closes
-			Assert.DoesNotContain("MunGlow.Settings", Answer(log, "locks", 2));
-			Assert.Contains("[Window] MunGlow", Answer(log, "window", 5));               // Alt+N opens
-			Assert.Contains("[Button] Save and close", Answer(log, "window", 6));       // the change is still unsaved
+			Assert.Contains("[Slider] Disc brightness = 2.5", HostRun.Answers(log, "window")[3]); // Back keeps it open
+			Assert.DoesNotContain("[Window]", HostRun.Answers(log, "window")[4]);                // Close closes
+			Assert.DoesNotContain("MunGlow.Settings", HostRun.Answers(log, "locks")[2]);
+			Assert.Contains("[Window] MunGlow", HostRun.Answers(log, "window")[5]);               // Alt+N opens
+			Assert.Contains("[Button] Save and close", HostRun.Answers(log, "window")[6]);       // the change is still unsaved
 			Assert.DoesNotContain("no control matched", log);
 		}
 
@@ -72,13 +59,13 @@ namespace MunGlow.Tests
 			HostRun run = new HostRun();
 			string log = run.Play("key Alt+N\nclick RU\nframes 1\nwindow\nclick Ореол\nframes 1\nwindow\nclick Затмение\nframes 1\nwindow\n" +
 				"click Тела\nframes 1\nwindow\nclick Облака\nframes 1\nwindow\nclick Сохранить\nframes 1");
-			Assert.Contains("[Toolbar] Общее|Ореол|Затмение|Тела|Облака", Answer(log, "window", 0));
-			Assert.Contains("[Toggle] MunGlow включён", Answer(log, "window", 0));
-			Assert.Contains("[Button] Мягкий тёплый", Answer(log, "window", 1));
-			Assert.Contains("[Button] Сохранить пресет", Answer(log, "window", 2));
-			Assert.Contains("[Button] Сбросить профиль тела", Answer(log, "window", 3));
-			Assert.Contains("[Label] Слои EVE не найдены", Answer(log, "window", 4));
-			Assert.Contains("[Button] Сохранить", Answer(log, "window", 4));
+			Assert.Contains("[Toolbar] Общее|Ореол|Затмение|Тела|Облака", HostRun.Answers(log, "window")[0]);
+			Assert.Contains("[Toggle] MunGlow включён", HostRun.Answers(log, "window")[0]);
+			Assert.Contains("[Button] Мягкий тёплый", HostRun.Answers(log, "window")[1]);
+			Assert.Contains("[Button] Сохранить пресет", HostRun.Answers(log, "window")[2]);
+			Assert.Contains("[Button] Сбросить профиль тела", HostRun.Answers(log, "window")[3]);
+			Assert.Contains("[Label] Слои EVE не найдены", HostRun.Answers(log, "window")[4]);
+			Assert.Contains("[Button] Сохранить", HostRun.Answers(log, "window")[4]);
 			Assert.Contains("uiLanguage = RU", run.GameFile("GameData/MunGlow/Settings.cfg"));
 		}
 
@@ -104,11 +91,11 @@ namespace MunGlow.Tests
 
 			string log = run.Play("key Alt+N\nwindow\nclick Glow\nframes 1\nwindow\nclick Eclipse\nframes 1\nwindow\nclick Bodies\nframes 1\nwindow\n" +
 				"click Clouds\nframes 1\nwindow", WithEve);
-			Assert.Contains("[Slider] Disc brightness = 2.5", Answer(log, "window", 0));
-			Assert.Contains("[Slider] Width = 3", Answer(log, "window", 1));
-			Assert.Contains("[Slider] Corona brightness = 6", Answer(log, "window", 2));
-			Assert.Contains("[Slider] Reflected light = 2", Answer(log, "window", 3));
-			Assert.Contains("[Slider] Brightness = 1.5", Answer(log, "window", 4));
+			Assert.Contains("[Slider] Disc brightness = 2.5", HostRun.Answers(log, "window")[0]);
+			Assert.Contains("[Slider] Width = 3", HostRun.Answers(log, "window")[1]);
+			Assert.Contains("[Slider] Corona brightness = 6", HostRun.Answers(log, "window")[2]);
+			Assert.Contains("[Slider] Reflected light = 2", HostRun.Answers(log, "window")[3]);
+			Assert.Contains("[Slider] Brightness = 1.5", HostRun.Answers(log, "window")[4]);
 		}
 
 		[Fact]
@@ -119,15 +106,15 @@ namespace MunGlow.Tests
 			HostRun untouched = new HostRun(older + "\tsolarEclipseCoronaStrength = 1.8\n}\n");
 			string log = untouched.Play("key Alt+N\nwindow\nclick Eclipse\nframes 1\nwindow");
 			Assert.Contains("Upgraded untouched corona defaults", log);
-			Assert.Contains("[Label] 180.0", Answer(log, "window", 0));   // fullMoonIntensity 0.006 → cloud brightness 180
-			Assert.Contains("[Slider] Corona brightness = 4.8", Answer(log, "window", 1));
-			Assert.Contains("[Slider] HDR cap = 1.5", Answer(log, "window", 1));
+			Assert.Contains("[Label] 180.0", HostRun.Answers(log, "window")[0]);   // fullMoonIntensity 0.006 → cloud brightness 180
+			Assert.Contains("[Slider] Corona brightness = 4.8", HostRun.Answers(log, "window")[1]);
+			Assert.Contains("[Slider] HDR cap = 1.5", HostRun.Answers(log, "window")[1]);
 
 			HostRun tuned = new HostRun(older + "\tsolarEclipseCoronaStrength = 1.9\n}\n");
 			log = tuned.Play("key Alt+N\nclick Eclipse\nframes 1\nwindow");
 			Assert.DoesNotContain("Upgraded untouched corona defaults", log);
-			Assert.Contains("[Slider] Corona brightness = 1.9", Answer(log, "window"));
-			Assert.Contains("[Slider] HDR cap = 0.72", Answer(log, "window"));
+			Assert.Contains("[Slider] Corona brightness = 1.9", HostRun.Answers(log, "window")[0]);
+			Assert.Contains("[Slider] HDR cap = 0.72", HostRun.Answers(log, "window")[0]);
 		}
 
 		[Fact]
@@ -136,17 +123,17 @@ namespace MunGlow.Tests
 			HostRun run = new HostRun();
 			string log = run.Play("key Alt+N\nclick Glow\nclick Cinematic\nframes 1\nwindow\nclick Realistic\nframes 1\nwindow\n" +
 				"click Soft warm\nframes 1\nwindow\nclick Default\nframes 1\nwindow");
-			string cinematic = Answer(log, "window", 0), realistic = Answer(log, "window", 1);
+			string cinematic = HostRun.Answers(log, "window")[0], realistic = HostRun.Answers(log, "window")[1];
 			Assert.Contains("[Slider] Brightness = 2\n", cinematic);
 			Assert.Contains("[Slider] Width = 1.6\n", cinematic);
 			Assert.Contains("[Slider] Rim brightness = 10\n", cinematic);
 			Assert.Contains("Look applied: Cinematic", cinematic);
 			Assert.Contains("[Slider] Brightness = 0.8\n", realistic);
 			Assert.Contains("[Slider] Rim brightness = 5\n", realistic);
-			Assert.Contains("[Slider] Brightness = 3\n", Answer(log, "window", 2));
-			Assert.Contains("[Slider] Warmth = 0.5\n", Answer(log, "window", 2));
-			Assert.Contains("[Slider] Brightness = 1\n", Answer(log, "window", 3));
-			Assert.Contains("[Slider] Warmth = 0\n", Answer(log, "window", 3));
+			Assert.Contains("[Slider] Brightness = 3\n", HostRun.Answers(log, "window")[2]);
+			Assert.Contains("[Slider] Warmth = 0.5\n", HostRun.Answers(log, "window")[2]);
+			Assert.Contains("[Slider] Brightness = 1\n", HostRun.Answers(log, "window")[3]);
+			Assert.Contains("[Slider] Warmth = 0\n", HostRun.Answers(log, "window")[3]);
 		}
 
 		[Fact]
@@ -156,15 +143,15 @@ namespace MunGlow.Tests
 			string log = run.Play("key Alt+N\nclick Eclipse\nframes 1\nwindow\nset Corona brightness = 7\nset Name = Gold/Ring\nclick Save preset\n" +
 				"set Corona brightness = 2\nframes 1\nwindow\nclick Load selected\nframes 1\nwindow\nclick Delete\nframes 1\nwindow\n" +
 				"set Name = \nclick Save preset\nframes 1");
-			string first = Answer(log, "window", 0);
+			string first = HostRun.Answers(log, "window")[0];
 			Assert.Contains("[Button] Preset: Built-in: Default", first);
 			Assert.Contains("[Button] Delete  (disabled)", first);
-			string saved = Answer(log, "window", 1);
+			string saved = HostRun.Answers(log, "window")[1];
 			Assert.Contains("[Button] Preset: My preset: Gold_Ring", saved);
 			Assert.Contains("[Slider] Corona brightness = 2\n", saved);
-			Assert.Contains("[Slider] Corona brightness = 7\n", Answer(log, "window", 2));
-			Assert.DoesNotContain("My preset: Gold_Ring", Answer(log, "window", 3));
-			Assert.Contains("[Button] Preset: Built-in: Default", Answer(log, "window", 3));
+			Assert.Contains("[Slider] Corona brightness = 7\n", HostRun.Answers(log, "window")[2]);
+			Assert.DoesNotContain("My preset: Gold_Ring", HostRun.Answers(log, "window")[3]);
+			Assert.Contains("[Button] Preset: Built-in: Default", HostRun.Answers(log, "window")[3]);
 			string user = Path.Combine(run.Game, "GameData/MunGlow/EclipsePresets/User");
 			Assert.Equal(new[] { "My Eclipse.cfg" }, Array.ConvertAll(Directory.GetFiles(user), Path.GetFileName));
 			Assert.True(File.Exists(Path.Combine(run.Game, "GameData/MunGlow/EclipsePresets/Factory/Default.cfg")));
@@ -183,12 +170,12 @@ namespace MunGlow.Tests
 			foreach ((string key, string value) in new[] { ("name", "Mun"), ("surfaceModel", "Lambert"), ("haloMode", "Original"), ("haloSize", "2"),
 				("reflectedLightMultiplier", "1.5"), ("surfaceBrightnessMultiplier", "1.2"), ("colour", "0.8000,1.0000,1.0000,1") })
 				Assert.Equal(value, profile.GetValue(key));
-			Assert.Contains("[Slider] Albedo = 0.3\n", Answer(log, "window"));   // the catalogue reloaded from the file
+			Assert.Contains("[Slider] Albedo = 0.3\n", HostRun.Answers(log, "window")[0]);   // the catalogue reloaded from the file
 
 			log = run.Play("key Alt+N\nclick Bodies\nset Advanced = True\nframes 1\nwindow\nclick Reset body profile\nclick Restore\nframes 1\nwindow");
-			Assert.Contains("[Slider] Albedo = 0.3\n", Answer(log, "window", 0));
+			Assert.Contains("[Slider] Albedo = 0.3\n", HostRun.Answers(log, "window")[0]);
 			Assert.Null(run.GameFile("GameData/MunGlow/BodyProfiles/Mun.cfg"));
-			string restored = Answer(log, "window", 1);
+			string restored = HostRun.Answers(log, "window")[1];
 			Assert.Contains("[Slider] Albedo = 0.2\n", restored);          // the pack's
 			Assert.Contains("[Grid] Off|Original|Soft = 0", restored);   // the pack's
 			Assert.Contains("[Grid] Lunar|Lambert = 0", restored);       // automatic
@@ -207,9 +194,9 @@ namespace MunGlow.Tests
 				Assert.Equal(value, profile.GetValue(key));
 
 			string log = run.Play("key Alt+N\nclick Clouds\nframes 1\nwindow\nclick Reset layer profile\nclick Restore\nframes 1\nwindow", WithEve);
-			Assert.Contains("[Toggle] Layer lighting = False", Answer(log, "window", 0));
+			Assert.Contains("[Toggle] Layer lighting = False", HostRun.Answers(log, "window")[0]);
 			Assert.Null(run.GameFile("GameData/MunGlow/CloudProfiles/Kerbin_Kerbin-clouds.cfg"));
-			string restored = Answer(log, "window", 1);
+			string restored = HostRun.Answers(log, "window")[1];
 			Assert.Contains("[Toggle] Layer lighting = True", restored);
 			Assert.Contains("[Slider] Brightness = 1\n", restored);
 			Assert.Contains("[Slider] G = 1\n", restored);
