@@ -129,8 +129,8 @@ namespace FlightHost
 			scaled.transform.position = ScaledSpace.LocalToScaledSpace(position);
 			scaled.transform.localScale = Vector3.one * (float)(radius / ScaledSpace.ScaleFactor);
 			scaled.AddComponent<MeshFilter>().sharedMesh = Sphere(name);
-			Texture2D texture = new Texture2D(16, 8) { name = name + "_surface" };
-			Color[] pixels = new Color[16 * 8];
+			Texture2D texture = new Texture2D(32, 16) { name = name + "_surface" };
+			Color[] pixels = new Color[32 * 16];
 			for (int i = 0; i < pixels.Length; i++) pixels[i] = colour;
 			texture.SetPixels(pixels);
 			texture.Apply();
@@ -192,7 +192,6 @@ namespace FlightHost
 			Camera far = AddCamera("Camera 01", flight.transform, look, -1, 1 | 1 << 15);
 			flightCamera.mainCamera = FlightCameraMain;
 			flightCamera.cameras = new[] { FlightCameraMain, far };
-			Camera.main = FlightCameraMain;
 			UnityEngine.Object.DontDestroyOnLoad(flight);
 
 			ScaledCamera = AddCamera("Camera ScaledSpace", null, look, -2, 1 << 9 | 1 << 10);
@@ -204,18 +203,52 @@ namespace FlightHost
 			cube.AddComponent<GalaxyCubeControl>();
 			string[] faces = { "XP", "XN", "YP", "YN", "ZP", "ZN" };
 			Shader sky = Shader.Find("Unlit/Texture") ?? Shader.Register("Unlit/Texture", "_MainTex", "_Color");
-			foreach (string face in faces) {
-				GameObject quad = new GameObject("GalaxyCube" + face);
+			for (int f = 0; f < faces.Length; f++) {
+				GameObject quad = new GameObject("GalaxyCube" + faces[f]);
 				quad.layer = 18;
 				quad.transform.SetParent(cube.transform, false);
-				quad.AddComponent<MeshFilter>().sharedMesh = Sphere("galaxy " + face);
-				quad.AddComponent<MeshRenderer>().sharedMaterial = new Material(sky) { name = "Galaxy " + face };
+				Vector3 normal = Vector3.zero;
+				normal[f / 2] = f % 2 == 0 ? 1f : -1f;
+				Vector3 across = f / 2 == 1 ? Vector3.right : Vector3.up, along = Vector3.Cross(across, normal);
+				Vector3[] corners = { normal - along - across, normal + along - across, normal - along + across, normal + along + across };
+				Mesh mesh = new Mesh { name = "galaxy " + faces[f] };
+				mesh.vertices = corners;
+				mesh.uv = new[] { new Vector2(0, 0), new Vector2(1, 0), new Vector2(0, 1), new Vector2(1, 1) };
+				mesh.triangles = new[] { 0, 2, 1, 1, 2, 3 };
+				quad.AddComponent<MeshFilter>().sharedMesh = mesh;
+				quad.AddComponent<MeshRenderer>().sharedMaterial = new Material(sky) { name = "Galaxy " + faces[f], mainTexture = MilkyWay(faces[f], corners) };
 			}
 			UnityEngine.Object.DontDestroyOnLoad(cube);
 
 			GameObject launcher = new GameObject("ApplicationLauncher");
 			launcher.AddComponent<ApplicationLauncher>();
 			UnityEngine.Object.DontDestroyOnLoad(launcher);
+		}
+
+		/// <summary>The turn of the installed skybox: the reference map's x, y and pole lie along SkyTurn * right, forward and up.</summary>
+		public static readonly Quaternion SkyTurn = Quaternion.AngleAxis(50f, new Vector3(0.3f, 0.8f, -0.5f));
+
+		/// <summary>A face of the skybox: the Milky Way reference map (log luminance, equirectangular) seen through SkyTurn, nearest texel.</summary>
+		private static Texture2D MilkyWay(string face, Vector3[] corners)
+		{
+			const int size = 64;
+			byte[] map = File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "GameData", "MunGlow", "Sky", "munglow_mw_ref.bin"));
+			int w = BitConverter.ToInt32(map, 4), h = BitConverter.ToInt32(map, 8);
+			Vector3 x = SkyTurn * Vector3.right, y = SkyTurn * Vector3.forward, pole = SkyTurn * Vector3.up;
+			Color[] pixels = new Color[size * size];
+			for (int row = 0; row < size; row++)
+				for (int column = 0; column < size; column++) {
+					float u = (column + 0.5f) / size, v = (row + 0.5f) / size;
+					Vector3 d = Vector3.Lerp(Vector3.Lerp(corners[0], corners[1], u), Vector3.Lerp(corners[2], corners[3], u), v).normalized;
+					double azimuth = Math.Atan2(Vector3.Dot(d, y), Vector3.Dot(d, x)) * 180.0 / Math.PI, altitude = Math.Asin(Mathf.Clamp(Vector3.Dot(d, pole), -1f, 1f)) * 180.0 / Math.PI;
+					int mx = (int)(((180.0 - azimuth) % 360.0 + 360.0) % 360.0 / 360.0 * w) % w, my = Math.Min(h - 1, (int)((90.0 - altitude) / 180.0 * h));
+					float grey = Mathf.Pow(Mathf.Exp(BitConverter.ToSingle(map, 12 + 4 * (mx + my * w))) / 2f, 1f / 2.2f);
+					pixels[column + row * size] = new Color(grey, grey, grey, 1f);
+				}
+			Texture2D texture = new Texture2D(size, size) { name = "galaxy_" + face };
+			texture.SetPixels(pixels);
+			texture.Apply();
+			return texture;
 		}
 
 		private static Camera AddCamera(string name, Transform parent, Quaternion look, float depth, int mask)
@@ -252,7 +285,11 @@ namespace FlightHost
 					Frames(1);
 					break;
 				case "toolbar": Toolbar(); break;
-				case "warp": TimeWarp.CurrentRate = float.Parse(rest, CultureInfo.InvariantCulture); break;
+				case "warp":
+					TimeWarp.CurrentRate = float.Parse(rest, CultureInfo.InvariantCulture);
+					Time.timeScale = TimeWarp.CurrentRate <= 4f ? TimeWarp.CurrentRate : 1f; // physical warp up to 4, on rails above
+					break;
+				case "altitude": Altitude(double.Parse(rest, CultureInfo.InvariantCulture)); break;
 				case "mouse":
 					string[] xy = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries);
 					Input.mousePosition = new Vector3(float.Parse(xy[0], CultureInfo.InvariantCulture), float.Parse(xy[1], CultureInfo.InvariantCulture), 0f);
@@ -262,11 +299,20 @@ namespace FlightHost
 				case "frame": output.WriteLine(FindCamera(rest)?.DescribeLastFrame() ?? "[HOST] no camera named " + rest); break;
 				case "locks": output.WriteLine("[HOST] input locks: " + string.Join(", ", InputLockManager.lockStack.Keys)); break;
 				case "quit": HighLogic.LoadScene(GameScenes.MAINMENU); Frames(1); return false;
-				default: output.WriteLine("[HOST] unknown command: " + verb + " (frames, seconds, key, click, set, toolbar, warp, mouse, window, frame, locks, quit)"); break;
+				default: output.WriteLine("[HOST] unknown command: " + verb + " (frames, seconds, key, click, set, toolbar, warp, altitude, mouse, window, frame, locks, quit)"); break;
 			}
 			foreach (string miss in GuiRecorder.Unmatched) output.WriteLine("[HOST] no control matched: " + miss);
 			GuiRecorder.Unmatched.Clear();
 			return true;
+		}
+
+		/// <summary>Puts the vessel and the flight camera that many metres above Kerbin, the scaled-space camera with them.</summary>
+		private void Altitude(double metres)
+		{
+			Vector3 place = Kerbin.position + new Vector3d(0, 1, 0) * (Kerbin.Radius + metres);
+			FlightGlobals.ActiveVessel.transform.position = place;
+			FlightCameraMain.transform.parent.position = place;
+			ScaledCamera.transform.position = ScaledSpace.LocalToScaledSpace(place);
 		}
 
 		private void Key(string chord)

@@ -17,8 +17,7 @@ namespace UnityEngine
 		public readonly Material Material;
 		public readonly MaterialPropertyBlock Block;
 		public readonly int Pass;
-		public Matrix4x4 Matrix = Matrix4x4.identity;
-		public string Via;
+		public string Via, Vertices;
 		internal DrawRecord(string kind, string name, Material material, MaterialPropertyBlock block, int pass)
 		{
 			Kind = kind; Name = string.IsNullOrEmpty(name) ? "unnamed" : name; Pass = pass;
@@ -27,7 +26,7 @@ namespace UnityEngine
 		}
 		public override string ToString()
 		{
-			return "draw " + Name + " (" + Kind + (Via == null ? "" : " via " + Via) + ") " + (Material == null ? "material=none" : Material.Describe())
+			return "draw " + Name + " (" + Kind + (Via == null ? "" : " via " + Via) + (Vertices == null ? "" : ", " + Vertices) + ") " + (Material == null ? "material=none" : Material.Describe())
 				+ (Block == null ? "" : " block{" + Block + "}") + (Pass >= 0 ? " pass=" + Pass : "");
 		}
 	}
@@ -62,7 +61,6 @@ namespace UnityEngine
 	{
 		public delegate void CameraCallback(Camera cam);
 		public static CameraCallback onPreCull, onPreRender, onPostRender;
-		private static Camera mainCamera;
 		private static readonly CameraEvent[] pipeline = {
 			CameraEvent.BeforeDepthTexture, CameraEvent.AfterDepthTexture, CameraEvent.BeforeDepthNormalsTexture, CameraEvent.AfterDepthNormalsTexture,
 			CameraEvent.BeforeGBuffer, CameraEvent.AfterGBuffer, CameraEvent.BeforeReflections, CameraEvent.AfterReflections,
@@ -105,12 +103,6 @@ namespace UnityEngine
 
 		/// <summary>The camera being rendered, between onPreCull and onPostRender.</summary>
 		public static Camera current { get; private set; }
-		/// <summary>The camera the host set, else the first enabled camera tagged MainCamera.</summary>
-		public static Camera main
-		{
-			get { return mainCamera != null && mainCamera.isActiveAndEnabled ? mainCamera : allCameras.FirstOrDefault(c => c.tag == "MainCamera"); }
-			set { mainCamera = value; }
-		}
 		/// <summary>The enabled cameras on active objects, in order of depth.</summary>
 		public static Camera[] allCameras { get { return FindObjectsOfType<Camera>().Where(c => c.isActiveAndEnabled).OrderBy(c => c.depth).ThenBy(c => c.GetInstanceID()).ToArray(); } }
 
@@ -160,13 +152,13 @@ namespace UnityEngine
 					foreach (Renderer r in go.GetComponents<Renderer>()) {
 						if (!r.enabled) continue;
 						Material[] mats = r.sharedMaterials;
-						if (mats.Length == 0) Record(new DrawRecord("renderer", r.name, null, null, -1) { Matrix = r.transform.localToWorldMatrix });
-						foreach (Material m in mats) Record(new DrawRecord("renderer", r.name, m, null, -1) { Matrix = r.transform.localToWorldMatrix });
+						if (mats.Length == 0) Record(new DrawRecord("renderer", r.name, null, null, -1));
+						foreach (Material m in mats) Record(new DrawRecord("renderer", r.name, m, null, -1));
 					}
 				}
 				foreach (Graphics.QueuedMesh q in Graphics.queue)
 					if (((object)q.camera == null || ReferenceEquals(q.camera, this)) && Sees(q.layer) && q.mesh != null)
-						Record(new DrawRecord("mesh layer " + q.layer, q.mesh.name, q.material, q.block, -1) { Matrix = q.matrix });
+						Record(new DrawRecord("mesh layer " + q.layer, q.mesh.name, q.material, q.block, -1) { Vertices = q.mesh.DescribeVertices() });
 				foreach (CameraEvent evt in pipeline) {
 					List<CommandBuffer> list;
 					if (buffers.TryGetValue(evt, out list)) foreach (CommandBuffer cb in list.ToArray()) cb.Execute(this, evt);
@@ -280,7 +272,7 @@ namespace UnityEngine.Rendering
 		}
 		public void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int submeshIndex = 0, int shaderPass = -1)
 		{
-			commands.Add(c => { if (mesh != null) c.camera.Record(new DrawRecord("mesh", mesh.name, material, null, shaderPass) { Via = c.via, Matrix = matrix }); });
+			commands.Add(c => { if (mesh != null) c.camera.Record(new DrawRecord("mesh", mesh.name, material, null, shaderPass) { Via = c.via, Vertices = mesh.DescribeVertices() }); });
 		}
 
 		internal void Execute(Camera camera, CameraEvent evt)

@@ -281,6 +281,13 @@ namespace UnityEngine
 			foreach (Vector3 p in v) b.Encapsulate(p);
 			bounds = b;
 		}
+		/// <summary>For the host's frame print: the vertex count and the mean vertex colour.</summary>
+		internal string DescribeVertices()
+		{
+			Color sum = new Color(0f, 0f, 0f, 0f);
+			foreach (Color c in col) sum += c;
+			return v.Length + " vertices" + (col.Length == 0 ? "" : ", mean colour " + PropertySheet.Format(sum / col.Length));
+		}
 		public void MarkDynamic() { }
 		public void Clear()
 		{
@@ -423,7 +430,7 @@ namespace UnityEngine
 
 	public static class Graphics
 	{
-		internal sealed class QueuedMesh { internal Mesh mesh; internal Matrix4x4 matrix; internal Material material; internal int layer; internal Camera camera; internal MaterialPropertyBlock block; }
+		internal sealed class QueuedMesh { internal Mesh mesh; internal Material material; internal int layer; internal Camera camera; internal MaterialPropertyBlock block; }
 		internal static readonly List<QueuedMesh> queue = new List<QueuedMesh>();
 
 		/// <summary>Queues the mesh for this frame's rendering by that camera (null: by every camera); the block is copied now.</summary>
@@ -431,7 +438,7 @@ namespace UnityEngine
 			MaterialPropertyBlock properties = null, bool castShadows = true, bool receiveShadows = true, bool useLightProbes = true)
 		{
 			if (mesh == null || material == null) return;
-			queue.Add(new QueuedMesh { mesh = mesh, matrix = matrix, material = material, layer = layer, camera = camera, block = properties == null ? null : properties.Copy() });
+			queue.Add(new QueuedMesh { mesh = mesh, material = material, layer = layer, camera = camera, block = properties == null ? null : properties.Copy() });
 		}
 
 		/// <summary>Resamples the source into dest (bilinear) and makes dest active; a blit with a material is also recorded

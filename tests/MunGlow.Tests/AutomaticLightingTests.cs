@@ -48,6 +48,20 @@ namespace MunGlow.Tests
 		}
 
 		[Fact]
+		public void ABodysLightTakesTheColourOfItsSurfaceTextureUnlessAPackGivesOne()
+		{
+			HostRun run = new HostRun();
+			run.Write("GameData/Pack/Mun.cfg", "MUN_GLOW_BODY\n{\n\tname = Mun\n\tcolour = 0.2,0.4,1,1\n}\n");
+			string log = run.Play("seconds 3\ntoolbar\nclick Bodies\nclick Body: Mun\nclick Minmus\nframes 1\nwindow\nframe");
+			// The host paints Minmus (0.55, 0.65, 0.6): the tab shows that colour over its brightest channel.
+			string window = HostRun.Answers(log, "window").Last();
+			Assert.Matches(@"\[Slider\] R = 0\.84\d*\n(.*\n){2}\s*\[Slider\] G = 1\n(.*\n){2}\s*\[Slider\] B = 0\.92", window);
+			List<float[]> lights = ReceiverLights(HostRun.Answers(log, "frame").Last()).OrderBy(l => l[3]).ToList();
+			Assert.True(lights[0][1] > lights[0][0] && lights[0][1] > lights[0][2], "Minmus's light should be green: " + string.Join(",", lights[0]));
+			Assert.True(lights[1][2] > lights[1][0] * 2f, "the Mun's light should be the pack's blue: " + string.Join(",", lights[1]));
+		}
+
+		[Fact]
 		public void AltKeysSwitchTheDiscsTheAtmosphericColourAndMunGlow()
 		{
 			string log = new HostRun().Play("seconds 3\nframe\nkey Alt+K\nframe Camera ScaledSpace\nkey Alt+K\nframe Camera ScaledSpace\n" +

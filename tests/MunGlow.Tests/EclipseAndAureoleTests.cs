@@ -130,6 +130,18 @@ namespace MunGlow.Tests
 			Assert.Contains(MinmusRadius, after);
 		}
 
+		[Fact]
+		public void AboveTheAirAureolesAreOffOnlyWhileAtmosphereOnlyIsOn()
+		{
+			string log = new HostRun().Play("seconds 5\ntoolbar\nset Show status = True\naltitude 100000\nseconds 1\nwindow\nframe\n"
+				+ "click Glow\nset Atmosphere only = False\nseconds 1\nframe\nset Atmosphere only = True\naltitude 80\nseconds 1\nframe");
+			string[] frames = HostRun.Answers(log, "frame");
+			Assert.Contains("[Label] vacuum: atmospheric aureole OFF", HostRun.Answers(log, "window")[0]);
+			Assert.DoesNotContain(Aureole, frames[0]);
+			Assert.Equal(2, Regex.Matches(frames[1], Regex.Escape(Aureole)).Count);
+			Assert.Equal(2, Regex.Matches(frames[2], Regex.Escape(Aureole)).Count);
+		}
+
 		// ---- the rules they rest on -------------------------------------------------------------------------
 
 		[Fact]
@@ -213,18 +225,6 @@ namespace MunGlow.Tests
 			Assert.Equal("none", sky.InFront(-3).EclipseBodyName);
 			Assert.Equal(0f, sky.InFront(-3).EclipseActualCoverage);
 			Assert.Equal("Mun", sky.InFront(3).EclipseBodyName);
-		}
-
-		[Fact]
-		public void AboveTheAirAureolesAreOffOnlyWhileAtmosphereOnlyIsOn()
-		{
-			Sky sky = new Sky();
-			sky.Kerbin.transform.position = new Vector3(0f, -700000f, 0f);
-			sky.Minmus.transform.position = new Vector3(-0.6f, 0.3f, 0.7f) * 47000000f;
-			CinematicLightEffects vacuum = sky.Look(-60, sky.Mun, new Vector3d(0.25, 0.9, 0.35), 11456000);
-			Assert.Equal("vacuum: atmospheric aureole OFF", vacuum.HaloStatus);
-			CinematicLightEffects everywhere = sky.Look(-60, sky.Mun, new Vector3d(0.25, 0.9, 0.35), 11456000, effects => effects.HaloAtmosphereOnly = false);
-			Assert.StartsWith("aureoles=2;", everywhere.HaloStatus);
 		}
 
 		[Fact]

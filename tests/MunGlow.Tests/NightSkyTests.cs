@@ -1,14 +1,16 @@
-using System;
-using System.Collections.Generic;
-using System.IO;
+using System.Globalization;
 using System.Linq;
 using System.Text.RegularExpressions;
+using FlightHost;
+using UnityEngine;
 using Xunit;
 
 namespace MunGlow.Tests
 {
 	public class NightSkyTests
 	{
+		static float Float(Match match, int group) { return float.Parse(match.Groups[group].Value, CultureInfo.InvariantCulture); }
+
 		[Fact]
 		public void BrightStarsFromTheCatalogueAreDrawnAroundTheGalaxyCameraAndTwinkleInAir()
 		{
@@ -19,45 +21,25 @@ namespace MunGlow.Tests
 		}
 
 		[Fact]
-		public void MunGlowSkyIsWornByTheGalaxyCubeWithItsSlidersAndTakenOffAgain()
+		public void MunGlowSkyIsWornByTheGalaxyCubeTurnedLikeTheSkyboxWithItsSlidersAndTakenOffAgain()
 		{
 			string log = new HostRun().Play("seconds 1\ntoolbar\nclick Turn on MunGlow sky: the real night sky as the eye sees it\nseconds 2\n"
 				+ "set Milky Way brightness = 2\nset Milky Way colour (0 = as the eye sees it) = 0.2\nseconds 1\nframe GalaxyCamera\nwindow\n"
 				+ "click Turn MunGlow sky off (back to your skybox)\nseconds 1\nframe GalaxyCamera");
-			string on = log.Substring(0, log.LastIndexOf("camera GalaxyCamera frame", StringComparison.Ordinal));
-			Assert.Equal(6, Regex.Matches(HostRun.Answers(log, "frame GalaxyCamera")[0], @"GalaxyCube\w+ \(renderer\) material='MunGlow sky' .*_Brightness=4 .*_Saturation=0\.2 ").Count);
-			// The host's skybox is blank: the turn is searched for against the Milky Way reference and the home pole kept.
-			Assert.Contains("no real Milky Way found in your skybox (match 0.00); pole over the home planet", on);
+			string worn = HostRun.Answers(log, "frame GalaxyCamera")[0];
+			Assert.Equal(6, Regex.Matches(worn, @"GalaxyCube\w+ \(renderer\) material='MunGlow sky' .*_Brightness=4 .*_Saturation=0\.2 ").Count);
+			// The host's skybox shows the Milky Way reference turned by SkyTurn: the sky's rows are the turned axes.
+			Assert.Matches(@"\[Label\] [^\n]*turned like your skybox \(Milky Way match", HostRun.Answers(log, "window")[0]);
+			Match turn = Regex.Match(worn, @"_ToCelestial=\[" + string.Concat(Enumerable.Repeat(@"\(([-\d.E]+), ([-\d.E]+), ([-\d.E]+), 0\), ", 3)));
+			Assert.True(turn.Success, "no _ToCelestial on the sky");
+			Vector3[] axes = { Game.SkyTurn * Vector3.right, Game.SkyTurn * Vector3.forward, Game.SkyTurn * Vector3.up };
+			for (int row = 0; row < 3; row++) {
+				Vector3 found = new Vector3(Float(turn, 3 * row + 1), Float(turn, 3 * row + 2), Float(turn, 3 * row + 3));
+				Assert.True(Vector3.Dot(found.normalized, axes[row]) > Mathf.Cos(3f * Mathf.Deg2Rad), "row " + row + ": " + found + " for " + axes[row]);
+			}
 			string off = HostRun.Answers(log, "frame GalaxyCamera").Last();
 			Assert.DoesNotContain("MunGlow", off);
 			foreach (string face in new[] { "XP", "XN", "YP", "YN", "ZP", "ZN" }) Assert.Contains("GalaxyCube" + face + " (renderer) material='Galaxy " + face + "'", off);
-		}
-
-		[Fact]
-		public void SkyAlignFindsTheTurnOfASkyboxFromTheMilkyWayReference()
-		{
-			byte[] b = File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "GameData/MunGlow/Sky/munglow_mw_ref.bin"));
-			int w = BitConverter.ToInt32(b, 4), h = BitConverter.ToInt32(b, 8);
-			float[] map = new float[w * h];
-			for (int i = 0; i < map.Length; i++) map[i] = BitConverter.ToSingle(b, 12 + i * 4);
-			// A skybox turned by R: what it shows toward d is the reference toward R^T d.
-			double[,] r = SkySolver.Polar(new double[,] { { 0.3, -0.8, 0.5 }, { 0.9, 0.4, 0.1 }, { -0.2, 0.45, 0.85 } });
-			List<double[]> dirs = new List<double[]>();
-			List<double> values = new List<double>();
-			Random random = new Random(7);
-			for (int i = 0; i < 6000; i++) {
-				double z = 2 * random.NextDouble() - 1, a = 2 * Math.PI * random.NextDouble(), s = Math.Sqrt(1 - z * z);
-				double[] d = { s * Math.Cos(a), s * Math.Sin(a), z };
-				dirs.Add(d);
-				values.Add(SkyAlign.Lookup(map, w, h, SkySolver.MulT(r, d)));
-			}
-			SkyAlign.Result found = SkyAlign.Align(dirs, values, map, w, h, 3000, 0);
-			Assert.True(found.Found && found.Correlation > 0.9, "match " + found.Correlation);
-			for (int i = 0; i < 3; i++) {
-				double dot = 0;
-				for (int k = 0; k < 3; k++) dot += found.M[k, i] * r[k, i];
-				Assert.True(dot > Math.Cos(3 * Math.PI / 180), "axis " + i + " off by " + Math.Acos(Math.Min(1, dot)) * 180 / Math.PI + " degrees");
-			}
 		}
 	}
 }
