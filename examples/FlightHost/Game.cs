@@ -121,7 +121,7 @@ namespace FlightHost
 			body.flightGlobalsIndex = FlightGlobals.Bodies.Count;
 			body.referenceBody = parent ?? body;
 			if (parent != null) {
-				body.orbit = new Orbit { referenceBody = parent, semiMajorAxis = orbit };
+				body.orbit = new Orbit { semiMajorAxis = orbit };
 				body.pqsController = go.AddComponent<PQS>();
 			}
 			GameObject scaled = new GameObject(name);

@@ -32,7 +32,7 @@ namespace Atmosphere
 {
 	using Utils;
 
-	public sealed class CloudType { public string Name; public float Density; }
+	public sealed class CloudType { public float Density; }
 	public sealed class VolumeLightSettings { public bool UseLightVolume; public float MaxLightVolumeRadius = 150000f; }
 	public sealed class LightVolumeQuality { public int HorizontalResolution = 64, VerticalResolution = 32; }
 	public static class RaymarchedCloudsQualityManager { public static LightVolumeQuality LightVolumeSettings = new LightVolumeQuality(); }
@@ -236,7 +236,7 @@ namespace Atmosphere
 					v.InnerSphereRadius = (float)body.Radius + Number(layer, "altitude", 2000f);
 					v.OuterSphereRadius = v.InnerSphereRadius + Number(node, "thickness", 5000f);
 					v.LightVolumeSettings.UseLightVolume = string.Equals(node.GetValue("useLightVolume"), "true", StringComparison.OrdinalIgnoreCase);
-					foreach (ConfigNode type in node.GetNodes("CloudType")) v.CloudTypes.Add(new CloudType { Name = type.GetValue("name"), Density = Number(type, "density", 0.001f) });
+					foreach (ConfigNode type in node.GetNodes("CloudType")) v.CloudTypes.Add(new CloudType { Density = Number(type, "density", 0.001f) });
 					v.curvesTexture = new Texture2D(Math.Max(1, v.CloudTypes.Count), 16) { name = v.Name + " curves", wrapMode = TextureWrapMode.Clamp };
 					Color[] profile = new Color[v.curvesTexture.width * 16];
 					for (int i = 0; i < profile.Length; i++) profile[i] = new Color(0f, Mathf.Sin(Mathf.PI * (i / v.curvesTexture.width + 0.5f) / 16f), 0f, 1f);

@@ -23,7 +23,7 @@ public class GameDatabase
 				ConfigNode root = ConfigNode.Load(file);
 				if (root == null) continue;
 				string rel = Path.GetRelativePath(gameData, file).Replace('\\', '/');
-				UrlDir.UrlFile parent = new UrlDir.UrlFile(Path.GetFileNameWithoutExtension(file), rel.Substring(0, rel.Length - 4), Path.GetFullPath(file));
+				UrlDir.UrlFile parent = new UrlDir.UrlFile(rel.Substring(0, rel.Length - 4));
 				foreach (ConfigNode node in root.nodes) db.configs.Add(new UrlDir.UrlConfig(parent, node));
 			}
 		}
@@ -47,8 +47,8 @@ public class UrlDir
 {
 	public class UrlFile
 	{
-		public string name, url, fullPath;
-		public UrlFile(string name, string url, string fullPath) { this.name = name; this.url = url; this.fullPath = fullPath; }
+		public string url;
+		public UrlFile(string url) { this.url = url; }
 	}
 
 	public class UrlConfig

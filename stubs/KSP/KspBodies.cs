@@ -35,7 +35,6 @@ public class CelestialBody : MonoBehaviour
 
 public class Orbit
 {
-	public CelestialBody referenceBody;
 	public double semiMajorAxis;
 }
 
@@ -84,7 +83,7 @@ public class Planetarium : MonoBehaviour
 	public static Planetarium fetch { get; private set; }
 	/// <summary>Universal time in seconds; the host advances it.</summary>
 	public static double UniversalTime { get; set; }
-	public static QuaternionD Rotation { get; set; } = QuaternionD.identity;
+	public static QuaternionD Rotation { get; } = QuaternionD.identity;
 	public CelestialBody Sun;
 
 	public static double GetUniversalTime() { return UniversalTime; }
@@ -113,5 +112,4 @@ public struct QuaternionD
 		return v + q.w * t + Vector3d.Cross(u, t);
 	}
 	public static implicit operator Quaternion(QuaternionD q) { return new Quaternion((float)q.x, (float)q.y, (float)q.z, (float)q.w); }
-	public static implicit operator QuaternionD(Quaternion q) { return new QuaternionD(q.x, q.y, q.z, q.w); }
 }

@@ -49,7 +49,7 @@ public class GalaxyCubeControl : MonoBehaviour
 
 public static class MapView
 {
-	public static bool MapIsEnabled { get; set; }
+	public static bool MapIsEnabled { get; }
 }
 
 public static class TimeWarp

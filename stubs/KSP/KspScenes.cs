@@ -4,12 +4,12 @@ using System.Collections.Generic;
 using System.Reflection;
 using UnityEngine;
 
-public enum GameScenes { LOADING, LOADINGBUFFER, MAINMENU, SETTINGS, CREDITS, SPACECENTER, EDITOR, FLIGHT, TRACKSTATION, PSYSTEM, MISSIONBUILDER }
+public enum GameScenes { LOADING = 0, MAINMENU = 2, SPACECENTER = 5, EDITOR, FLIGHT, TRACKSTATION }
 
 [AttributeUsage(AttributeTargets.Class)]
 public class KSPAddon : Attribute
 {
-	public enum Startup { Instantly = -2, EveryScene = -1, MainMenu = 2, Settings = 3, Credits = 4, SpaceCentre = 5, EditorAny = 6, Flight = 7, TrackingStation = 8, PSystemSpawn = 9 }
+	public enum Startup { MainMenu = 2, Flight = 7 }
 
 	public readonly Startup startup;
 	public readonly bool once;
@@ -52,12 +52,8 @@ public static class HighLogic
 	private static bool Matches(KSPAddon.Startup startup, GameScenes scene)
 	{
 		switch (startup) {
-			case KSPAddon.Startup.EveryScene: return true;
 			case KSPAddon.Startup.MainMenu: return scene == GameScenes.MAINMENU;
-			case KSPAddon.Startup.SpaceCentre: return scene == GameScenes.SPACECENTER;
-			case KSPAddon.Startup.EditorAny: return scene == GameScenes.EDITOR;
 			case KSPAddon.Startup.Flight: return scene == GameScenes.FLIGHT;
-			case KSPAddon.Startup.TrackingStation: return scene == GameScenes.TRACKSTATION;
 			default: return false;
 		}
 	}

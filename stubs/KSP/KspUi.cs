@@ -7,7 +7,7 @@ namespace KSP.UI.Screens
 	public class ApplicationLauncher : MonoBehaviour
 	{
 		[System.Flags]
-		public enum AppScenes { NEVER = 0, SPACECENTER = 1, FLIGHT = 2, MAPVIEW = 4, VAB = 8, SPH = 16, TRACKSTATION = 32, ALWAYS = 63 }
+		public enum AppScenes { NEVER = 0, SPACECENTER = 1, FLIGHT = 2, VAB = 8, SPH = 16, TRACKSTATION = 32 }
 
 		public static ApplicationLauncher Instance { get; private set; }
 		public static bool Ready { get { return Instance != null; } }
@@ -32,8 +32,6 @@ namespace KSP.UI.Screens
 			ApplicationLauncherButton button = go.AddComponent<ApplicationLauncherButton>();
 			button.onTrue = onTrue;
 			button.onFalse = onFalse;
-			button.VisibleInScenes = visibleInScenes;
-			button.SetTexture(texture);
 			buttons.Add(button);
 			return button;
 		}
@@ -49,8 +47,6 @@ namespace KSP.UI.Screens
 	{
 		internal Callback onTrue, onFalse;
 		public bool IsOn { get; private set; }
-		public Texture Texture { get; private set; }
-		public ApplicationLauncher.AppScenes VisibleInScenes { get; internal set; }
 
 		public void SetTrue(bool makeCall = true)
 		{
@@ -64,7 +60,7 @@ namespace KSP.UI.Screens
 			if (makeCall && onFalse != null) onFalse();
 		}
 
-		public void SetTexture(Texture texture) { Texture = texture; }
+		public void SetTexture(Texture texture) { }
 
 		/// <summary>A mouse click: toggles the button and calls onTrue or onFalse.</summary>
 		public void Click()

@@ -7,7 +7,7 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
-	[Flags] public enum DepthTextureMode { None = 0, Depth = 1, DepthNormals = 2, MotionVectors = 4 }
+	[Flags] public enum DepthTextureMode { None = 0, Depth = 1 }
 
 	/// <summary>One thing a camera drew: a renderer, a queued mesh, a command-buffer blit or draw, or a draw another
 	/// stand-in reported; with a copy of the material's values (and the property block) as they were at that moment.</summary>
@@ -72,21 +72,20 @@ namespace UnityEngine
 			CameraEvent.BeforeHaloAndLensFlares, CameraEvent.AfterHaloAndLensFlares, CameraEvent.BeforeImageEffects, CameraEvent.AfterImageEffects, CameraEvent.AfterEverything };
 		private readonly Dictionary<CameraEvent, List<CommandBuffer>> buffers = new Dictionary<CameraEvent, List<CommandBuffer>>();
 		private CameraFrame building;
-		private float customAspect = -1f;
 
 		public float fieldOfView { get; set; } = 60f;
 		public float nearClipPlane { get; set; } = 0.3f;
 		public float farClipPlane { get; set; } = 1000f;
 		public int cullingMask { get; set; } = -1;
 		public float depth { get; set; }
-		public bool allowHDR { get; set; } = true;
+		public bool allowHDR { get; } = true;
 		public DepthTextureMode depthTextureMode { get; set; }
-		public bool orthographic { get; set; }
+		public bool orthographic { get; }
 		public bool stereoEnabled { get { return false; } }
-		public RenderTexture targetTexture { get; set; }
+		public RenderTexture targetTexture { get; }
 		public int pixelWidth { get { return targetTexture != null ? targetTexture.width : Screen.width; } }
 		public int pixelHeight { get { return targetTexture != null ? targetTexture.height : Screen.height; } }
-		public float aspect { get { return customAspect > 0f ? customAspect : pixelWidth / (float)Math.Max(1, pixelHeight); } set { customAspect = value; } }
+		public float aspect { get { return pixelWidth / (float)Math.Max(1, pixelHeight); } }
 
 		/// <summary>The camera's last rendered frame: what it drew and the lights that were on.</summary>
 		public CameraFrame LastFrame { get; private set; }

@@ -6,46 +6,32 @@ using System.Text;
 
 namespace UnityEngine
 {
-	public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
-	public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
-
-	public class GUIStyleState
-	{
-		public Color textColor = Color.black;
-		public GUIStyleState() { }
-		public GUIStyleState(GUIStyleState other) { textColor = other.textColor; }
-	}
+	public enum TextAnchor { UpperLeft, MiddleRight = 5 }
+	public enum FontStyle { Normal, Bold }
 
 	public class GUIStyle
 	{
-		public int fontSize;
 		public FontStyle fontStyle;
 		public TextAnchor alignment;
 		public bool richText = true, wordWrap;
-		public GUIStyleState normal = new GUIStyleState();
 		public GUIStyle() { }
 		public GUIStyle(GUIStyle other)
 		{
-			fontSize = other.fontSize; fontStyle = other.fontStyle; alignment = other.alignment;
-			richText = other.richText; wordWrap = other.wordWrap; normal = new GUIStyleState(other.normal);
+			fontStyle = other.fontStyle; alignment = other.alignment;
+			richText = other.richText; wordWrap = other.wordWrap;
 		}
 	}
 
 	public class GUISkin
 	{
-		public GUIStyle label = new GUIStyle(), button = new GUIStyle { alignment = TextAnchor.MiddleCenter },
-			toggle = new GUIStyle(), box = new GUIStyle(), window = new GUIStyle(), textField = new GUIStyle(),
-			horizontalSlider = new GUIStyle();
+		public GUIStyle label = new GUIStyle();
 	}
 
 	public class GUIContent
 	{
 		public string text = "", tooltip = "";
-		public Texture image;
-		public GUIContent() { }
 		public GUIContent(string text) { this.text = text; }
 		public GUIContent(string text, string tooltip) { this.text = text; this.tooltip = tooltip; }
-		public GUIContent(Texture image) { this.image = image; }
 	}
 
 	public sealed class GUILayoutOption
@@ -59,7 +45,6 @@ namespace UnityEngine
 	{
 		public string Kind, Text, Label, Value, Window, Tooltip;
 		public string[] Options;
-		public Rect Rect;
 		public bool Enabled;
 	}
 
@@ -140,7 +125,7 @@ namespace UnityEngine
 		static GuiControl Record(string kind, string text, string tooltip, Rect rect, string[] options = null)
 		{
 			var c = new GuiControl { Kind = kind, Text = text, Tooltip = string.IsNullOrEmpty(tooltip) ? null : tooltip,
-				Label = label, Window = window, Options = options, Rect = rect, Enabled = GUI.enabled };
+				Label = label, Window = window, Options = options, Enabled = GUI.enabled };
 			if (drawn != null) drawn.Add(c);
 			return c;
 		}
@@ -226,46 +211,29 @@ namespace UnityEngine
 	public static class GUI
 	{
 		public delegate void WindowFunction(int id);
-		public static GUISkin skin { get; set; } = new GUISkin();
+		public static GUISkin skin { get; } = new GUISkin();
 		public static Color color { get; set; } = Color.white;
 		public static bool enabled { get; set; } = true;
 		public static bool changed { get; set; }
 
 		public static Rect Window(int id, Rect clientRect, WindowFunction func, string text) { return GuiRecorder.Window(id, clientRect, func, text); }
-		public static Rect Window(int id, Rect clientRect, WindowFunction func, string text, GUIStyle style) { return GuiRecorder.Window(id, clientRect, func, text); }
 		public static void DragWindow(Rect position) { }
-		public static void DragWindow() { }
-		public static void Label(Rect position, string text) { GuiRecorder.Label(new GUIContent(text), position); }
-		public static bool Button(Rect position, string text) { return GuiRecorder.Button(new GUIContent(text), position); }
 		public static bool Button(Rect position, GUIContent content) { return GuiRecorder.Button(content, position); }
-		public static bool Button(Rect position, GUIContent content, GUIStyle style) { return GuiRecorder.Button(content, position); }
 		public static float HorizontalSlider(Rect position, float value, float leftValue, float rightValue) { return GuiRecorder.Slider(value, leftValue, rightValue, position); }
 		public static void DrawTexture(Rect position, Texture image) { GuiRecorder.Texture(image, position); }
 	}
 
 	public static class GUILayout
 	{
-		public static void Label(string text, params GUILayoutOption[] options) { GuiRecorder.Label(new GUIContent(text), Rect.zero); }
 		public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) { GuiRecorder.Label(new GUIContent(text), Rect.zero); }
-		public static void Label(GUIContent content, params GUILayoutOption[] options) { GuiRecorder.Label(content, Rect.zero); }
-		public static void Label(GUIContent content, GUIStyle style, params GUILayoutOption[] options) { GuiRecorder.Label(content, Rect.zero); }
 		public static bool Button(string text, params GUILayoutOption[] options) { return GuiRecorder.Button(new GUIContent(text), Rect.zero); }
-		public static bool Button(string text, GUIStyle style, params GUILayoutOption[] options) { return GuiRecorder.Button(new GUIContent(text), Rect.zero); }
 		public static bool Button(GUIContent content, params GUILayoutOption[] options) { return GuiRecorder.Button(content, Rect.zero); }
-		public static bool Button(GUIContent content, GUIStyle style, params GUILayoutOption[] options) { return GuiRecorder.Button(content, Rect.zero); }
 		public static bool Toggle(bool value, string text, params GUILayoutOption[] options) { return GuiRecorder.Toggle(value, new GUIContent(text), Rect.zero); }
-		public static bool Toggle(bool value, string text, GUIStyle style, params GUILayoutOption[] options) { return GuiRecorder.Toggle(value, new GUIContent(text), Rect.zero); }
-		public static bool Toggle(bool value, GUIContent content, params GUILayoutOption[] options) { return GuiRecorder.Toggle(value, content, Rect.zero); }
 		public static string TextField(string text, params GUILayoutOption[] options) { return GuiRecorder.TextField(text, Rect.zero); }
-		public static string TextField(string text, GUIStyle style, params GUILayoutOption[] options) { return GuiRecorder.TextField(text, Rect.zero); }
-		public static float HorizontalSlider(float value, float leftValue, float rightValue, params GUILayoutOption[] options) { return GuiRecorder.Slider(value, leftValue, rightValue, Rect.zero); }
 		public static int SelectionGrid(int selected, string[] texts, int xCount, params GUILayoutOption[] options) { return GuiRecorder.Choice("Grid", selected, texts, Rect.zero); }
-		public static int SelectionGrid(int selected, string[] texts, int xCount, GUIStyle style, params GUILayoutOption[] options) { return GuiRecorder.Choice("Grid", selected, texts, Rect.zero); }
 		public static int Toolbar(int selected, string[] texts, params GUILayoutOption[] options) { return GuiRecorder.Choice("Toolbar", selected, texts, Rect.zero); }
-		public static Rect Window(int id, Rect screenRect, GUI.WindowFunction func, string text, params GUILayoutOption[] options) { return GuiRecorder.Window(id, screenRect, func, text); }
 
 		public static void BeginHorizontal(params GUILayoutOption[] options) { }
-		public static void BeginHorizontal(GUIStyle style, params GUILayoutOption[] options) { }
 		public static void EndHorizontal() { }
 		public static Vector2 BeginScrollView(Vector2 scrollPosition, params GUILayoutOption[] options) { return scrollPosition; }
 		public static void EndScrollView() { }

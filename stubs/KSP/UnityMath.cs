@@ -9,26 +9,8 @@ namespace UnityEngine
 		public float x, y;
 		public Vector2(float x, float y) { this.x = x; this.y = y; }
 		public static Vector2 zero => new Vector2(0f, 0f);
-		public float this[int i]
-		{
-			get { switch (i) { case 0: return x; case 1: return y; default: throw new IndexOutOfRangeException(); } }
-			set { switch (i) { case 0: x = value; break; case 1: y = value; break; default: throw new IndexOutOfRangeException(); } }
-		}
 		public float sqrMagnitude => x * x + y * y;
-		public float magnitude => (float)Math.Sqrt(x * x + y * y);
-		public Vector2 normalized { get { float m = magnitude; return m > 1e-5f ? this / m : zero; } }
-		public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
 		public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
-		public static Vector2 operator -(Vector2 a) => new Vector2(-a.x, -a.y);
-		public static Vector2 operator *(Vector2 a, float d) => new Vector2(a.x * d, a.y * d);
-		public static Vector2 operator *(float d, Vector2 a) => new Vector2(a.x * d, a.y * d);
-		public static Vector2 operator /(Vector2 a, float d) => new Vector2(a.x / d, a.y / d);
-		public static bool operator ==(Vector2 a, Vector2 b) => (a - b).sqrMagnitude < 9.99999944e-11f;
-		public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
-		public static implicit operator Vector3(Vector2 v) => new Vector3(v.x, v.y, 0f);
-		public static implicit operator Vector2(Vector3 v) => new Vector2(v.x, v.y);
-		public static implicit operator Vector4(Vector2 v) => new Vector4(v.x, v.y, 0f, 0f);
-		public static implicit operator Vector2(Vector4 v) => new Vector2(v.x, v.y);
 		public bool Equals(Vector2 o) => x == o.x && y == o.y;
 		public override bool Equals(object o) => o is Vector2 v && Equals(v);
 		public override int GetHashCode() => HashCode.Combine(x, y);
@@ -40,18 +22,12 @@ namespace UnityEngine
 		public const float kEpsilon = 1e-5f;
 		public float x, y, z;
 		public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
-		public Vector3(float x, float y) { this.x = x; this.y = y; z = 0f; }
 		public static Vector3 zero => new Vector3(0f, 0f, 0f);
 		public static Vector3 one => new Vector3(1f, 1f, 1f);
 		public static Vector3 up => new Vector3(0f, 1f, 0f);
 		public static Vector3 down => new Vector3(0f, -1f, 0f);
 		public static Vector3 right => new Vector3(1f, 0f, 0f);
 		public static Vector3 forward => new Vector3(0f, 0f, 1f);
-		public float this[int i]
-		{
-			get { switch (i) { case 0: return x; case 1: return y; case 2: return z; default: throw new IndexOutOfRangeException(); } }
-			set { switch (i) { case 0: x = value; break; case 1: y = value; break; case 2: z = value; break; default: throw new IndexOutOfRangeException(); } }
-		}
 		public float sqrMagnitude => x * x + y * y + z * z;
 		public float magnitude => (float)Math.Sqrt((double)x * x + (double)y * y + (double)z * z);
 		public Vector3 normalized => Normalize(this);
@@ -92,8 +68,6 @@ namespace UnityEngine
 		public static Vector3 operator *(Vector3 a, float d) => new Vector3(a.x * d, a.y * d, a.z * d);
 		public static Vector3 operator *(float d, Vector3 a) => new Vector3(a.x * d, a.y * d, a.z * d);
 		public static Vector3 operator /(Vector3 a, float d) => new Vector3(a.x / d, a.y / d, a.z / d);
-		public static bool operator ==(Vector3 a, Vector3 b) => (a - b).sqrMagnitude < 9.99999944e-11f;
-		public static bool operator !=(Vector3 a, Vector3 b) => !(a == b);
 		public bool Equals(Vector3 o) => x == o.x && y == o.y && z == o.z;
 		public override bool Equals(object o) => o is Vector3 v && Equals(v);
 		public override int GetHashCode() => HashCode.Combine(x, y, z);
@@ -104,21 +78,13 @@ namespace UnityEngine
 	{
 		public float x, y, z, w;
 		public Vector4(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
-		public Vector4(float x, float y, float z) { this.x = x; this.y = y; this.z = z; w = 0f; }
 		public static Vector4 zero => new Vector4(0f, 0f, 0f, 0f);
 		public float this[int i]
 		{
-			get { switch (i) { case 0: return x; case 1: return y; case 2: return z; case 3: return w; default: throw new IndexOutOfRangeException(); } }
 			set { switch (i) { case 0: x = value; break; case 1: y = value; break; case 2: z = value; break; case 3: w = value; break; default: throw new IndexOutOfRangeException(); } }
 		}
 		public float sqrMagnitude => x * x + y * y + z * z + w * w;
-		public float magnitude => (float)Math.Sqrt(sqrMagnitude);
-		public Vector4 normalized { get { float m = magnitude; return m > 1e-5f ? this / m : zero; } }
-		public static Vector4 operator +(Vector4 a, Vector4 b) => new Vector4(a.x + b.x, a.y + b.y, a.z + b.z, a.w + b.w);
 		public static Vector4 operator -(Vector4 a, Vector4 b) => new Vector4(a.x - b.x, a.y - b.y, a.z - b.z, a.w - b.w);
-		public static Vector4 operator -(Vector4 a) => new Vector4(-a.x, -a.y, -a.z, -a.w);
-		public static Vector4 operator *(Vector4 a, float d) => new Vector4(a.x * d, a.y * d, a.z * d, a.w * d);
-		public static Vector4 operator *(float d, Vector4 a) => new Vector4(a.x * d, a.y * d, a.z * d, a.w * d);
 		public static Vector4 operator /(Vector4 a, float d) => new Vector4(a.x / d, a.y / d, a.z / d, a.w / d);
 		public static bool operator ==(Vector4 a, Vector4 b) => (a - b).sqrMagnitude < 9.99999944e-11f;
 		public static bool operator !=(Vector4 a, Vector4 b) => !(a == b);
@@ -152,8 +118,6 @@ namespace UnityEngine
 				v.z + q.w * tz + (q.x * ty - q.y * tx));
 		}
 
-		public static bool operator ==(Quaternion a, Quaternion b) => Dot(a, b) > 0.999999f;
-		public static bool operator !=(Quaternion a, Quaternion b) => !(a == b);
 		public static float Dot(Quaternion a, Quaternion b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
 		public static Quaternion Inverse(Quaternion q)
 		{
@@ -165,7 +129,6 @@ namespace UnityEngine
 			float m = (float)Math.Sqrt(Dot(q, q));
 			return m < Mathf.Epsilon ? identity : new Quaternion(q.x / m, q.y / m, q.z / m, q.w / m);
 		}
-		public Quaternion normalized => Normalize(this);
 		public static Quaternion AngleAxis(float angle, Vector3 axis)
 		{
 			Vector3 n = axis.normalized;
@@ -240,13 +203,6 @@ namespace UnityEngine
 	{
 		public float m00, m10, m20, m30, m01, m11, m21, m31, m02, m12, m22, m32, m03, m13, m23, m33;
 
-		public Matrix4x4(Vector4 c0, Vector4 c1, Vector4 c2, Vector4 c3)
-		{
-			m00 = c0.x; m10 = c0.y; m20 = c0.z; m30 = c0.w;
-			m01 = c1.x; m11 = c1.y; m21 = c1.z; m31 = c1.w;
-			m02 = c2.x; m12 = c2.y; m22 = c2.z; m32 = c2.w;
-			m03 = c3.x; m13 = c3.y; m23 = c3.z; m33 = c3.w;
-		}
 		public static Matrix4x4 zero => new Matrix4x4();
 		public static Matrix4x4 identity { get { var m = new Matrix4x4(); m.m00 = m.m11 = m.m22 = m.m33 = 1f; return m; } }
 
@@ -293,8 +249,6 @@ namespace UnityEngine
 			m.m10 * v.x + m.m11 * v.y + m.m12 * v.z + m.m13 * v.w,
 			m.m20 * v.x + m.m21 * v.y + m.m22 * v.z + m.m23 * v.w,
 			m.m30 * v.x + m.m31 * v.y + m.m32 * v.z + m.m33 * v.w);
-		public static bool operator ==(Matrix4x4 a, Matrix4x4 b) => a.Equals(b);
-		public static bool operator !=(Matrix4x4 a, Matrix4x4 b) => !a.Equals(b);
 
 		public Vector3 MultiplyPoint(Vector3 p)
 		{
@@ -397,11 +351,6 @@ namespace UnityEngine
 		public static Color black => new Color(0f, 0f, 0f, 1f);
 		public static Color white => new Color(1f, 1f, 1f, 1f);
 		public static Color clear => new Color(0f, 0f, 0f, 0f);
-		public float this[int i]
-		{
-			get { switch (i) { case 0: return r; case 1: return g; case 2: return b; case 3: return a; default: throw new IndexOutOfRangeException(); } }
-			set { switch (i) { case 0: r = value; break; case 1: g = value; break; case 2: b = value; break; case 3: a = value; break; default: throw new IndexOutOfRangeException(); } }
-		}
 		public float grayscale => 0.299f * r + 0.587f * g + 0.114f * b;
 
 		public static Color Lerp(Color x, Color y, float t) => LerpUnclamped(x, y, Mathf.Clamp01(t));
@@ -410,10 +359,7 @@ namespace UnityEngine
 
 
 		public static Color operator +(Color x, Color y) => new Color(x.r + y.r, x.g + y.g, x.b + y.b, x.a + y.a);
-		public static Color operator -(Color x, Color y) => new Color(x.r - y.r, x.g - y.g, x.b - y.b, x.a - y.a);
-		public static Color operator *(Color x, Color y) => new Color(x.r * y.r, x.g * y.g, x.b * y.b, x.a * y.a);
 		public static Color operator *(Color x, float d) => new Color(x.r * d, x.g * d, x.b * d, x.a * d);
-		public static Color operator *(float d, Color x) => new Color(x.r * d, x.g * d, x.b * d, x.a * d);
 		public static Color operator /(Color x, float d) => new Color(x.r / d, x.g / d, x.b / d, x.a / d);
 		public static bool operator ==(Color x, Color y) => (Vector4)x == (Vector4)y;
 		public static bool operator !=(Color x, Color y) => !(x == y);
@@ -451,7 +397,6 @@ namespace UnityEngine
 		public static float Asin(float f) => (float)Math.Asin(f);
 		public static float Sqrt(float f) => (float)Math.Sqrt(f);
 		public static float Abs(float f) => Math.Abs(f);
-		public static int Abs(int v) => Math.Abs(v);
 		public static float Min(float a, float b) => a < b ? a : b;
 		public static int Min(int a, int b) => a < b ? a : b;
 		public static float Max(float a, float b) => a > b ? a : b;
@@ -511,22 +456,16 @@ namespace UnityEngine
 	{
 		float mx, my, mw, mh;
 		public Rect(float x, float y, float width, float height) { mx = x; my = y; mw = width; mh = height; }
-		public Rect(Vector2 position, Vector2 size) : this(position.x, position.y, size.x, size.y) { }
 		public static Rect zero => new Rect(0f, 0f, 0f, 0f);
-		public float x { get => mx; set => mx = value; }
+		public float x { get => mx; }
 		public float y { get => my; set => my = value; }
-		public float width { get => mw; set => mw = value; }
+		public float width { get => mw; }
 		public float height { get => mh; set => mh = value; }
-		public Vector2 size { get => new Vector2(mw, mh); set { mw = value.x; mh = value.y; } }
-		public Vector2 center { get => new Vector2(mx + mw / 2f, my + mh / 2f); set { mx = value.x - mw / 2f; my = value.y - mh / 2f; } }
-		public float xMin { get => Math.Min(mx, mx + mw); set { float oldMax = xMax; mx = value; mw = oldMax - mx; } }
-		public float yMin { get => Math.Min(my, my + mh); set { float oldMax = yMax; my = value; mh = oldMax - my; } }
-		public float xMax { get => Math.Max(mx, mx + mw); set => mw = value - mx; }
-		public float yMax { get => Math.Max(my, my + mh); set => mh = value - my; }
+		public float xMin { get => Math.Min(mx, mx + mw); }
+		public float yMin { get => Math.Min(my, my + mh); }
+		public float xMax { get => Math.Max(mx, mx + mw); }
+		public float yMax { get => Math.Max(my, my + mh); }
 		public bool Contains(Vector2 p) => p.x >= xMin && p.x < xMax && p.y >= yMin && p.y < yMax;
-		public bool Contains(Vector3 p) => Contains((Vector2)p);
-		public static bool operator ==(Rect a, Rect b) => a.Equals(b);
-		public static bool operator !=(Rect a, Rect b) => !a.Equals(b);
 		public bool Equals(Rect o) => mx == o.mx && my == o.my && mw == o.mw && mh == o.mh;
 		public override bool Equals(object o) => o is Rect r && Equals(r);
 		public override int GetHashCode() => HashCode.Combine(mx, my, mw, mh);
@@ -537,21 +476,13 @@ namespace UnityEngine
 	{
 		Vector3 c, e;
 		public Bounds(Vector3 center, Vector3 size) { c = center; e = size * 0.5f; }
-		public Vector3 center { get => c; set => c = value; }
-		public Vector3 size { get => e * 2f; set => e = value * 0.5f; }
-		public Vector3 extents { get => e; set => e = value; }
-		public Vector3 min { get => c - e; set => SetMinMax(value, max); }
-		public Vector3 max { get => c + e; set => SetMinMax(min, value); }
+		public Vector3 center { get => c; }
+		public Vector3 size { get => e * 2f; }
+		public Vector3 extents { get => e; }
+		public Vector3 min { get => c - e; }
+		public Vector3 max { get => c + e; }
 		public void SetMinMax(Vector3 min, Vector3 max) { e = (max - min) * 0.5f; c = min + e; }
 		public void Encapsulate(Vector3 p) => SetMinMax(Vector3.Min(min, p), Vector3.Max(max, p));
-		public void Encapsulate(Bounds b) { Encapsulate(b.min); Encapsulate(b.max); }
-		public bool Contains(Vector3 p)
-		{
-			Vector3 lo = min, hi = max;
-			return p.x >= lo.x && p.x <= hi.x && p.y >= lo.y && p.y <= hi.y && p.z >= lo.z && p.z <= hi.z;
-		}
-		public static bool operator ==(Bounds a, Bounds b) => a.c == b.c && a.e == b.e;
-		public static bool operator !=(Bounds a, Bounds b) => !(a == b);
 		public bool Equals(Bounds o) => c.Equals(o.c) && e.Equals(o.e);
 		public override bool Equals(object o) => o is Bounds b && Equals(b);
 		public override int GetHashCode() => HashCode.Combine(c, e);

@@ -8,10 +8,10 @@ using System.Text;
 
 namespace UnityEngine
 {
-	public enum LightType { Spot = 0, Directional = 1, Point = 2 }
-	public enum LightShadows { None = 0, Hard = 1, Soft = 2 }
-	public enum LightRenderMode { Auto = 0, ForcePixel = 1, ForceVertex = 2 }
-	public enum MeshTopology { Triangles = 0, Quads = 2, Lines = 3, LineStrip = 4, Points = 5 }
+	public enum LightType { Directional = 1, Point = 2 }
+	public enum LightShadows { None = 0, Soft = 2 }
+	public enum LightRenderMode { Auto = 0, ForcePixel = 1 }
+	public enum MeshTopology { Triangles = 0 }
 
 	/// <summary>Named shader values (floats, colours, vectors, matrices, textures, arrays) as a material, a property block
 	/// or the global shader state keeps them.</summary>
@@ -116,11 +116,8 @@ namespace UnityEngine
 		}
 		internal static string IdToName(int id) { return id >= FirstId && id < FirstId + idNames.Count ? idNames[id - FirstId] : "<id " + id + ">"; }
 
-		public static void SetGlobalFloat(string name, float value) { globals.Set(name, value); }
 		public static void SetGlobalFloat(int id, float value) { globals.Set(IdToName(id), value); }
-		public static void SetGlobalVector(string name, Vector4 value) { globals.Set(name, value); }
 		public static void SetGlobalVector(int id, Vector4 value) { globals.Set(IdToName(id), value); }
-		public static void SetGlobalMatrix(string name, Matrix4x4 value) { globals.Set(name, value); }
 		public static void SetGlobalMatrix(int id, Matrix4x4 value) { globals.Set(IdToName(id), value); }
 		public static void SetGlobalTexture(string name, Texture value) { globals.Set(name, value); }
 		public static void SetGlobalTexture(int id, Texture value) { globals.Set(IdToName(id), value); }
@@ -147,8 +144,8 @@ namespace UnityEngine
 
 		public int renderQueue { get { return queue >= 0 ? queue : 2000; } set { queue = value; } }
 		public Texture mainTexture { get { return GetTexture("_MainTex"); } set { SetTexture("_MainTex", value); } }
-		public Vector2 mainTextureScale { get { return GetTextureScale("_MainTex"); } set { SetTextureScale("_MainTex", value); } }
-		public Vector2 mainTextureOffset { get { return GetTextureOffset("_MainTex"); } set { SetTextureOffset("_MainTex", value); } }
+		public Vector2 mainTextureScale { get { return GetTextureScale("_MainTex"); } }
+		public Vector2 mainTextureOffset { get { return GetTextureOffset("_MainTex"); } }
 
 		private object Value(string name)
 		{
@@ -156,36 +153,27 @@ namespace UnityEngine
 			return sheet.values.TryGetValue(name, out v) ? v : shader != null && shader.declared.TryGetValue(name, out v) ? v : null;
 		}
 		public bool HasProperty(string name) { return sheet.values.ContainsKey(name) || (shader != null && shader.declared.ContainsKey(name)); }
-		public bool HasProperty(int id) { return HasProperty(Shader.IdToName(id)); }
 
 		public void SetFloat(string name, float value) { sheet.Set(name, value); }
-		public void SetFloat(int id, float value) { SetFloat(Shader.IdToName(id), value); }
 		public void SetInt(string name, int value) { sheet.Set(name, (float)value); }
 		public void SetColor(string name, Color value) { sheet.Set(name, value); }
-		public void SetColor(int id, Color value) { SetColor(Shader.IdToName(id), value); }
 		public void SetVector(string name, Vector4 value) { sheet.Set(name, value); }
 		public void SetVector(int id, Vector4 value) { SetVector(Shader.IdToName(id), value); }
 		public void SetMatrix(string name, Matrix4x4 value) { sheet.Set(name, value); }
 		public void SetTexture(string name, Texture value) { sheet.Set(name, value); }
-		public void SetTexture(int id, Texture value) { SetTexture(Shader.IdToName(id), value); }
 		public void SetFloatArray(string name, float[] values) { sheet.Set(name, values); }
 		public void SetMatrixArray(string name, Matrix4x4[] values) { sheet.Set(name, values); }
 
 		public float GetFloat(string name) { return PropertySheet.Float(Value(name)); }
-		public float GetFloat(int id) { return GetFloat(Shader.IdToName(id)); }
 		public int GetInt(string name) { return (int)GetFloat(name); }
 		public Color GetColor(string name) { return PropertySheet.Colour(Value(name)); }
-		public Color GetColor(int id) { return GetColor(Shader.IdToName(id)); }
 		public Vector4 GetVector(string name) { return PropertySheet.Vector(Value(name)); }
 		public Vector4 GetVector(int id) { return GetVector(Shader.IdToName(id)); }
 		public Texture GetTexture(string name) { return Value(name) as Texture; }
-		public Texture GetTexture(int id) { return GetTexture(Shader.IdToName(id)); }
 
 		private Vector4 ST(string name) { object v = sheet.Get(name + "_ST"); return v is Vector4 st ? st : new Vector4(1f, 1f, 0f, 0f); }
 		public Vector2 GetTextureScale(string name) { Vector4 st = ST(name); return new Vector2(st.x, st.y); }
 		public Vector2 GetTextureOffset(string name) { Vector4 st = ST(name); return new Vector2(st.z, st.w); }
-		public void SetTextureScale(string name, Vector2 value) { Vector4 st = ST(name); sheet.Set(name + "_ST", new Vector4(value.x, value.y, st.z, st.w)); }
-		public void SetTextureOffset(string name, Vector2 value) { Vector4 st = ST(name); sheet.Set(name + "_ST", new Vector4(st.x, st.y, value.x, value.y)); }
 
 		public void EnableKeyword(string keyword) { keywords.Add(keyword); }
 		public void DisableKeyword(string keyword) { keywords.Remove(keyword); }
@@ -213,11 +201,6 @@ namespace UnityEngine
 		public void Clear() { sheet.values.Clear(); }
 		public void SetFloat(string name, float value) { sheet.Set(name, value); }
 		public void SetColor(string name, Color value) { sheet.Set(name, value); }
-		public void SetVector(string name, Vector4 value) { sheet.Set(name, value); }
-		public void SetTexture(string name, Texture value) { sheet.Set(name, value); }
-		public float GetFloat(string name) { return PropertySheet.Float(sheet.Get(name)); }
-		public Color GetColor(string name) { return PropertySheet.Colour(sheet.Get(name)); }
-		public Vector4 GetVector(string name) { return PropertySheet.Vector(sheet.Get(name)); }
 		internal MaterialPropertyBlock Copy() { MaterialPropertyBlock b = new MaterialPropertyBlock(); b.sheet.CopyFrom(sheet); return b; }
 		public override string ToString() { return sheet.Describe(); }
 	}
@@ -230,11 +213,7 @@ namespace UnityEngine
 		private readonly List<int[]> subMeshes = new List<int[]> { new int[0] };
 		public Bounds bounds { get; set; }
 		public int vertexCount { get { return v.Length; } }
-		public int subMeshCount
-		{
-			get { return subMeshes.Count; }
-			set { while (subMeshes.Count > Math.Max(1, value)) subMeshes.RemoveAt(subMeshes.Count - 1); while (subMeshes.Count < value) subMeshes.Add(new int[0]); }
-		}
+		public int subMeshCount { get { return subMeshes.Count; } }
 
 		private bool Fits(int count, string what)
 		{
@@ -405,10 +384,6 @@ namespace UnityEngine
 			foreach (KeyValuePair<string, Object> a in assets)
 				if (type.IsInstanceOfType(a.Value) && Named(a.Key, name) && a.Value != null) return Loaded(a.Value);
 			return null;
-		}
-		public T[] LoadAllAssets<T>() where T : Object
-		{
-			return assets.Select(a => a.Value).OfType<T>().Where(a => a != null).Select(a => (T)Loaded(a)).ToArray();
 		}
 		private static Object Loaded(Object asset) { if (asset is Shader s) Shader.Publish(s); return asset; }
 

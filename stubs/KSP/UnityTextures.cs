@@ -4,11 +4,11 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-	public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, DXT1 = 10, BGRA32 = 14, RHalf = 15, RGBAHalf = 17, RFloat = 18, RGBAFloat = 20 }
-	public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Default = 7, DefaultHDR = 9, ARGBFloat = 11, RFloat = 14, RHalf = 15, R8 = 16 }
-	public enum RenderTextureReadWrite { Default = 0, Linear = 1, sRGB = 2 }
+	public enum TextureFormat { RGBA32 = 4, ARGB32 = 5, DXT1 = 10, RHalf = 15, RGBAHalf = 17, RFloat = 18, RGBAFloat = 20 }
+	public enum RenderTextureFormat { ARGB32 = 0, ARGBHalf = 2, Default = 7, DefaultHDR = 9, RFloat = 14, RHalf = 15, R8 = 16 }
+	public enum RenderTextureReadWrite { Default = 0, sRGB = 2 }
 	public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
-	public enum TextureWrapMode { Repeat = 0, Clamp = 1, Mirror = 2, MirrorOnce = 3 }
+	public enum TextureWrapMode { Repeat = 0, Clamp = 1 }
 
 	public class UnityException : Exception { public UnityException(string message) : base(message) { } }
 
@@ -34,7 +34,6 @@ namespace UnityEngine
 		private int Wrap(int i, int n)
 		{
 			if (wrapMode == TextureWrapMode.Repeat) return ((i % n) + n) % n;
-			if (wrapMode == TextureWrapMode.Mirror) { int p = ((i % (2 * n)) + 2 * n) % (2 * n); return p < n ? p : 2 * n - 1 - p; }
 			return i < 0 ? 0 : i >= n ? n - 1 : i;
 		}
 		/// <summary>Bilinear sample at (u, v) in 0..1, texel centres at (i + 0.5) / size, wrapped by wrapMode.</summary>
@@ -76,14 +75,13 @@ namespace UnityEngine
 	{
 		private static Texture2D white, black;
 		private readonly bool mipChain;
-		public TextureFormat format { get; private set; }
 		public bool isReadable { get; private set; } = true;
 
 		public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true, false) { }
 		public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
 		public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear)
 		{
-			w = width; h = height; format = textureFormat; this.mipChain = mipChain;
+			w = width; h = height; this.mipChain = mipChain;
 			precision = BytesPerChannel(textureFormat) * 8;
 		}
 
@@ -94,10 +92,6 @@ namespace UnityEngine
 		private static int BytesPerChannel(TextureFormat f)
 		{
 			return f == TextureFormat.RGBAHalf || f == TextureFormat.RHalf ? 2 : f == TextureFormat.RGBAFloat || f == TextureFormat.RFloat ? 4 : 1;
-		}
-		private static int Channels(TextureFormat f)
-		{
-			switch (f) { case TextureFormat.Alpha8: case TextureFormat.RHalf: case TextureFormat.RFloat: return 1; case TextureFormat.RGB24: return 3; default: return 4; }
 		}
 		private void Readable()
 		{
@@ -125,39 +119,19 @@ namespace UnityEngine
 			return result;
 		}
 		public void Apply() { Apply(true, false); }
-		public void Apply(bool updateMipmaps) { Apply(updateMipmaps, false); }
 		public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { if (makeNoLongerReadable) isReadable = false; }
 
-		/// <summary>Fills the texture from raw bytes in its own format (top mip first, rows bottom to top; DXT1 in 4x4 blocks
-		/// of 8 bytes); the data must cover every mip level the texture has, as Unity requires.</summary>
+		/// <summary>Fills the texture from raw DXT1 bytes (the only format MunGlow loads raw: 4x4 blocks of 8 bytes, top mip
+		/// first, rows bottom to top); the data must cover every mip level the texture has, as Unity requires.</summary>
 		public void LoadRawTextureData(byte[] data)
 		{
-			bool blocks = format == TextureFormat.DXT1;
-			int channels = Channels(format), size = BytesPerChannel(format), pixel = channels * size;
 			long needed = 0;
 			for (int mw = w, mh = h; ; mw = Math.Max(1, mw / 2), mh = Math.Max(1, mh / 2)) {
-				needed += blocks ? (long)((mw + 3) / 4) * ((mh + 3) / 4) * 8 : (long)mw * mh * pixel;
+				needed += (long)((mw + 3) / 4) * ((mh + 3) / 4) * 8;
 				if (!mipChain || (mw == 1 && mh == 1)) break;
 			}
 			if (data == null || data.Length < needed) throw new UnityException("LoadRawTextureData: not enough data provided (will result in overread).");
-			if (blocks) { LoadBlocks(data); return; }
-			float[] v = new float[4];
-			for (int i = 0; i < w * h; i++) {
-				for (int c = 0; c < channels; c++) {
-					int at = i * pixel + c * size;
-					v[c] = size == 1 ? data[at] / 255f : size == 2 ? (float)BitConverter.ToHalf(data, at) : BitConverter.ToSingle(data, at);
-				}
-				Color col;
-				switch (format) {
-					case TextureFormat.Alpha8: col = new Color(1, 1, 1, v[0]); break;
-					case TextureFormat.RHalf: case TextureFormat.RFloat: col = new Color(v[0], 0, 0, 1); break;
-					case TextureFormat.RGB24: col = new Color(v[0], v[1], v[2], 1); break;
-					case TextureFormat.ARGB32: col = new Color(v[1], v[2], v[3], v[0]); break;
-					case TextureFormat.BGRA32: col = new Color(v[2], v[1], v[0], v[3]); break;
-					default: col = new Color(v[0], v[1], v[2], v[3]); break;
-				}
-				Write(i % w, i / w, col);
-			}
+			LoadBlocks(data);
 		}
 		private void LoadBlocks(byte[] data)
 		{
@@ -201,12 +175,10 @@ namespace UnityEngine
 	public class Texture2DArray : Texture
 	{
 		private readonly Color[][] slices;
-		public int depth { get { return slices.Length; } }
-		public TextureFormat format { get; private set; }
 
 		public Texture2DArray(int width, int height, int depth, TextureFormat textureFormat, bool mipChain, bool linear)
 		{
-			w = width; h = height; format = textureFormat;
+			w = width; h = height;
 			precision = textureFormat == TextureFormat.RGBAHalf ? 16 : textureFormat == TextureFormat.RGBAFloat ? 32 : 8;
 			slices = new Color[depth][];
 		}
@@ -224,14 +196,11 @@ namespace UnityEngine
 	{
 		private bool created;
 		public static RenderTexture active { get; set; }
-		public int depth { get; set; }
-		public RenderTextureFormat format { get; set; }
 
-		public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default, RenderTextureReadWrite.Default) { }
 		public RenderTexture(int width, int height, int depth, RenderTextureFormat format) : this(width, height, depth, format, RenderTextureReadWrite.Default) { }
 		public RenderTexture(int width, int height, int depth, RenderTextureFormat format, RenderTextureReadWrite readWrite)
 		{
-			w = width; h = height; this.depth = depth; this.format = format;
+			w = width; h = height;
 			precision = format == RenderTextureFormat.ARGB32 || format == RenderTextureFormat.Default || format == RenderTextureFormat.R8 ? 8
 				: format == RenderTextureFormat.ARGBHalf || format == RenderTextureFormat.RHalf || format == RenderTextureFormat.DefaultHDR ? 16 : 32;
 		}
@@ -249,7 +218,6 @@ namespace UnityEngine
 			Destroy(temp);
 		}
 		public bool Create() { created = true; return true; }
-		public void Release() { created = false; data = null; }
 		public bool IsCreated() { return created && !destroyed; }
 		protected internal override void OnObjectDestroyed() { created = false; base.OnObjectDestroyed(); }
 	}

@@ -7,20 +7,12 @@ public struct Vector3d : IEquatable<Vector3d>
 {
 	public double x, y, z;
 	public Vector3d(double x, double y, double z) { this.x = x; this.y = y; this.z = z; }
-	public Vector3d(double x, double y) { this.x = x; this.y = y; z = 0.0; }
-	public Vector3d(Vector3d v) { x = v.x; y = v.y; z = v.z; }
 
 	public static Vector3d zero => new Vector3d(0.0, 0.0, 0.0);
 
-	public double this[int i]
-	{
-		get { switch (i) { case 0: return x; case 1: return y; case 2: return z; default: throw new IndexOutOfRangeException(); } }
-		set { switch (i) { case 0: x = value; break; case 1: y = value; break; case 2: z = value; break; default: throw new IndexOutOfRangeException(); } }
-	}
 	public double sqrMagnitude => x * x + y * y + z * z;
 	public double magnitude => Math.Sqrt(x * x + y * y + z * z);
 	public Vector3d normalized => Normalize(this);
-	public void Normalize() { this = Normalize(this); }
 	public static Vector3d Normalize(Vector3d v) { double m = v.magnitude; return m > 1e-5 ? v / m : zero; }
 
 	public static double Dot(Vector3d a, Vector3d b) => a.x * b.x + a.y * b.y + a.z * b.z;
@@ -28,16 +20,11 @@ public struct Vector3d : IEquatable<Vector3d>
 
 	public static Vector3d operator +(Vector3d a, Vector3d b) => new Vector3d(a.x + b.x, a.y + b.y, a.z + b.z);
 	public static Vector3d operator -(Vector3d a, Vector3d b) => new Vector3d(a.x - b.x, a.y - b.y, a.z - b.z);
-	public static Vector3d operator +(Vector3d a, Vector3 b) => new Vector3d(a.x + b.x, a.y + b.y, a.z + b.z);
-	public static Vector3d operator +(Vector3 a, Vector3d b) => new Vector3d(a.x + b.x, a.y + b.y, a.z + b.z);
 	public static Vector3d operator -(Vector3d a, Vector3 b) => new Vector3d(a.x - b.x, a.y - b.y, a.z - b.z);
-	public static Vector3d operator -(Vector3 a, Vector3d b) => new Vector3d(a.x - b.x, a.y - b.y, a.z - b.z);
 	public static Vector3d operator -(Vector3d a) => new Vector3d(-a.x, -a.y, -a.z);
 	public static Vector3d operator *(Vector3d a, double d) => new Vector3d(a.x * d, a.y * d, a.z * d);
 	public static Vector3d operator *(double d, Vector3d a) => new Vector3d(a.x * d, a.y * d, a.z * d);
 	public static Vector3d operator /(Vector3d a, double d) => new Vector3d(a.x / d, a.y / d, a.z / d);
-	public static bool operator ==(Vector3d a, Vector3d b) => (a - b).sqrMagnitude < 1e-10;
-	public static bool operator !=(Vector3d a, Vector3d b) => !(a == b);
 
 	public static implicit operator Vector3(Vector3d v) => new Vector3((float)v.x, (float)v.y, (float)v.z);
 	public static implicit operator Vector3d(Vector3 v) => new Vector3d(v.x, v.y, v.z);
