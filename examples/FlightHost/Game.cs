@@ -207,8 +207,7 @@ namespace FlightHost
 				GameObject quad = new GameObject("GalaxyCube" + faces[f]);
 				quad.layer = 18;
 				quad.transform.SetParent(cube.transform, false);
-				Vector3 normal = Vector3.zero;
-				normal[f / 2] = f % 2 == 0 ? 1f : -1f;
+				Vector3 normal = new[] { Vector3.right, Vector3.up, Vector3.forward }[f / 2] * (f % 2 == 0 ? 1f : -1f);
 				Vector3 across = f / 2 == 1 ? Vector3.right : Vector3.up, along = Vector3.Cross(across, normal);
 				Vector3[] corners = { normal - along - across, normal + along - across, normal - along + across, normal + along + across };
 				Mesh mesh = new Mesh { name = "galaxy " + faces[f] };

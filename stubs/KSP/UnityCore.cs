@@ -62,7 +62,6 @@ namespace UnityEngine
 		public static IReadOnlyList<GameObject> Live { get { return live; } }
 		public Transform transform { get; private set; }
 		public int layer { get; set; }
-		public string tag { get; } = "Untagged";
 		/// <summary>Nothing deactivates objects in this stand-in: a live object is active.</summary>
 		public bool activeInHierarchy { get { return !destroyed; } }
 
@@ -117,7 +116,6 @@ namespace UnityEngine
 		public GameObject gameObject { get; internal set; }
 		public Transform transform { get { return gameObject.transform; } }
 		public override string name { get { return gameObject.name; } set { gameObject.name = value; } }
-		public string tag { get { return gameObject.tag; } }
 		public Component GetComponent(Type type) { return gameObject.GetComponent(type); }
 		public T GetComponent<T>() { return gameObject.GetComponent<T>(); }
 		public T[] GetComponents<T>() { return gameObject.GetComponents<T>(); }
