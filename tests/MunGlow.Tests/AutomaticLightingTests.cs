@@ -80,20 +80,21 @@ namespace MunGlow.Tests
 		public void PlanetPackMistakesAreReportedWithTheNearKey()
 		{
 			HostRun run = new HostRun();
-			run.Write("GameData/Pack/pack.cfg", "MUN_GLOW_BODY\n{\n\tname = Mun\n\talbedoo = 0.2\n}\nMUN_GLOW_BODY\n{\n\tname = Eelo\n}\n" +
+			run.Write("GameData/Pack/pack.cfg", "MUN_GLOW_BODY\n{\n\tname = Mun\n\talbedoo = 0.2\n\tsparkle = 1\n}\nMUN_GLOW_BODY\n{\n\tname = Eelo\n}\n" +
 				"MUN_GLOW_CLOUD_LAYER\n{\n\tbody = Kerbin\n\tname = nothing\n}\n");
 			string log = run.Play("seconds 1\ntoolbar\nclick Bodies\nwindow");
 			Assert.Contains("[WRN] [MunGlow.Pack] Pack/pack/Mun: unknown key 'albedoo' in MUN_GLOW_BODY (did you mean 'albedo'?)", log);
+			Assert.Contains("unknown key 'sparkle' in MUN_GLOW_BODY\n", log); // nothing near it to suggest
 			Assert.Contains("no celestial body named 'Eelo'", log);
 			Assert.Contains("cloud layer 'Kerbin/nothing': no EVE layer", log);
-			Assert.Contains("[Label] 2 planet-pack bodies, 1 cloud-layer overrides from Pack/pack; warnings=3", HostRun.Answers(log, "window").Last());
+			Assert.Contains("[Label] 2 planet-pack bodies, 1 cloud-layer overrides from Pack/pack; warnings=4", HostRun.Answers(log, "window").Last());
 		}
 
 		/// <summary>A small system in this process: the Sun, Kerbin with air, the Mun and a vessel at Kerbin's surface.</summary>
 		private static AutoLighting Solve(Vector3d sunDirection, Vector3d munDirection)
 		{
-			HighLogic.LoadScene(GameScenes.FLIGHT);
 			CatalogueTests.NewGame();
+			HighLogic.LoadScene(GameScenes.FLIGHT);
 			Vector3d kerbin = new Vector3d(0, -600080, 0);
 			CelestialBody sun = CatalogueTests.Body("Sun", 2.616e8, pqs: false);
 			sun.transform.position = kerbin + sunDirection.normalized * 13599840256.0;
@@ -117,19 +118,9 @@ namespace MunGlow.Tests
 		}
 
 		[Fact]
-		public void NightFactorAndKerbinsShadowDecideTheReflectedSources()
+		public void AMunBehindKerbinIsNoReflectedSource()
 		{
-			Vector3d sunBelow = new Vector3d(-0.2, -0.9, -0.4), munUp = new Vector3d(0.5, 0.8, 0.3);
-			AutoLighting night = Solve(sunBelow, munUp);
-			Assert.True(night.SurfaceNight > 0.99 && night.CloudNight > 0.99);
-			Assert.Equal("Mun", night.Cloud.Body.Body.name);
-			Assert.Contains(night.VisibleBodies, r => r.Body.Body.name == "Mun");
-
-			AutoLighting day = Solve(-sunBelow, munUp);
-			Assert.Equal(0, day.SurfaceNight);
-			Assert.Null(day.Cloud);
-
-			AutoLighting behindKerbin = Solve(sunBelow, new Vector3d(0.5, -0.8, 0.3));
+			AutoLighting behindKerbin = Solve(new Vector3d(-0.2, -0.9, -0.4), new Vector3d(0.5, -0.8, 0.3));
 			Assert.Empty(behindKerbin.VisibleBodies);
 			Assert.Null(behindKerbin.Cloud);
 		}

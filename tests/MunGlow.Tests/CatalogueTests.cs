@@ -38,25 +38,6 @@ namespace MunGlow.Tests
 		}
 
 		[Fact]
-		public void BodyProfileIsSavedFoundAndDeletedAsACfgFile()
-		{
-			string root = NewGame();
-			ConfigNode profile = new ConfigNode("MUN_GLOW_BODY_PROFILE");
-			profile.AddValue("name", "Mun");
-			profile.AddValue("albedo", "0.3");
-			string path = BodyProfileStore.Save(profile);
-			Assert.Equal(Path.Combine(root, "GameData", "MunGlow", "BodyProfiles", "Mun.cfg"), Path.GetFullPath(path));
-			ConfigNode onDisk = ConfigNode.Load(path).GetNode("MUN_GLOW_BODY_PROFILE");
-			Assert.Equal("0.3", onDisk.GetValue("albedo"));
-			Assert.Equal("0.3", BodyProfileStore.Find("Mun").GetValue("albedo"));
-			Assert.Null(BodyProfileStore.Find("Minmus"));
-			Assert.Single(BodyProfileStore.LoadAll());
-			Assert.True(BodyProfileStore.Delete("Mun"));
-			Assert.False(BodyProfileStore.Delete("Mun"));
-			Assert.Null(BodyProfileStore.Find("Mun"));
-		}
-
-		[Fact]
 		public void CatalogueSortsStarsReflectorsAndBarycentresWithOverridesInPrecedence()
 		{
 			NewGame(("Pack/System.cfg",
@@ -141,14 +122,6 @@ namespace MunGlow.Tests
 			Assert.Equal("1,1,1,1", merged.GetValue("colour"));
 			Assert.Equal(new[] { "0 2" }, merged.GetNodes("IntensityCurve").Select(n => n.GetValue("key")));
 			Assert.Equal("0.1", baseline.GetValue("albedo"));
-		}
-
-		[Fact]
-		public void PackSchemaSuggestsTheNearKeyOnly()
-		{
-			Assert.Equal("albedo", PackSchema.Suggest(PackSchema.BodyNode, "albedoo"));
-			Assert.Null(PackSchema.Suggest(PackSchema.BodyNode, "completelyUnrelated"));
-			Assert.Equal(new[] { "albedoo" }, PackSchema.UnknownKeys(PackSchema.BodyNode, new[] { "name", "albedo", "albedoo" }));
 		}
 	}
 }

@@ -54,13 +54,18 @@ namespace MunGlow.Tests
 			// The simulation moves the body in front of the Sun, so the Sun has to be up: by day, the Mun up too.
 			HostRun run = new HostRun();
 			run.Play("seconds 5\ntoolbar\nclick Eclipse\nset Simulate eclipse (temporarily) = True\nset Requested overlap = 0.5\nseconds 1\n" +
-				"window\nframe\nclick Exit simulation\nseconds 1\nframe\nclick Save\nframes 2", "--moment day");
-			string window = HostRun.Answers(run.Output, "window").Last(), during = HostRun.Answers(run.Output, "frame")[0];
-			Assert.Contains("Shown overlap: 50.00%", window);
-			Assert.Contains("Occulter: Mun", window);
-			Assert.Contains("Actual overlap: 0.00%", window);
+				"window\nframe\nset Requested overlap = 1\nclick Preview body: Mun\nclick Minmus\nframes 1\nwindow\n" +
+				"click Exit simulation\nseconds 1\nframe\nclick Save\nframes 2", "--moment day");
+			string[] windows = HostRun.Answers(run.Output, "window");
+			string during = HostRun.Answers(run.Output, "frame")[0];
+			Assert.Contains("Shown overlap: 50.00%", windows[0]);
+			Assert.Contains("Occulter: Mun", windows[0]);
+			Assert.Contains("Actual overlap: 0.00%", windows[0]);
 			Assert.Contains(Composite, during);
 			Assert.Equal(0.5, Number(during, @"_MGEclipseObscuration=([0-9.E-]+)"), 3);
+			// Asked for all of it, Minmus covers no more than its real size lets it: (0.1469° / 2.2045°)².
+			Assert.Contains("Occulter: Minmus", windows[1]);
+			Assert.Contains("Shown overlap: 0.44%", windows[1]);
 			Assert.DoesNotContain(Composite, HostRun.Answers(run.Output, "frame").Last());
 			string settings = run.GameFile("GameData/MunGlow/Settings.cfg");
 			Assert.NotNull(settings);
@@ -225,27 +230,6 @@ namespace MunGlow.Tests
 			Assert.Equal("vacuum: atmospheric aureole OFF", vacuum.HaloStatus);
 			CinematicLightEffects everywhere = sky.Look(-60, sky.Mun, new Vector3d(0.25, 0.9, 0.35), 11456000, effects => effects.HaloAtmosphereOnly = false);
 			Assert.StartsWith("aureoles=2;", everywhere.HaloStatus);
-		}
-
-		[Fact]
-		public void SimulatedOverlapIsCappedByTheBodysRealSize()
-		{
-			Sky sky = new Sky();
-			double sun = Math.Asin(261600000 / 13599840256.0);
-			Vector3d aside = new Vector3d(0.2, 0.9, 0.4);
-			Action<CinematicLightEffects> Preview(string body, float overlap)
-			{
-				return effects => { effects.EclipsePreviewEnabled = true; effects.EclipsePreviewBody = body; effects.EclipsePreviewCoverage = overlap; };
-			}
-			sky.Minmus.transform.position = aside.normalized * 47000000;
-			Assert.Equal(0.5f, sky.Look(40, sky.Mun, aside, 11456000, Preview("Mun", 0.5f)).EclipseRenderedCoverage, 3);
-			CinematicLightEffects full = sky.Look(40, sky.Mun, aside, 11456000, Preview("Mun", 1f));
-			Assert.Equal(Math.Pow(Math.Asin(200000 / 11456000.0) / sun, 2), full.EclipseRenderedCoverage, 3);
-			Assert.Equal(full.EclipseMaximumCoverage, full.EclipseRenderedCoverage, 4);
-			Assert.Equal(0f, full.EclipseActualCoverage);
-			CinematicLightEffects minmus = sky.Look(40, sky.Mun, aside, 11456000, Preview("Minmus", 0.5f));
-			Assert.Equal("Minmus", minmus.EclipseBodyName);
-			Assert.Equal(Math.Pow(Math.Asin(60000 / 47000000.0) / sun, 2), minmus.EclipseRenderedCoverage, 4);
 		}
 	}
 }

@@ -41,14 +41,19 @@ namespace MunGlow.Tests
 		}
 
 		[Fact]
-		public void EclipseRaisesTheMinimumLuminanceWithinTheRealismGain()
+		public void EclipseRaisesTheMinimumLuminanceWithinTheRealismGainAndMunGlowOffUndoesIt()
 		{
 			HostRun run = new HostRun();
-			run.Write("GameData/MunGlow/Realism.cfg", "MUNGLOW_REALISM\n{\n\tmaximumEclipseGain = 4\n}\n");
-			string draw = Draw(HostRun.Answers(run.Play("seconds 5\nframe", "--mods TUFX --moment eclipse"), "frame")[0], "AutoExposure");
+			run.Write("GameData/MunGlow/Realism.cfg", "MUNGLOW_REALISM\n{\n\tmaximumEclipseGain = 2\n}\n");
+			// A dim profile: the raised minimum passes its maximum, which is raised with it.
+			run.Write("GameData/TUFX/Profiles/Blackrack_TUFX.cfg", "TUFX_PROFILE\n{\n\tname = Blackrack_TUFX\n\tEFFECT\n\t{\n\t\tname = AutoExposure\n" +
+				"\t\tminLuminance = -8\n\t\tmaxLuminance = -7\n\t\tkeyValue = 0.5\n\t}\n}\n");
+			string[] frames = HostRun.Answers(run.Play("seconds 5\nframe\nkey Alt+M\nframe", "--mods TUFX --moment eclipse"), "frame");
+			string draw = Draw(frames[0], "AutoExposure");
 			float min = Value(draw, "_MinLuminance");
-			Assert.InRange(min, -5.99f, (float)Math.Log(0.5 / 4, 2));   // raised from -6, at most to log2(key / gain)
-			Assert.Equal(1f, Value(draw, "_MaxLuminance"));
+			Assert.InRange(min, -6.99f, (float)Math.Log(0.5 / 2, 2));   // raised past -7, at most to log2(key / gain)
+			Assert.Equal(min, Value(draw, "_MaxLuminance"));
+			Assert.Contains("_MaxLuminance=-7 _MinLuminance=-8 ", Draw(frames[1], "AutoExposure"));   // MunGlow off: the profile's own again
 		}
 
 		[Fact]
@@ -87,18 +92,6 @@ namespace MunGlow.Tests
 			s.minLuminance.value = min; s.maxLuminance.value = max; s.keyValue.value = 0.5f;
 			s.speedUp.value = 3f; s.speedDown.value = 1f; s.eyeAdaptation.value = EyeAdaptation.Fixed;
 			return s;
-		}
-
-		[Fact]
-		public void EclipseGainLimitKeepsMinimumAtMostMaximumAndIsUndone()
-		{
-			TufxExposureAdapter adapter = new TufxExposureAdapter { EclipseDusk = () => 1.0, MaximumEclipseGain = 2.0 };
-			AutoExposure s = Settings(true, -8f, -5f);
-			TufxExposureAdapter.Scope scope = adapter.Begin(s, "Blackrack_TUFX", true, 0.1f, 0.1f);
-			Assert.Equal(-2f, s.minLuminance.value, 4);   // log2(0.5 / 2): full dusk lifts the floor to the gain limit
-			Assert.True(s.minLuminance.value <= s.maxLuminance.value);
-			scope.Restore();
-			Assert.Equal(new[] { -8f, -5f }, new[] { s.minLuminance.value, s.maxLuminance.value });
 		}
 
 		[Fact]

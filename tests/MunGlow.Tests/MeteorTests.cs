@@ -10,20 +10,25 @@ namespace MunGlow.Tests
 		// A planet pack's meteor settings: Kerbin's natural rate a hundred times the usual, so a night of a few seconds shows some.
 		const string Busy = "MUNGLOW_METEORS\n{\n\tBODY\n\t{\n\t\tname = Kerbin\n\t\trate = 100\n\t}\n}\n";
 
+		static string EveryFrame(int count) { return string.Concat(Enumerable.Repeat("frames 1\nframe\n", count)); }
+		static string[] Seeds(string frame) { return Regex.Matches(frame, @"_Seed=(\S+) ").Select(m => m.Groups[1].Value).ToArray(); }
+
 		[Fact]
-		public void NaturalMeteorsFallAtNightAndNeverByDay()
+		public void NaturalMeteorsFallAtNightUpToWarp4AndNeverByDay()
 		{
-			string watch = string.Concat(Enumerable.Repeat("seconds 2\nframe\n", 10)) + "toolbar\nwindow";
 			HostRun night = new HostRun();
 			night.Write("GameData/MunGlow/Meteors.cfg", Busy);
-			string log = night.Play(watch + "\nwarp 10\nseconds 3\n" + string.Concat(Enumerable.Repeat("seconds 2\nframe\n", 5)));
-			string[] frames = HostRun.Answers(log, "frame");
-			Assert.Contains(frames.Take(10), f => f.Contains("material='MunGlow meteor streak'"));
-			Assert.DoesNotContain(frames.Skip(10), f => f.Contains("MunGlow meteor"));
+			string log = night.Play("warp 4\n" + EveryFrame(500) + "toolbar\nwindow\nwarp 10\n" + EveryFrame(301) + "seconds 60\nframe");
+			string[] frames = HostRun.Answers(log, "frame"), warp4 = frames.Take(500).ToArray(), warp10 = frames.Skip(500).Take(301).ToArray();
+			// Each meteor draws with its own _Seed: under warp 4 new ones still start (one every few seconds at this rate).
+			Assert.NotEmpty(warp4.SelectMany(Seeds).Except(Seeds(warp4[0])));
 			Assert.Matches(@"\[Label\] Test buttons.*  (\d+ meteors; )?(sporadic meteors|meteor shower tonight \(ZHR \d+\)|meteor storm tonight)  \[", log);
+			// Above warp 4 none starts: those up when it began finish (a bolide's halo, a soft glow, warns of fragments to come), then none is left.
+			if (!warp10[0].Contains("soft glow'")) Assert.Empty(warp10.SelectMany(Seeds).Except(Seeds(warp10[0])));
+			Assert.DoesNotContain("MunGlow meteor", frames.Last());
 			HostRun day = new HostRun();
 			day.Write("GameData/MunGlow/Meteors.cfg", Busy);
-			log = day.Play(watch, "--moment day");
+			log = day.Play(string.Concat(Enumerable.Repeat("seconds 2\nframe\n", 10)), "--moment day");
 			Assert.Equal(10, HostRun.Answers(log, "frame").Length);
 			Assert.DoesNotContain("MunGlow meteor", log.Substring(log.IndexOf("camera Camera 00 frame", StringComparison.Ordinal)));
 		}
@@ -31,15 +36,16 @@ namespace MunGlow.Tests
 		[Fact]
 		public void TestButtonsStartAShowerABolideAndABreakUpAtTheChosenBrightnessAndStopIt()
 		{
+			// By day: no natural meteors, only the test's.
 			string second = "seconds 1\nframe\n";
-			string log = new HostRun().Play("seconds 1\ntoolbar\nset Meteor brightness = 0.30103\nclick Meteor shower, 60 s\n" + second + second + second
-				+ "window\nclick Bolide\nframes 1\nframe\nclick Break-up\n" + string.Concat(Enumerable.Repeat(second, 15)) + "click Stop shower\nseconds 3\nwindow");
+			string log = new HostRun().Play("seconds 1\ntoolbar\nset Meteor brightness = 0.30103\nclick Meteor shower, 60 s\n" + EveryFrame(10)
+				+ "window\nclick Bolide\nframes 1\nframe\nclick Break-up\n" + string.Concat(Enumerable.Repeat(second, 15)) + "click Stop shower\nseconds 3\nwindow", "--moment day");
 			string[] frames = HostRun.Answers(log, "frame");
-			Assert.Contains(frames.Take(3), f => f.Contains("material='MunGlow meteor streak'"));
+			Assert.Contains(frames.Take(10), f => f.Contains("material='MunGlow meteor streak'")); // the shower's first, 0.2 s in
 			Assert.Contains("[Button] Stop shower", log);
-			Assert.Contains("material='MunGlow meteor soft glow'", frames[3]); // the bolide's halo
+			Assert.Contains("material='MunGlow meteor soft glow'", frames[10]); // the bolide's halo
 			// The break-up's smoke puff shines at 0.18 x brightness 2 (its tint is half that).
-			Assert.Contains(frames.Skip(4), f => Regex.IsMatch(f, @"soft glow' .*_TintColor=RGBA\(0\.18, 0\.18, 0\.18, 0\.5\)\}"));
+			Assert.Contains(frames.Skip(11), f => Regex.IsMatch(f, @"soft glow' .*_TintColor=RGBA\(0\.18, 0\.18, 0\.18, 0\.5\)\}"));
 			string last = log.Substring(log.LastIndexOf("[Window]", StringComparison.Ordinal));
 			Assert.Contains("[Button] Meteor shower, 60 s", last);
 			Assert.DoesNotContain("test shower", last);
@@ -48,13 +54,15 @@ namespace MunGlow.Tests
 		[Fact]
 		public void MeteorsBehindEveCloudsLightThemOnlyWithTheCloudGlowOn()
 		{
-			string second = "seconds 1\nframe\n", glowing = @"meteor soft glow' .*_TintColor=RGBA\([\d.]+, ";
-			string log = new HostRun().Play("seconds 5\ntoolbar\nclick Meteor shower, 60 s\n" + second + second + second + second
-				+ "set Glow on clouds behind meteors (experimental, costly) = True\n" + string.Concat(Enumerable.Repeat(second, 8)), "--mods EVE,Scatterer");
+			// A bolide behind the clouds with the glow off, then one with it on. Only the glow draws a soft glow right
+			// after a meteor's streak (its band on the clouds); heads, halos and puffs follow other draws.
+			string band = @"meteor streak'[^\n]*\ndraw [^\n]*meteor soft glow'";
+			string log = new HostRun("MUN_GLOW\n{\n\tmeteorsNatural = False\n}\n").Play("seconds 5\ntoolbar\nclick Bolide\n" + EveryFrame(8)
+				+ "set Glow on clouds behind meteors (experimental, costly) = True\nclick Bolide\n" + EveryFrame(8), "--mods EVE,Scatterer");
 			string[] frames = HostRun.Answers(log, "frame");
-			Assert.Contains(frames.Take(4), f => f.Contains("meteor streak"));
-			Assert.DoesNotContain(frames.Take(4), f => Regex.IsMatch(f, glowing));
-			Assert.Contains(frames.Skip(4), f => Regex.IsMatch(f, glowing));
+			Assert.Contains(frames.Take(8), f => f.Contains("meteor soft glow'")); // the first bolide's halo
+			Assert.DoesNotContain(frames.Take(8), f => Regex.IsMatch(f, band));
+			Assert.Contains(frames.Skip(8), f => Regex.IsMatch(f, band));
 		}
 
 		[Fact]

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using KSP.UI.Screens;
 using Xunit;
@@ -43,6 +44,7 @@ namespace MunGlow.Tests
 			string folder = Path.Combine(Path.GetTempPath(), "munglow-test-" + Guid.NewGuid().ToString("N").Substring(0, 8));
 			StringWriter log = new StringWriter();
 			FlightHost.Game game = new FlightHost.Game(log);
+			FlightGlobals.Bodies = new List<CelestialBody>();   // the host adds its system to what earlier tests in this process left
 			game.Start(folder, "night", new string[0]);
 			foreach (string line in new[] { "frames 2", "toolbar", "mouse 100 900" }) game.Execute(line);
 			Assert.Single(ApplicationLauncher.Instance.Buttons);
@@ -171,6 +173,7 @@ namespace MunGlow.Tests
 				("reflectedLightMultiplier", "1.5"), ("surfaceBrightnessMultiplier", "1.2"), ("colour", "0.8000,1.0000,1.0000,1") })
 				Assert.Equal(value, profile.GetValue(key));
 			Assert.Contains("[Slider] Albedo = 0.3\n", HostRun.Answers(log, "window")[0]);   // the catalogue reloaded from the file
+			Assert.Null(run.GameFile("GameData/MunGlow/BodyProfiles/Minmus.cfg"));
 
 			log = run.Play("key Alt+N\nclick Bodies\nset Advanced = True\nframes 1\nwindow\nclick Reset body profile\nclick Restore\nframes 1\nwindow");
 			Assert.Contains("[Slider] Albedo = 0.3\n", HostRun.Answers(log, "window")[0]);
