@@ -241,7 +241,7 @@ namespace FlightHost
 					Vector3 d = Vector3.Lerp(Vector3.Lerp(corners[0], corners[1], u), Vector3.Lerp(corners[2], corners[3], u), v).normalized;
 					double azimuth = Math.Atan2(Vector3.Dot(d, y), Vector3.Dot(d, x)) * 180.0 / Math.PI, altitude = Math.Asin(Mathf.Clamp(Vector3.Dot(d, pole), -1f, 1f)) * 180.0 / Math.PI;
 					int mx = (int)(((180.0 - azimuth) % 360.0 + 360.0) % 360.0 / 360.0 * w) % w, my = Math.Min(h - 1, (int)((90.0 - altitude) / 180.0 * h));
-					float grey = Mathf.Pow(Mathf.Exp(BitConverter.ToSingle(map, 12 + 4 * (mx + my * w))) / 2f, 1f / 2.2f);
+					float grey = Mathf.Pow(Mathf.Exp(BitConverter.ToSingle(map, 12 + 4 * (mx + my * w))) / 2f, 1f / 2.2f); // the brightest, e^0.7, is about white
 					pixels[column + row * size] = new Color(grey, grey, grey, 1f);
 				}
 			Texture2D texture = new Texture2D(size, size) { name = "galaxy_" + face };

@@ -122,7 +122,7 @@ namespace UnityEngine
 			return false;
 		}
 
-		static GuiControl Record(string kind, string text, string tooltip, Rect rect, string[] options = null)
+		static GuiControl Record(string kind, string text, string tooltip, string[] options = null)
 		{
 			var c = new GuiControl { Kind = kind, Text = text, Tooltip = string.IsNullOrEmpty(tooltip) ? null : tooltip,
 				Label = label, Window = window, Options = options, Enabled = GUI.enabled };
@@ -143,38 +143,38 @@ namespace UnityEngine
 
 		internal static Rect Window(int id, Rect rect, GUI.WindowFunction func, string title)
 		{
-			Record("Window", title, null, rect);
+			Record("Window", title, null);
 			string outerWindow = window, outerLabel = label;
 			window = title; label = null;
 			try { func(id); } finally { window = outerWindow; label = outerLabel; }
 			return rect;
 		}
 
-		internal static void Label(GUIContent content, Rect rect)
+		internal static void Label(GUIContent content)
 		{
 			string text = content == null ? "" : content.text;
-			Record("Label", text, content?.tooltip, rect);
+			Record("Label", text, content?.tooltip);
 			// Value read-outs (plain numbers) are not what a slider is named by.
 			if (!string.IsNullOrWhiteSpace(text) && !Number(text)) label = text;
 		}
 
-		internal static bool Button(GUIContent content, Rect rect)
+		internal static bool Button(GUIContent content)
 		{
-			return Take(Record("Button", content?.text, content?.tooltip, rect), out _) != null;
+			return Take(Record("Button", content?.text, content?.tooltip), out _) != null;
 		}
 
-		internal static bool Toggle(bool value, GUIContent content, Rect rect)
+		internal static bool Toggle(bool value, GUIContent content)
 		{
-			var c = Record("Toggle", content?.text, content?.tooltip, rect);
+			var c = Record("Toggle", content?.text, content?.tooltip);
 			var p = Take(c, out _);
 			if (p != null) value = p.Click ? !value : bool.Parse(p.Value);
 			c.Value = value.ToString();
 			return value;
 		}
 
-		internal static float Slider(float value, float left, float right, Rect rect)
+		internal static float Slider(float value, float left, float right)
 		{
-			var c = Record("Slider", null, null, rect);
+			var c = Record("Slider", null, null);
 			var p = Take(c, out _);
 			if (p != null) value = float.Parse(p.Value, NumberStyles.Float, CultureInfo.InvariantCulture);
 			value = Math.Clamp(value, Math.Min(left, right), Math.Max(left, right));
@@ -182,28 +182,28 @@ namespace UnityEngine
 			return value;
 		}
 
-		internal static string TextField(string text, Rect rect)
+		internal static string TextField(string text)
 		{
-			var c = Record("TextField", null, null, rect);
+			var c = Record("TextField", null, null);
 			var p = Take(c, out _);
 			if (p != null) text = p.Value;
 			c.Value = text;
 			return text;
 		}
 
-		internal static int Choice(string kind, int selected, string[] texts, Rect rect)
+		internal static int Choice(string kind, int selected, string[] texts)
 		{
-			var c = Record(kind, null, null, rect, texts ?? new string[0]);
+			var c = Record(kind, null, null, texts ?? new string[0]);
 			int option;
 			if (Take(c, out option) != null) selected = option;
 			c.Value = selected.ToString(CultureInfo.InvariantCulture);
 			return selected;
 		}
 
-		internal static void Texture(Texture image, Rect rect)
+		internal static void Texture(Texture image)
 		{
 			Color k = GUI.color;
-			Record("Texture", image == null ? null : image.name, null, rect).Value = string.Format(CultureInfo.InvariantCulture,
+			Record("Texture", image == null ? null : image.name, null).Value = string.Format(CultureInfo.InvariantCulture,
 				"RGBA({0:F3}, {1:F3}, {2:F3}, {3:F3})", k.r, k.g, k.b, k.a);
 		}
 	}
@@ -218,20 +218,20 @@ namespace UnityEngine
 
 		public static Rect Window(int id, Rect clientRect, WindowFunction func, string text) { return GuiRecorder.Window(id, clientRect, func, text); }
 		public static void DragWindow(Rect position) { }
-		public static bool Button(Rect position, GUIContent content) { return GuiRecorder.Button(content, position); }
-		public static float HorizontalSlider(Rect position, float value, float leftValue, float rightValue) { return GuiRecorder.Slider(value, leftValue, rightValue, position); }
-		public static void DrawTexture(Rect position, Texture image) { GuiRecorder.Texture(image, position); }
+		public static bool Button(Rect position, GUIContent content) { return GuiRecorder.Button(content); }
+		public static float HorizontalSlider(Rect position, float value, float leftValue, float rightValue) { return GuiRecorder.Slider(value, leftValue, rightValue); }
+		public static void DrawTexture(Rect position, Texture image) { GuiRecorder.Texture(image); }
 	}
 
 	public static class GUILayout
 	{
-		public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) { GuiRecorder.Label(new GUIContent(text), Rect.zero); }
-		public static bool Button(string text, params GUILayoutOption[] options) { return GuiRecorder.Button(new GUIContent(text), Rect.zero); }
-		public static bool Button(GUIContent content, params GUILayoutOption[] options) { return GuiRecorder.Button(content, Rect.zero); }
-		public static bool Toggle(bool value, string text, params GUILayoutOption[] options) { return GuiRecorder.Toggle(value, new GUIContent(text), Rect.zero); }
-		public static string TextField(string text, params GUILayoutOption[] options) { return GuiRecorder.TextField(text, Rect.zero); }
-		public static int SelectionGrid(int selected, string[] texts, int xCount, params GUILayoutOption[] options) { return GuiRecorder.Choice("Grid", selected, texts, Rect.zero); }
-		public static int Toolbar(int selected, string[] texts, params GUILayoutOption[] options) { return GuiRecorder.Choice("Toolbar", selected, texts, Rect.zero); }
+		public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) { GuiRecorder.Label(new GUIContent(text)); }
+		public static bool Button(string text, params GUILayoutOption[] options) { return GuiRecorder.Button(new GUIContent(text)); }
+		public static bool Button(GUIContent content, params GUILayoutOption[] options) { return GuiRecorder.Button(content); }
+		public static bool Toggle(bool value, string text, params GUILayoutOption[] options) { return GuiRecorder.Toggle(value, new GUIContent(text)); }
+		public static string TextField(string text, params GUILayoutOption[] options) { return GuiRecorder.TextField(text); }
+		public static int SelectionGrid(int selected, string[] texts, int xCount, params GUILayoutOption[] options) { return GuiRecorder.Choice("Grid", selected, texts); }
+		public static int Toolbar(int selected, string[] texts, params GUILayoutOption[] options) { return GuiRecorder.Choice("Toolbar", selected, texts); }
 
 		public static void BeginHorizontal(params GUILayoutOption[] options) { }
 		public static void EndHorizontal() { }
