@@ -120,7 +120,7 @@ public sealed class LunarVolumeAdapter : IDisposable
         try
         {
             if (host != receiver) { DisposeVolume(); host = receiver; }
-            if (!(OptionalRenderApi.Get(renderer, "volumesAdded") is IList volumes) || volumes.Count == 0) return false;
+            if (!(OptionalRenderApi.Get(renderer, "volumesAdded") is IList volumes) || volumes.Count == 0) { lunar = null; Status = "pack has no participating light-volume layers"; return false; }
             for (var i = clones.Count - 1; i >= 0; i--)
                 if (!volumes.Contains(clones[i].Original)) { UnityEngine.Object.Destroy(clones[i].Main); UnityEngine.Object.Destroy(clones[i].Probe); clones.RemoveAt(i); fullRefresh = true; }
 

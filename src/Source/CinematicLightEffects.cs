@@ -344,12 +344,13 @@ public sealed class CinematicLightEffects : IDisposable
             EclipseGeometryReport += cachedOccultorSuffix;
             Status = "aureole renderer ready"; // EVE cloud cache is a diagnostic, not a hard halo gate
             bool eclipseVisible = eclipseActive;
+            string haloOff = !HaloEnabled ? "aureole OFF" : !coverage ? columns.Status
+                : (HaloAtmosphereOnly && !inside) ? "vacuum: atmospheric aureole OFF"
+                : sourceLights.Count == 0 ? "no visible reflected source / daylight" : "aureole brightness is zero";
             if (!haloActive && !eclipseVisible && !nightClouds)
             {
                 Clear();
-                HaloStatus = !HaloEnabled ? "aureole OFF" : !coverage ? columns.Status
-                    : (HaloAtmosphereOnly && !inside) ? "vacuum: atmospheric aureole OFF"
-                    : sourceLights.Count == 0 ? "no visible reflected source / daylight" : "aureole brightness is zero";
+                HaloStatus = haloOff;
                 EclipseStatus = !EclipseEnabled ? "eclipse OFF" : "no significant solar eclipse";
                 CloudLightStatus = EclipseStatus + "; " + columns.Status;
                 preparedFrame = Time.frameCount; preparedCamera = view; preparedRenderer = renderer; return;
@@ -549,7 +550,7 @@ public sealed class CinematicLightEffects : IDisposable
                 NightRims.Draw(bundle, effectCommands, columns, renderer, view, host,
                     sourceLights, haloColours, SetCameraRays);
             effectCommands.ReleaseTemporaryRT(depthCopy);
-            HaloStatus = !HaloEnabled ? "aureole OFF" : active == 0 ? "aureoles OFF in body profiles"
+            HaloStatus = !haloActive ? haloOff : active == 0 ? "aureoles OFF in body profiles"
                 : "aureoles=" + active + "; automatic body colour / angular size";
             preparedFrame = Time.frameCount; preparedCamera = view; preparedRenderer = renderer;
         }
