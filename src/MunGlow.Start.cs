@@ -332,7 +332,7 @@ public sealed partial class MunGlow : MonoBehaviour
             Camera.onPostRender+=EndCamera;
             Camera.onPreCull+=BeforeCamera;
             exposureAdapter.CameraAllowed=ExposureCameraAllowed;
-            exposureAdapter.EclipseDusk=EclipseExposureCoverage;
+            exposureAdapter.EclipseDusk=EclipseExposureDusk;
             foreach(ConfigNode realism in GameDatabase.Instance.GetConfigNodes("MUNGLOW_REALISM"))
             { exposureAdapter.LimitEclipseGain=BodyCatalog.Bool(realism,"enabled",true)&&BodyCatalog.Bool(realism,"limitEclipseExposure",true);
               exposureAdapter.MaximumEclipseGain=BodyCatalog.Number(realism,"maximumEclipseGain",2,1,8); }

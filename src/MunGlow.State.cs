@@ -137,7 +137,7 @@ public sealed partial class MunGlow : MonoBehaviour {
 	private bool ExposureCameraAllowed(Camera camera) {
 		return on && !broken && HighLogic.LoadedSceneIsFlight && !MapView.MapIsEnabled && IsFlightCamera(camera);
 	}
-	private double EclipseExposureCoverage() {
+	private double EclipseExposureDusk() {
 		return cinematicEffects.EclipseStar == null ? 0d : cinematicEffects.EclipseVisualDusk;
 	}
 }
