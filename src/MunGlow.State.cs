@@ -56,7 +56,7 @@ public sealed partial class MunGlow : MonoBehaviour {
 		internal Dictionary<Material, Saved> state;
 	}
 	private readonly Stack<Suspended> suspended = new Stack<Suspended>();
-	private float surfaceBrightness = 1f;
+	private float surfaceBrightness = DefaultSurfaceBrightness;
 	private bool discHighlightProtection = true;
 	private float discHighlightKnee = 1f;
 	private float discHighlightCeiling = 1.5f;
