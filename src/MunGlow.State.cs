@@ -276,7 +276,7 @@ public sealed class NightCloudRims : IDisposable {
 			rays(material, view);
 			material.SetVector("_MGPlanetCentre", (Vector3)(host.position - (Vector3d)view.transform.position));
 			material.SetVector("_MGRadii", new Vector4((float)host.Radius, (float)(host.Radius + host.atmosphereDepth), 0f, 0f));
-			material.SetVector("_MGSourceDirection", (Vector4)light.Direction);
+			material.SetVector("_MGSourceDirection", light.Direction);
 			material.SetFloat("_MGAngularRadius", (float)light.AngularRadius);
 			Color colour;
 			if (!smoothed.TryGetValue(light.Source, out colour)) colour = light.Colour;
