@@ -112,7 +112,7 @@ public sealed partial class MunGlow : MonoBehaviour {
 
     bool SaveSettings() {
         try {
-            ConfigNode r = new ConfigNode(); ConfigNode c = r.AddNode("MUN_GLOW");
+            ConfigNode root = new ConfigNode(); ConfigNode c = root.AddNode("MUN_GLOW");
             c.AddValue("schemaVersion", "0.6");
             c.AddValue("enabled", on);
             c.AddValue("uiLanguage", russianUi ? "RU" : "EN");
@@ -291,7 +291,7 @@ public sealed partial class MunGlow : MonoBehaviour {
             c.AddValue("toolbarButton", toolbarButton);
             c.AddValue("toolbarMode", toolbarMode);
             PreserveUnknownSettings(c, userConfig);
-            if (!r.Save(Path.Combine(KSPUtil.ApplicationRootPath, "GameData/MunGlow/Settings.cfg")))
+            if (!root.Save(Path.Combine(KSPUtil.ApplicationRootPath, "GameData/MunGlow/Settings.cfg")))
                 throw new IOException("Could not save settings");
             userConfig = c;
             return true;

@@ -165,10 +165,10 @@ public sealed partial class MunGlow : MonoBehaviour
     private static HaloSettings ReadHalo(ConfigNode n)
 	{
 		HaloSettings h = new HaloSettings();
-		string m = n.GetValue("mode");
-		if (string.Equals(m, "Original", StringComparison.OrdinalIgnoreCase)) {
+		string mode = n.GetValue("mode");
+		if (string.Equals(mode, "Original", StringComparison.OrdinalIgnoreCase)) {
 			h.Mode = "Original";
-		} else if (string.Equals(m, "Off", StringComparison.OrdinalIgnoreCase)) {
+		} else if (string.Equals(mode, "Off", StringComparison.OrdinalIgnoreCase)) {
 			h.Mode = "Off";
 		}
 		h.Size = MunGlow.Read(n, "size", 1f, 0.25f, 4f);
