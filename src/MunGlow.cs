@@ -171,8 +171,8 @@ public sealed partial class MunGlow : MonoBehaviour
 		} else if (string.Equals(mode, "Off", StringComparison.OrdinalIgnoreCase)) {
 			h.Mode = "Off";
 		}
-		h.Size = MunGlow.Read(n, "size", 1f, 0.25f, 4f);
-		h.Intensity = MunGlow.Read(n, "intensity", 1f, 0f, 3f);
+		h.Size = Read(n, "size", 1f, 0.25f, 4f);
+		h.Intensity = Read(n, "intensity", 1f, 0f, 3f);
 		return h;
 	}
 
@@ -222,6 +222,6 @@ public sealed partial class MunGlow : MonoBehaviour
 
 	private string ProfileState(bool saved)
 	{
-		return this.L(saved ? "SAVED" : "auto", saved ? "СОХРАНЕН" : "авто");
+		return L(saved ? "SAVED" : "auto", saved ? "СОХРАНЕН" : "авто");
 	}
 }
