@@ -24,7 +24,7 @@ public sealed partial class MunGlow : MonoBehaviour
                 WriteSaved(mat, entry);
                 return;
             }
-            float duskPhase = SolarEclipseMath.VisualDuskPhase(obscuration, cinematicEffects.EclipseSunDiameterDeg * 0.017453292f * 0.5f, cinematicEffects.EclipseMoonDiameterDeg * 0.017453292f * 0.5f);
+            float duskPhase = SolarEclipseMath.VisualDuskPhase(obscuration, cinematicEffects.EclipseSunDiameterDeg * Mathf.Deg2Rad * 0.5f, cinematicEffects.EclipseMoonDiameterDeg * Mathf.Deg2Rad * 0.5f);
             float eclipseWeight = duskPhase * cinematicEffects.EclipseStrength * Mathf.Clamp01(cinematicEffects.EclipseCloudAmount / 0.5f);
             BodyCatalog.Entry star = lighting.Catalog.Get(cinematicEffects.EclipseStar);
             Color starColour = star == null ? Color.white : BodyCatalog.Chroma(star.Colour);
