@@ -243,8 +243,8 @@ public sealed partial class MunGlow : MonoBehaviour {
    layer.colour=Color.Lerp(layer.colour,desiredColour,affineAlpha);
   }
   if(layer.source!=null){
-   Vector3d viewDirection=(lighting.Observer-lighting.Host.position).normalized;
-   Vector3d layerPosition=lighting.Host.position+viewDirection*(lighting.Host.Radius+profile.Height);
+   Vector3d up=(lighting.Observer-lighting.Host.position).normalized;
+   Vector3d layerPosition=lighting.Host.position+up*(lighting.Host.Radius+profile.Height);
    layer.direction=(layer.source.position-layerPosition).normalized;
   }
   bool reflectedSourceUseful=target.Source!=null&&profile.Intensity>0&&Math.Max(profile.TintR,Math.Max(profile.TintG,profile.TintB))>0;
