@@ -227,7 +227,7 @@ public sealed partial class MunGlow : MonoBehaviour {
   if(target==null)return layer;
   bool sourceChanged=target.Source!=layer.source;
   float delta=Math.Min(Time.unscaledDeltaTime,.1f);
-  float affineAlpha=(float)GlowPhysics.Alpha(delta,transitionSeconds);
+  float smoothing=(float)GlowPhysics.Alpha(delta,transitionSeconds);
   if(sourceChanged){
    double previousRemaining=layer.sourceRemaining;
    layer.sourceRemaining=CloudLayerMath.Advance(previousRemaining,false,delta,CloudLayerMath.SourceFadeSeconds(transitionSeconds));
@@ -240,7 +240,7 @@ public sealed partial class MunGlow : MonoBehaviour {
   } else {
    layer.sourceRemaining=1;
    Color desiredColour=target.Source==null?Color.black:target.Colour*gain;desiredColour.a=1f;
-   layer.colour=Color.Lerp(layer.colour,desiredColour,affineAlpha);
+   layer.colour=Color.Lerp(layer.colour,desiredColour,smoothing);
   }
   if(layer.source!=null){
    Vector3d up=(lighting.Observer-lighting.Host.position).normalized;
