@@ -248,8 +248,7 @@ public sealed partial class MunGlow : MonoBehaviour {
    layer.direction=(layer.source.position-layerPosition).normalized;
   }
   bool reflectedSourceUseful=target.Source!=null&&profile.Intensity>0&&Math.Max(profile.TintR,Math.Max(profile.TintG,profile.TintB))>0;
-  bool reflectedTarget=CloudLayerMath.ReflectedWanted(layer.reflectedMode,reflectedSourceUseful,target.Night);
-  layer.reflectedMode=reflectedTarget;
+  layer.reflectedMode=CloudLayerMath.ReflectedWanted(layer.reflectedMode,reflectedSourceUseful,target.Night);
   layer.blend=(float)CloudLayerMath.Advance(layer.blend,layer.reflectedMode,delta,transitionSeconds);
   moonName=layer.source==null?"none":layer.source.name;
   return layer;
