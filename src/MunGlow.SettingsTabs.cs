@@ -168,8 +168,7 @@ void DrawEclipseSettings()
         appliedLayerCount.ToString(), settingsLabel);
     GUILayout.Label(L("EVE volumetric lighting needs active Scatterer/EVE cloud hook. No global AmbientLight overrides.", "Для объёмной подсветки нужен активный перехват EVE/Scatterer. Глобальный AmbientLight не меняется."), settingsLabel);
     SettingsSection(L("Preview: nonphysical alignment ONLY", "Предпросмотр: искусственное совмещение"));
-    bool wasSimulating = cinematicEffects.EclipsePreviewEnabled;
-    cinematicEffects.EclipsePreviewEnabled = GUILayout.Toggle(wasSimulating,
+    cinematicEffects.EclipsePreviewEnabled = GUILayout.Toggle(cinematicEffects.EclipsePreviewEnabled,
         L("Simulate eclipse (temporarily)", "Симулировать затмение (временно)"));
     if (cinematicEffects.EclipsePreviewEnabled)
     {
