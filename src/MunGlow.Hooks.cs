@@ -53,14 +53,14 @@ public sealed partial class MunGlow : MonoBehaviour {
   if(stockToolbarIconInactive!=null){Destroy(stockToolbarIconInactive);stockToolbarIconInactive=null;}}
  void OnAppLauncherDestroyed(){stockToolbarButton=null;}
  void OnSceneLoadRequested(GameScenes scene){RemoveToolbarButton();}
- static HarmonyMethod Hook(string name){return new HarmonyMethod(typeof(MunGlow).GetMethod(name,BindingFlags.Public|BindingFlags.NonPublic|BindingFlags.Instance|BindingFlags.Static));}
- static MethodInfo Require(Type t,string name){MethodInfo m=t.GetMethod(name,BindingFlags.Public|BindingFlags.NonPublic|BindingFlags.Instance|BindingFlags.Static);if(m==null)throw new MissingMethodException(t.FullName,name);return m;}
+ static HarmonyMethod Hook(string name){return new HarmonyMethod(typeof(MunGlow).GetMethod(name,Flags));}
+ static MethodInfo Require(Type t,string name){MethodInfo m=t.GetMethod(name,Flags);if(m==null)throw new MissingMethodException(t.FullName,name);return m;}
  static Type FindType(string name){foreach(Assembly a in AppDomain.CurrentDomain.GetAssemblies()){Type t=a.GetType(name,false);if(t!=null)return t;}return null;}
  static object Field(object o,string name){
   if(o==null)return null;Type t=o.GetType();
-  FieldInfo f=t.GetField(name,BindingFlags.Public|BindingFlags.NonPublic|BindingFlags.Instance|BindingFlags.Static);
+  FieldInfo f=t.GetField(name,Flags);
   if(f!=null)return f.GetValue(o);
-  PropertyInfo p=t.GetProperty(name,BindingFlags.Public|BindingFlags.NonPublic|BindingFlags.Instance|BindingFlags.Static);
+  PropertyInfo p=t.GetProperty(name,Flags);
   if(p!=null&&p.CanRead)return p.GetValue(o,null);
   throw new MissingFieldException(t.FullName,name);
  }
@@ -153,7 +153,7 @@ public sealed partial class MunGlow : MonoBehaviour {
   if(!on||(!cloudLightingEnabled&&cinematicEffects.EclipseCloudAmount<=.01f)||MapView.MapIsEnabled){status=!on?"MunGlow master OFF":!cloudLightingEnabled?"Cloud moonlight OFF":"Map view";return;}
   if(lighting.Host==null){status="No flight observer";return;}
   hostName=lighting.Host.name;
-  IDictionary clouds=OptionalMember(OptionalMember(scattererType==null?null:scattererType.GetProperty("Instance",BindingFlags.Public|BindingFlags.NonPublic|BindingFlags.Instance|BindingFlags.Static).GetValue(null,null),"EveReflectionHandler"),"EVECloudLayers") as IDictionary;
+  IDictionary clouds=OptionalMember(OptionalMember(scattererType==null?null:scattererType.GetProperty("Instance",Flags).GetValue(null,null),"EveReflectionHandler"),"EVECloudLayers") as IDictionary;
   IEnumerable items=clouds!=null&&clouds.Contains(hostName)?clouds[hostName] as IEnumerable:null;
   IList extraVolumes=OptionalMember(eveRenderer,"volumesAdded") as IList;
   if(items==null&&(extraVolumes==null||extraVolumes.Count==0)){status="No EVE cloud layers mapped for "+hostName+" (including volumesAdded)";return;}
