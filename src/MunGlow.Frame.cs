@@ -260,7 +260,7 @@ public sealed partial class MunGlow : MonoBehaviour
         SyncToolbarState();
         status = "State restoration failed. Restart the flight scene; see KSP.log.";
         if (!restoredWithError)
-            Debug.LogError("[MunGlow] Restoration error: " + (e == null ? null : e.ToString()));
+            Debug.LogError("[MunGlow] Restoration error: " + e);
         restoredWithError = true;
     }
 
@@ -286,7 +286,7 @@ public sealed partial class MunGlow : MonoBehaviour
             meteors.Clear();
             meteors.StopTest();
             meteors.Status = "meteors stopped after error: " + e.GetBaseException().Message;
-            Debug.LogWarning("[MunGlow.Meteors] " + (e == null ? null : e.ToString()));
+            Debug.LogWarning("[MunGlow.Meteors] " + e);
         }
         long afterMeteors = System.Diagnostics.Stopwatch.GetTimestamp();
         double msPerTick = 1000d / System.Diagnostics.Stopwatch.Frequency;
@@ -357,7 +357,7 @@ public sealed partial class MunGlow : MonoBehaviour
         {
             receiverLights.Enabled = false;
             receiverLights.Dispose();
-            Debug.LogWarning("[MunGlow.Receivers] Disabled: " + (e == null ? null : e.ToString()));
+            Debug.LogWarning("[MunGlow.Receivers] Disabled: " + e);
         }
         postProcessing.Transition = transitionSeconds;
         postProcessing.Prepare(FlightCamera.fetch == null ? null : FlightCamera.fetch.mainCamera, on && !broken && lighting.Host != null && !MapView.MapIsEnabled ? (float)lighting.SurfaceNight : 0f);
@@ -509,7 +509,7 @@ public sealed partial class MunGlow : MonoBehaviour
         catch (Exception e)
         {
             cloudProfileMessage = L("Cloud profile save failed; see KSP.log", "Ошибка сохранения профиля облаков. См. KSP.log");
-            Debug.LogError("[MunGlow.CloudProfile] Save failed: " + (e == null ? null : e.ToString()));
+            Debug.LogError("[MunGlow.CloudProfile] Save failed: " + e);
         }
     }
 
@@ -527,7 +527,7 @@ public sealed partial class MunGlow : MonoBehaviour
         catch (Exception e)
         {
             cloudProfileMessage = L("Cloud profile delete failed; see KSP.log", "Ошибка удаления профиля облаков. См. KSP.log");
-            Debug.LogError("[MunGlow.CloudProfile] Delete failed: " + (e == null ? null : e.ToString()));
+            Debug.LogError("[MunGlow.CloudProfile] Delete failed: " + e);
             return false;
         }
     }
