@@ -143,7 +143,7 @@ public sealed class MeteorShower : IDisposable {
     if (!Initialise()) return Status;
     Use(body);
     Vector3 up = Up(camera.transform.position), forward = Flat(camera.transform.forward, up, camera.transform.up);
-    float cone = 0.017453292f * (40f + 25f * (float)random.NextDouble());
+    float cone = Mathf.Deg2Rad * (40f + 25f * (float)random.NextDouble());
     Vector3 side = Vector3.Cross(up, forward).normalized;
     Vector3 radiantWorld = (forward + side * (float)(random.NextDouble() - 0.5) * 0.8f).normalized;
     radiantWorld = (radiantWorld * Mathf.Cos(cone) + up * Mathf.Sin(cone)).normalized;
@@ -256,8 +256,8 @@ public sealed class MeteorShower : IDisposable {
   private bool SpawnInView(Camera camera, Vector3 radiant, bool bolide) {
     Vector3 observer = camera.transform.position, up = Up(observer);
     Vector3 forward = Flat(camera.transform.forward, up, camera.transform.up);
-    float az = 0.017453292f * (float)(random.NextDouble() * (bolide ? 90 : 140) - (bolide ? 45 : 70));
-    float el = 0.017453292f * (float)(14 + 56 * Math.Sqrt(random.NextDouble()));
+    float az = Mathf.Deg2Rad * (float)(random.NextDouble() * (bolide ? 90 : 140) - (bolide ? 45 : 70));
+    float el = Mathf.Deg2Rad * (float)(14 + 56 * Math.Sqrt(random.NextDouble()));
     return Spawn(observer, up, forward, az, el, radiant, bolide, false);
   }
 
@@ -269,10 +269,10 @@ public sealed class MeteorShower : IDisposable {
     // and just above the horizon.
     Vector3 side = Vector3.Cross(up, forward);
     Vector3 ahead = side.normalized * (random.NextDouble() < 0.5 ? 1 : -1);
-    float el = 0.017453292f * (float)(4 + random.NextDouble() * 6);
+    float el = Mathf.Deg2Rad * (float)(4 + random.NextDouble() * 6);
     ahead = ahead * 0.9f + forward * 0.3f;
     Vector3 radiant = (ahead.normalized * Mathf.Cos(el) + up * Mathf.Sin(el)).normalized;
-    for (int attempt = 0; attempt < 6; attempt++) if (Spawn(observer, up, forward, 0.017453292f * (float)(random.NextDouble() * 40 - 20), 0.017453292f * (float)(18 + random.NextDouble() * 22), radiant, false, true)) break;
+    for (int attempt = 0; attempt < 6; attempt++) if (Spawn(observer, up, forward, Mathf.Deg2Rad * (float)(random.NextDouble() * 40 - 20), Mathf.Deg2Rad * (float)(18 + random.NextDouble() * 22), radiant, false, true)) break;
   }
 
   // Test mode: one bolide that breaks apart.
@@ -571,7 +571,7 @@ public sealed class MeteorShower : IDisposable {
 
     Vector3 cam = camera.transform.position;
     float far = camera.farClipPlane * 0.45f;
-    float pixel = 0.017453292f * camera.fieldOfView / Mathf.Max(1, camera.pixelHeight);
+    float pixel = Mathf.Deg2Rad * camera.fieldOfView / Mathf.Max(1, camera.pixelHeight);
     double ambient = Math.Max(0, Math.Min(1, FlightGlobals.getStaticPressure(FlightGlobals.getAltitudeAtPos((Vector3d)cam, body), body) / Math.Max(1e-6, body.atmospherePressureSeaLevel)));
     Vector3 camUp = Up(cam);
     var matrix = Matrix4x4.TRS(cam, Quaternion.identity, Vector3.one);
@@ -640,7 +640,7 @@ public sealed class MeteorShower : IDisposable {
         }
         if (m.Sparks != null) EmitSparks(m, f2, now);
         if (m.Bolide) {
-          Quad(m.Halo, head, cam, far, 0.017453292f * (0.25f + 0.2f * fade), 0.6f);
+          Quad(m.Halo, head, cam, far, Mathf.Deg2Rad * (0.25f + 0.2f * fade), 0.6f);
           Draw(m.Halo, softMaterial, matrix, camera, Multiply(Color.Lerp(Color.white, m.Glow, 0.5f), light), brightness * wakeFactor * fade * 0.05f);
           if (glintMaterial != null && fade > 0.6f) Draw(m.Halo, glintMaterial, matrix, camera, Multiply(Color.Lerp(Color.white, m.Head, 0.3f), light), Mathf.Min(1.5f, brightness * wakeFactor * (fade - 0.6f) * 0.03f));
           float strength = Mathf.Clamp((float)(flux * Profile(m, s) / wakeFactor - 300) * 6e-5f * Brightness, 0, 0.05f) * Mathf.Max(0.3f, cloudPass);
@@ -735,7 +735,7 @@ public sealed class MeteorShower : IDisposable {
       float e = 1f - Mathf.Min(f, 1);
       Color hue = e < 0.2f ? Color.Lerp(m.Head, m.Glow, e / 0.2f) : Color.Lerp(m.Glow, m.Tail, (e - 0.2f) / 0.8f);
       float e2 = Mathf.Clamp01((f - 0.6f) / 0.5f);
-      float halfWidth = 0.017453292f * (1.6f + 1.6f * e2 * e2 * (3 - 2 * e2)) * reach;
+      float halfWidth = Mathf.Deg2Rad * (1.6f + 1.6f * e2 * e2 * (3 - 2 * e2)) * reach;
       for (int j = 0; j <= cross; j++) {
         float off = j / (float)cross * 2 - 1;
         Vector3 dir = (toTrail + across * Mathf.Tan(halfWidth * off)).normalized;
