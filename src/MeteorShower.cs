@@ -317,12 +317,12 @@ public sealed class MeteorShower : IDisposable {
     bool grazing = !bolide && !m.Grazer && random.NextDouble() < 0.25;
     if (grazing) length *= 0.35 + random.NextDouble() * 0.35;
     else if (!m.Grazer && ndotr < 0.5 && random.NextDouble() < (bolide ? 0.35 : 0.15)) length = Math.Min(450000, length * (1.8 + random.NextDouble() * 1.7));
-    float startFraction = (float)(length * (0.5 + random.NextDouble() * 0.25));
+    float startDistance = (float)(length * (0.5 + random.NextDouble() * 0.25));
     // Stop the descending part before it reaches deep into the lower air.
     double rangeToEntry = ((Vector3d)col - body.position).magnitude - radius, cap = Math.Max(1000, (rangeToEntry - world.Low * 0.35) / Math.Max(0.05, ndotr));
-    if (length - startFraction > cap) length = startFraction + cap;
-    m.Start = body.transform.InverseTransformPoint(col + radiant * startFraction);
-    m.End = body.transform.InverseTransformPoint(col - radiant * (float)(length - startFraction));
+    if (length - startDistance > cap) length = startDistance + cap;
+    m.Start = body.transform.InverseTransformPoint(col + radiant * startDistance);
+    m.End = body.transform.InverseTransformPoint(col - radiant * (float)(length - startDistance));
     m.Speed = (m.Grazer ? 13 + random.NextDouble() * 9 : bolide ? 15 + random.NextDouble() * 50 : grazing ? 58 + random.NextDouble() * 14 : 18 + random.NextDouble() * 52) * world.SpeedScale;
     m.Magnitude = (m.Grazer ? -1 - random.NextDouble() * 2.5 : bolide ? -5.5 - random.NextDouble() * 3.5 : MeteorMath.SampleMagnitude(random.NextDouble(), -3.5, 5, 2.5)) + world.MagnitudeShift;
     m.Duration = MeteorMath.Duration(length, m.Speed) * (bolide ? 1.5 : 1) / 1.2;
@@ -354,8 +354,8 @@ public sealed class MeteorShower : IDisposable {
     m.Duration = MeteorMath.Duration(length, m.Speed);
     Finish(m);
     if (breakup) {
-      double hue = random.NextDouble();
-      m.Head = hue < 0.25 ? new Color(1f, 0.97f, 0.9f) : hue < 0.65 ? new Color(1f, 0.86f, 0.6f) : new Color(1f, 0.7f, 0.4f);
+      double roll = random.NextDouble();
+      m.Head = roll < 0.25 ? new Color(1f, 0.97f, 0.9f) : roll < 0.65 ? new Color(1f, 0.86f, 0.6f) : new Color(1f, 0.7f, 0.4f);
       m.Glow = new Color(1f, 0.62f + 0.2f * (float)random.NextDouble(), 0.3f);
       m.Tail = new Color(1f, 0.38f, 0.2f);
       m.TerminalBurst = random.NextDouble() < 0.35;
@@ -386,8 +386,8 @@ public sealed class MeteorShower : IDisposable {
     m.Glow = Rgb(mid);
     if (composition == 0) m.Glow = Color.Lerp(m.Glow, Rgb(trail), 0.25f + (float)random.NextDouble() * 0.25f);
     m.Tail = Color.Lerp(m.Glow, Rgb(trail), 0.65f + (float)random.NextDouble() * 0.35f);
-    double perSecond = m.Speed > 50 ? 0.05 : 0.2;
-    bool train = !m.Fragment && m.Magnitude < 0.5 && random.NextDouble() < perSecond * Math.Min(1, (0.5 - m.Magnitude) / 3);
+    double trainChance = m.Speed > 50 ? 0.05 : 0.2;
+    bool train = !m.Fragment && m.Magnitude < 0.5 && random.NextDouble() < trainChance * Math.Min(1, (0.5 - m.Magnitude) / 3);
     if (m.Bolide) train = random.NextDouble() < 0.7;
     m.TrainLife = train ? 3 + random.NextDouble() * (m.Bolide ? 9 : 4) : 0;
     double[] tc = oxygen
@@ -525,8 +525,8 @@ public sealed class MeteorShower : IDisposable {
     CelestialBody sun = Planetarium.fetch != null ? Planetarium.fetch.Sun : null;
     if (sun == null) return;
     Vector3 toSun = ((Vector3)(sun.position - (Vector3d)observer)).normalized;
-    double day = MeteorMath.Darkness(Math.Asin(Mathf.Clamp(Vector3.Dot(toSun, up), -1, 1)));
-    if (day <= 0) { NightStatus = ""; return; }
+    double darkness = MeteorMath.Darkness(Math.Asin(Mathf.Clamp(Vector3.Dot(toSun, up), -1, 1)));
+    if (darkness <= 0) { NightStatus = ""; return; }
     double time = Planetarium.GetUniversalTime();
     double length = Math.Max(60, body.solarDayLength);
     long index = (long)Math.Floor(time / length);
@@ -542,7 +542,7 @@ public sealed class MeteorShower : IDisposable {
       radiant = ((Vector3)(Planetarium.Rotation * unit)).normalized;
       altitude = Math.Asin(Mathf.Clamp(Vector3.Dot(radiant, up), -1, 1));
     }
-    double rate = MeteorMath.HourlyRate(night, local, altitude, day, 6) * world.RateScale, meteoric = rate > 0 ? Math.Max(0, rate - 6 * day * world.RateScale) / rate : 0;
+    double rate = MeteorMath.HourlyRate(night, local, altitude, darkness, 6) * world.RateScale, meteoric = rate > 0 ? Math.Max(0, rate - 6 * darkness * world.RateScale) / rate : 0;
     if (Time.frameCount % 30 == 0 || NightStatus.Length == 0)
       NightStatus = (body == FlightGlobals.GetHomeBody() ? "" : body.bodyName + ": ") + (night.Storm ? "meteor storm tonight" : night.Shower ? "meteor shower tonight (ZHR " + Math.Round(night.Zhr) + ")" : "sporadic meteors");
     if (random.NextDouble() < rate / 3600.0 * dt) SpawnAnywhere(observer, random.NextDouble() < meteoric ? radiant : RandomRadiant(up));
@@ -600,8 +600,8 @@ public sealed class MeteorShower : IDisposable {
       float distance = (head - cam).magnitude;
       Vector3 toMeteor = (head - cam) / Mathf.Max(1, distance);
       float elevation = Mathf.Asin(Mathf.Clamp(Vector3.Dot(toMeteor, camUp), -1, 1));
-      double zenith = MeteorMath.AirMass(elevation);
-      Color air = new Color((float)MeteorMath.Transmission(world.Tau[0], zenith, ambient), (float)MeteorMath.Transmission(world.Tau[1], zenith, ambient), (float)MeteorMath.Transmission(world.Tau[2], zenith, ambient));
+      double airMass = MeteorMath.AirMass(elevation);
+      Color air = new Color((float)MeteorMath.Transmission(world.Tau[0], airMass, ambient), (float)MeteorMath.Transmission(world.Tau[1], airMass, ambient), (float)MeteorMath.Transmission(world.Tau[2], airMass, ambient));
       float cloudPass = clouds == null ? 1 : clouds.Transmission(cam, toMeteor, distance, FogCeiling);
       if (elevation < -0.02f) cloudPass = 0; // below the horizon
       Color light = new Color(air.r * cloudPass, air.g * cloudPass, air.b * cloudPass, 1);
