@@ -87,10 +87,10 @@ public sealed class MeteorShower : IDisposable {
     CelestialBody home = FlightGlobals.GetHomeBody();
     if (home == null || !home.atmosphere) home = b;
     double homeDepth = home.atmosphereDepth, bodyDepth = b.atmosphereDepth;
-    double p1 = FlightGlobals.getStaticPressure(homeDepth * 0.6, home), p2 = FlightGlobals.getStaticPressure(homeDepth * 0.76, home);
+    double lowPressure = FlightGlobals.getStaticPressure(homeDepth * 0.6, home), highPressure = FlightGlobals.getStaticPressure(homeDepth * 0.76, home);
     Func<double, double> pressure = h => FlightGlobals.getStaticPressure(h, b);
-    result.Low = MeteorMath.AltitudeForPressure(pressure, p1, bodyDepth);
-    result.High = MeteorMath.AltitudeForPressure(pressure, p2, bodyDepth);
+    result.Low = MeteorMath.AltitudeForPressure(pressure, lowPressure, bodyDepth);
+    result.High = MeteorMath.AltitudeForPressure(pressure, highPressure, bodyDepth);
     if (b == home || !(result.High > result.Low)) { result.Low = bodyDepth * 0.6; result.High = bodyDepth * 0.76; }
     result.Low = Math.Max(bodyDepth * 0.12, Math.Min(bodyDepth * 0.9, result.Low));
     result.High = Math.Max(result.Low + bodyDepth * 0.03, Math.Min(bodyDepth * 0.97, result.High));
@@ -595,8 +595,8 @@ public sealed class MeteorShower : IDisposable {
       } else if (m.Bolide && !m.Fragmented && s > 0.5 && s < 0.8) { m.Fragmented = true; for (int i = 2 + random.Next(4); i-- > 0; ) SpawnFragment(m, now, false); }
       Vector3 start = body.transform.TransformPoint(m.Start), end = body.transform.TransformPoint(m.End);
       Vector3 along = (end - start).normalized;
-      float f2 = Mathf.Clamp01((float)s);
-      Vector3 head = Vector3.Lerp(start, end, f2);
+      float progress = Mathf.Clamp01((float)s);
+      Vector3 head = Vector3.Lerp(start, end, progress);
       float distance = (head - cam).magnitude;
       Vector3 toMeteor = (head - cam) / Mathf.Max(1, distance);
       float elevation = Mathf.Asin(Mathf.Clamp(Vector3.Dot(toMeteor, camUp), -1, 1));
@@ -611,26 +611,26 @@ public sealed class MeteorShower : IDisposable {
       float scintillation = 1 + 0.14f * Mathf.Sin((float)now * 43 + m.Phase) * Mathf.Sin((float)now * 11.7f + m.Phase * 1.7f);
       float wakeFactor = m.Bolide ? 4f : 2.2f;
       float tailFrom = Mathf.Clamp01((float)(s - wakeTail * 5 / m.Duration));
-      if (tailFrom < f2) {
-        Streak(m, m.Wake, start, end, along, tailFrom, f2, now, wakeTail, wakeFactor, cam, far, coreHalf * (m.Bolide ? 4.5f : 3.4f), false);
+      if (tailFrom < progress) {
+        Streak(m, m.Wake, start, end, along, tailFrom, progress, now, wakeTail, wakeFactor, cam, far, coreHalf * (m.Bolide ? 4.5f : 3.4f), false);
         currentSeed = m.Phase;
         Draw(m.Wake, streakMaterial, matrix, camera, light, Mathf.Min(3f, brightness * wakeFactor * 0.38f));
         if (bloomMaterial != null && brightness * wakeFactor > 0.25f && (!m.Fragment || m.Sparks != null)) {
           if (m.Bloom == null) m.Bloom = Take();
-          Streak(m, m.Bloom, start, end, along, tailFrom, f2, now, wakeTail * 0.8, wakeFactor, cam, far, coreHalf * (m.Bolide ? 18 : 12), false);
+          Streak(m, m.Bloom, start, end, along, tailFrom, progress, now, wakeTail * 0.8, wakeFactor, cam, far, coreHalf * (m.Bolide ? 18 : 12), false);
           Draw(m.Bloom, bloomMaterial, matrix, camera, light, Mathf.Min(1.2f, brightness * wakeFactor * 0.05f));
         }
         float coreFrom = Mathf.Clamp01((float)(s - wakeTail * 2 / m.Duration));
-        Streak(m, m.Core, start, end, along, coreFrom, f2, now, wakeTail * 0.35, wakeFactor, cam, far, coreHalf, true);
+        Streak(m, m.Core, start, end, along, coreFrom, progress, now, wakeTail * 0.35, wakeFactor, cam, far, coreHalf, true);
         Draw(m.Core, streakMaterial, matrix, camera, light, Mathf.Min(8f, brightness * wakeFactor * scintillation));
         if (CloudGlow && m.CloudBand != null && clouds != null && clouds.Ready) {
-          if (flux > 0.25 && CloudBand(m, clouds, start, end, along, tailFrom, f2, now, wakeTail, wakeFactor, cam, far))
+          if (flux > 0.25 && CloudBand(m, clouds, start, end, along, tailFrom, progress, now, wakeTail, wakeFactor, cam, far))
             Draw(m.CloudBand, softMaterial, matrix, camera, new Color(air.r, air.g, air.b), Mathf.Min(0.25f + 0.2f * m.Covered, brightness * wakeFactor * (m.Bolide ? 0.018f : 0.011f) * (1 + 1.6f * m.Covered)));
         }
       }
       if (s < 1) {
         float fade = Profile(m, s) / wakeFactor;
-        Head(m.Point, start, end, along, f2, cam, far, coreHalf * (m.Bolide ? 3.2f : 2.4f),
+        Head(m.Point, start, end, along, progress, cam, far, coreHalf * (m.Bolide ? 3.2f : 2.4f),
             coreHalf * (m.Bolide ? 7 : 5), Color.Lerp(Color.white, m.Head, 0.5f), fade);
         Draw(m.Point, pointMaterial, matrix, camera, light, Mathf.Min(10f, brightness * wakeFactor * 1.5f * scintillation));
         if (glintMaterial != null && (m.Bolide || m.Magnitude < -1.5) && brightness * wakeFactor * fade > 0.4f) {
@@ -638,7 +638,7 @@ public sealed class MeteorShower : IDisposable {
           PlasmaHead(m, head, along, cam, far, coreHalf * (m.Bolide ? 2.4f : 1.8f), now);
           Draw(m.Plasma, softMaterial, matrix, camera, light, Mathf.Min(4f, brightness * wakeFactor * fade * 0.35f * scintillation));
         }
-        if (m.Sparks != null) EmitSparks(m, f2, now);
+        if (m.Sparks != null) EmitSparks(m, progress, now);
         if (m.Bolide) {
           Quad(m.Halo, head, cam, far, Mathf.Deg2Rad * (0.25f + 0.2f * fade), 0.6f);
           Draw(m.Halo, softMaterial, matrix, camera, Multiply(Color.Lerp(Color.white, m.Glow, 0.5f), light), brightness * wakeFactor * fade * 0.05f);
@@ -851,22 +851,22 @@ public sealed class MeteorShower : IDisposable {
   private void BuildSparks(Meteor m, double now, Vector3 cam, float far, float pixel) {
     Begin();
     for (int i = m.SparkList.Count - 1; i >= 0; i--) {
-      var k = m.SparkList[i];
-      double age = now - k.Born;
-      if (age > k.Life) { m.SparkList.RemoveAt(i); continue; }
-      float fade = (float)(age / k.Life);
-      float strength = k.Strength * (1f - fade) * (1f - fade) * (0.65f + 0.35f * Mathf.Sin(((float)now) * 55 + i * 1.3f));
-      Vector3 offset = k.Drift * (float)((1 - Math.Exp(-age * 3)) / 3);
+      var spark = m.SparkList[i];
+      double age = now - spark.Born;
+      if (age > spark.Life) { m.SparkList.RemoveAt(i); continue; }
+      float fade = (float)(age / spark.Life);
+      float strength = spark.Strength * (1f - fade) * (1f - fade) * (0.65f + 0.35f * Mathf.Sin(((float)now) * 55 + i * 1.3f));
+      Vector3 offset = spark.Drift * (float)((1 - Math.Exp(-age * 3)) / 3);
       float scale;
-      Vector3 position = Place(body.transform.TransformPoint(k.Position + offset), cam, far, out scale);
+      Vector3 position = Place(body.transform.TransformPoint(spark.Position + offset), cam, far, out scale);
       Vector3 n = position.normalized;
       Vector3 u = Vector3.Cross(n, Mathf.Abs(n.y) > 0.9f ? Vector3.forward : Vector3.up).normalized;
       Vector3 v = Vector3.Cross(u, n).normalized;
-      float half = k.Size * pixel * scale;
+      float half = spark.Size * pixel * scale;
       int start = vertices.Count;
       vertices.Add(position + (-u - v) * half); vertices.Add(position + (u - v) * half);
       vertices.Add(position + (u + v) * half); vertices.Add(position + (-u + v) * half);
-      var colour = ToColour(Color.Lerp(k.Colour, new Color(1f, 0.3f, 0.15f), fade), strength);
+      var colour = ToColour(Color.Lerp(spark.Colour, new Color(1f, 0.3f, 0.15f), fade), strength);
       for (int j = 0; j < 4; j++) colours.Add(colour);
       uvs.Add(new Vector2(0, 0)); uvs.Add(new Vector2(1, 0)); uvs.Add(new Vector2(1, 1)); uvs.Add(new Vector2(0, 1));
       indices.Add(start); indices.Add(start + 1); indices.Add(start + 2); indices.Add(start); indices.Add(start + 2); indices.Add(start + 3);
