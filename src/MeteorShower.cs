@@ -819,7 +819,7 @@ public sealed class MeteorShower : IDisposable {
       // A train is not a ray: the air along it drifts and writhes. The
       // displacement grows with age, plus a lateral shear that makes the
       // trail lag behind. Entirely cosmetic.
-      Vector3 drift = ((Vector3)body.transform.TransformDirection(m.Shear)) * ((u - 0.5f) * (float)Math.Max(0, age));
+      Vector3 drift = body.transform.TransformDirection(m.Shear) * ((u - 0.5f) * (float)Math.Max(0, age));
       float writhe = Mathf.Min(600f, (float)Math.Max(0, age - 0.5) * m.CoilRate);
       float phase = (float)(2 * Math.PI * (u * m.CoilK + m.Phase * 0.37f));
       Vector3 radial = Up(Vector3.Lerp(start, end, s));
