@@ -292,8 +292,7 @@ using Object = UnityEngine.Object;
             if (body == null || Planetarium.fetch == null) return false;
             var rotation = (Quaternion)Planetarium.Rotation;
             n = body.transform.up.normalized;
-            var projected = rotation * Vector3.right;
-            x = Vector3.ProjectOnPlane(projected, n);
+            x = Vector3.ProjectOnPlane(rotation * Vector3.right, n);
             if (x.sqrMagnitude < 1e-6f)
                 x = Vector3.ProjectOnPlane(rotation * Vector3.forward, n);
             x.Normalize();
@@ -444,7 +443,7 @@ using Object = UnityEngine.Object;
             if (u.Found)
             {
                 skyMap = u.M;
-                orientation = (object)u == (object)m
+                orientation = u == m
                     ? "turned like your skybox (Milky Way match " + u.Correlation.ToString("0.00") + ")"
                     : "your skybox is mirrored; closest unmirrored turn (match "
                       + u.Correlation.ToString("0.00") + ")";
