@@ -78,8 +78,8 @@ using Object = UnityEngine.Object;
                 var c = (Color32)new Color(0.84f, 0.93f, 0.78f, clamp * a);
                 for (int step = 0; step <= 48; step++)
                 {
-                    var a2 = step * 2 * Mathf.PI / 48f;
-                    var p = (Mathf.Cos(e) * (Mathf.Cos(a2) * f + Mathf.Sin(a2) * right)
+                    var azimuth = step * 2 * Mathf.PI / 48f;
+                    var p = (Mathf.Cos(e) * (Mathf.Cos(azimuth) * f + Mathf.Sin(azimuth) * right)
                              + Mathf.Sin(e) * up).normalized;
                     b.V.Add(eye + p * radius);
                     b.C.Add(c);
@@ -204,15 +204,15 @@ using Object = UnityEngine.Object;
                 {
                     for (int i = 0; i < stars.Length; i++)
                     {
-                        var e = stars[i];
-                        e.Intensity = Mathf.Pow(10, -0.4f * (e.Magnitude - 6));
-                        var keep = 0.15f + 0.85f * Mathf.Clamp01((3.5f - e.Magnitude) / 4.5f);
-                        var l = e.Colour.r * 0.2126f + e.Colour.g * 0.7152f + e.Colour.b * 0.0722f;
-                        var seen = Color.Lerp(new Color(l, l, l), e.Colour, keep);
+                        var star = stars[i];
+                        star.Intensity = Mathf.Pow(10, -0.4f * (star.Magnitude - 6));
+                        var keep = 0.15f + 0.85f * Mathf.Clamp01((3.5f - star.Magnitude) / 4.5f);
+                        var l = star.Colour.r * 0.2126f + star.Colour.g * 0.7152f + star.Colour.b * 0.0722f;
+                        var seen = Color.Lerp(new Color(l, l, l), star.Colour, keep);
                         var hi = Mathf.Max(seen.r, Mathf.Max(seen.g, seen.b));
                         if (hi > 0) seen = new Color(seen.r / hi, seen.g / hi, seen.b / hi);
-                        e.Seen = seen;
-                        stars[i] = e;
+                        star.Seen = seen;
+                        stars[i] = star;
                     }
                 }
 
@@ -437,23 +437,23 @@ using Object = UnityEngine.Object;
             var kD = ix.x * (iy.y * inn.z - iy.z * inn.y)
                    - iy.x * (ix.y * inn.z - ix.z * inn.y)
                    + inn.x * (ix.y * iy.z - ix.z * iy.y);
-            var m = SkyAlign.Align(found, foundValue, reference, w, h, 3000, 0);
-            var u = Math.Sign(m.Determinant) == Math.Sign(kD)
-                ? m : SkyAlign.Align(found, foundValue, reference, w, h, 3000, Math.Sign(kD));
-            if (u.Found)
+            var best = SkyAlign.Align(found, foundValue, reference, w, h, 3000, 0);
+            var unmirrored = Math.Sign(best.Determinant) == Math.Sign(kD)
+                ? best : SkyAlign.Align(found, foundValue, reference, w, h, 3000, Math.Sign(kD));
+            if (unmirrored.Found)
             {
-                skyMap = u.M;
-                orientation = u == m
-                    ? "turned like your skybox (Milky Way match " + u.Correlation.ToString("0.00") + ")"
+                skyMap = unmirrored.M;
+                orientation = unmirrored == best
+                    ? "turned like your skybox (Milky Way match " + unmirrored.Correlation.ToString("0.00") + ")"
                     : "your skybox is mirrored; closest unmirrored turn (match "
-                      + u.Correlation.ToString("0.00") + ")";
+                      + unmirrored.Correlation.ToString("0.00") + ")";
             }
             else orientation = "no real Milky Way found in your skybox (match "
-                               + m.Correlation.ToString("0.00") + "); pole over the home planet";
+                               + best.Correlation.ToString("0.00") + "); pole over the home planet";
             Debug.Log("[MunGlow.Sky] Skybox orientation: " + orientation
                       + "; samples " + found.Count.ToString() + ", best "
-                      + m.Correlation.ToString("0.000") + " det " + m.Determinant.ToString("0.0")
-                      + ", unmirrored " + u.Correlation.ToString("0.000")
+                      + best.Correlation.ToString("0.000") + " det " + best.Determinant.ToString("0.0")
+                      + ", unmirrored " + unmirrored.Correlation.ToString("0.000")
                       + ", home det " + kD.ToString("0.0"));
             found.Clear();
             foundValue.Clear();
@@ -723,17 +723,17 @@ using Object = UnityEngine.Object;
                 {
                     // Air mass: about sec z, bounded at the horizon
                     var elevation = Mathf.Max(0f, z);
-                    var cut = Mathf.Min(40f, 1f / (elevation + 0.025f * Mathf.Exp(-11 * elevation)));
-                    var twinkled = Mathf.Min(0.85f, twinkle * seeing * 0.16f * Mathf.Pow(cut, 0.85f));
+                    var airMass = Mathf.Min(40f, 1f / (elevation + 0.025f * Mathf.Exp(-11 * elevation)));
+                    var twinkled = Mathf.Min(0.85f, twinkle * seeing * 0.16f * Mathf.Pow(airMass, 0.85f));
                     var phase = Mathf.PerlinNoise(s.Seed, time * 7.3f) * 0.65f
                         + Mathf.PerlinNoise(s.Seed + 31.7f, time * 13.1f) * 0.35f;
                     intensity *= Mathf.Max(0, 1 + twinkled * (phase - 0.5f) * 3.2f);
-                    var depth1 = depth * Extinction * cut;
+                    var slantDepth = depth * Extinction * airMass;
                     // Low in the sky red and blue flicker apart.
-                    var winkRed = Mathf.Exp(-0.11f * depth1);
-                    var winkGreen = Mathf.Exp(-0.17f * depth1);
-                    var winkBlue = Mathf.Exp(-0.31f * depth1);
-                    var lineWink = Mathf.Clamp01((cut - 2.5f) / 8f) * twinkled;
+                    var winkRed = Mathf.Exp(-0.11f * slantDepth);
+                    var winkGreen = Mathf.Exp(-0.17f * slantDepth);
+                    var winkBlue = Mathf.Exp(-0.31f * slantDepth);
+                    var lineWink = Mathf.Clamp01((airMass - 2.5f) / 8f) * twinkled;
                     if (lineWink > 0)
                     {
                         winkRed *= 1 + lineWink * (Mathf.PerlinNoise(s.Seed + 71.3f, time * 9.7f) - 0.5f) * 2.4f;
