@@ -87,10 +87,10 @@ public sealed class MeteorShower : IDisposable {
     CelestialBody home = FlightGlobals.GetHomeBody();
     if (home == null || !home.atmosphere) home = b;
     double homeDepth = home.atmosphereDepth, bodyDepth = b.atmosphereDepth;
-    double p1 = FlightGlobals.getStaticPressure(homeDepth * 0.6, home), p2 = FlightGlobals.getStaticPressure(homeDepth * 0.76, home);
+    double lowPressure = FlightGlobals.getStaticPressure(homeDepth * 0.6, home), highPressure = FlightGlobals.getStaticPressure(homeDepth * 0.76, home);
     Func<double, double> pressure = h => FlightGlobals.getStaticPressure(h, b);
-    result.Low = MeteorMath.AltitudeForPressure(pressure, p1, bodyDepth);
-    result.High = MeteorMath.AltitudeForPressure(pressure, p2, bodyDepth);
+    result.Low = MeteorMath.AltitudeForPressure(pressure, lowPressure, bodyDepth);
+    result.High = MeteorMath.AltitudeForPressure(pressure, highPressure, bodyDepth);
     if (b == home || !(result.High > result.Low)) { result.Low = bodyDepth * 0.6; result.High = bodyDepth * 0.76; }
     result.Low = Math.Max(bodyDepth * 0.12, Math.Min(bodyDepth * 0.9, result.Low));
     result.High = Math.Max(result.Low + bodyDepth * 0.03, Math.Min(bodyDepth * 0.97, result.High));
@@ -143,7 +143,7 @@ public sealed class MeteorShower : IDisposable {
     if (!Initialise()) return Status;
     Use(body);
     Vector3 up = Up(camera.transform.position), forward = Flat(camera.transform.forward, up, camera.transform.up);
-    float cone = 0.017453292f * (40f + 25f * (float)random.NextDouble());
+    float cone = Mathf.Deg2Rad * (40f + 25f * (float)random.NextDouble());
     Vector3 side = Vector3.Cross(up, forward).normalized;
     Vector3 radiantWorld = (forward + side * (float)(random.NextDouble() - 0.5) * 0.8f).normalized;
     radiantWorld = (radiantWorld * Mathf.Cos(cone) + up * Mathf.Sin(cone)).normalized;
@@ -256,8 +256,8 @@ public sealed class MeteorShower : IDisposable {
   private bool SpawnInView(Camera camera, Vector3 radiant, bool bolide) {
     Vector3 observer = camera.transform.position, up = Up(observer);
     Vector3 forward = Flat(camera.transform.forward, up, camera.transform.up);
-    float az = 0.017453292f * (float)(random.NextDouble() * (bolide ? 90 : 140) - (bolide ? 45 : 70));
-    float el = 0.017453292f * (float)(14 + 56 * Math.Sqrt(random.NextDouble()));
+    float az = Mathf.Deg2Rad * (float)(random.NextDouble() * (bolide ? 90 : 140) - (bolide ? 45 : 70));
+    float el = Mathf.Deg2Rad * (float)(14 + 56 * Math.Sqrt(random.NextDouble()));
     return Spawn(observer, up, forward, az, el, radiant, bolide, false);
   }
 
@@ -269,10 +269,10 @@ public sealed class MeteorShower : IDisposable {
     // and just above the horizon.
     Vector3 side = Vector3.Cross(up, forward);
     Vector3 ahead = side.normalized * (random.NextDouble() < 0.5 ? 1 : -1);
-    float el = 0.017453292f * (float)(4 + random.NextDouble() * 6);
+    float el = Mathf.Deg2Rad * (float)(4 + random.NextDouble() * 6);
     ahead = ahead * 0.9f + forward * 0.3f;
     Vector3 radiant = (ahead.normalized * Mathf.Cos(el) + up * Mathf.Sin(el)).normalized;
-    for (int attempt = 0; attempt < 6; attempt++) if (Spawn(observer, up, forward, 0.017453292f * (float)(random.NextDouble() * 40 - 20), 0.017453292f * (float)(18 + random.NextDouble() * 22), radiant, false, true)) break;
+    for (int attempt = 0; attempt < 6; attempt++) if (Spawn(observer, up, forward, Mathf.Deg2Rad * (float)(random.NextDouble() * 40 - 20), Mathf.Deg2Rad * (float)(18 + random.NextDouble() * 22), radiant, false, true)) break;
   }
 
   // Test mode: one bolide that breaks apart.
@@ -317,12 +317,12 @@ public sealed class MeteorShower : IDisposable {
     bool grazing = !bolide && !m.Grazer && random.NextDouble() < 0.25;
     if (grazing) length *= 0.35 + random.NextDouble() * 0.35;
     else if (!m.Grazer && ndotr < 0.5 && random.NextDouble() < (bolide ? 0.35 : 0.15)) length = Math.Min(450000, length * (1.8 + random.NextDouble() * 1.7));
-    float startFraction = (float)(length * (0.5 + random.NextDouble() * 0.25));
+    float startDistance = (float)(length * (0.5 + random.NextDouble() * 0.25));
     // Stop the descending part before it reaches deep into the lower air.
     double rangeToEntry = ((Vector3d)col - body.position).magnitude - radius, cap = Math.Max(1000, (rangeToEntry - world.Low * 0.35) / Math.Max(0.05, ndotr));
-    if (length - startFraction > cap) length = startFraction + cap;
-    m.Start = body.transform.InverseTransformPoint(col + radiant * startFraction);
-    m.End = body.transform.InverseTransformPoint(col - radiant * (float)(length - startFraction));
+    if (length - startDistance > cap) length = startDistance + cap;
+    m.Start = body.transform.InverseTransformPoint(col + radiant * startDistance);
+    m.End = body.transform.InverseTransformPoint(col - radiant * (float)(length - startDistance));
     m.Speed = (m.Grazer ? 13 + random.NextDouble() * 9 : bolide ? 15 + random.NextDouble() * 50 : grazing ? 58 + random.NextDouble() * 14 : 18 + random.NextDouble() * 52) * world.SpeedScale;
     m.Magnitude = (m.Grazer ? -1 - random.NextDouble() * 2.5 : bolide ? -5.5 - random.NextDouble() * 3.5 : MeteorMath.SampleMagnitude(random.NextDouble(), -3.5, 5, 2.5)) + world.MagnitudeShift;
     m.Duration = MeteorMath.Duration(length, m.Speed) * (bolide ? 1.5 : 1) / 1.2;
@@ -354,8 +354,8 @@ public sealed class MeteorShower : IDisposable {
     m.Duration = MeteorMath.Duration(length, m.Speed);
     Finish(m);
     if (breakup) {
-      double hue = random.NextDouble();
-      m.Head = hue < 0.25 ? new Color(1f, 0.97f, 0.9f) : hue < 0.65 ? new Color(1f, 0.86f, 0.6f) : new Color(1f, 0.7f, 0.4f);
+      double roll = random.NextDouble();
+      m.Head = roll < 0.25 ? new Color(1f, 0.97f, 0.9f) : roll < 0.65 ? new Color(1f, 0.86f, 0.6f) : new Color(1f, 0.7f, 0.4f);
       m.Glow = new Color(1f, 0.62f + 0.2f * (float)random.NextDouble(), 0.3f);
       m.Tail = new Color(1f, 0.38f, 0.2f);
       m.TerminalBurst = random.NextDouble() < 0.35;
@@ -386,8 +386,8 @@ public sealed class MeteorShower : IDisposable {
     m.Glow = Rgb(mid);
     if (composition == 0) m.Glow = Color.Lerp(m.Glow, Rgb(trail), 0.25f + (float)random.NextDouble() * 0.25f);
     m.Tail = Color.Lerp(m.Glow, Rgb(trail), 0.65f + (float)random.NextDouble() * 0.35f);
-    double perSecond = m.Speed > 50 ? 0.05 : 0.2;
-    bool train = !m.Fragment && m.Magnitude < 0.5 && random.NextDouble() < perSecond * Math.Min(1, (0.5 - m.Magnitude) / 3);
+    double trainChance = m.Speed > 50 ? 0.05 : 0.2;
+    bool train = !m.Fragment && m.Magnitude < 0.5 && random.NextDouble() < trainChance * Math.Min(1, (0.5 - m.Magnitude) / 3);
     if (m.Bolide) train = random.NextDouble() < 0.7;
     m.TrainLife = train ? 3 + random.NextDouble() * (m.Bolide ? 9 : 4) : 0;
     double[] tc = oxygen
@@ -525,8 +525,8 @@ public sealed class MeteorShower : IDisposable {
     CelestialBody sun = Planetarium.fetch != null ? Planetarium.fetch.Sun : null;
     if (sun == null) return;
     Vector3 toSun = ((Vector3)(sun.position - (Vector3d)observer)).normalized;
-    double day = MeteorMath.Darkness(Math.Asin(Mathf.Clamp(Vector3.Dot(toSun, up), -1, 1)));
-    if (day <= 0) { NightStatus = ""; return; }
+    double darkness = MeteorMath.Darkness(Math.Asin(Mathf.Clamp(Vector3.Dot(toSun, up), -1, 1)));
+    if (darkness <= 0) { NightStatus = ""; return; }
     double time = Planetarium.GetUniversalTime();
     double length = Math.Max(60, body.solarDayLength);
     long index = (long)Math.Floor(time / length);
@@ -542,7 +542,7 @@ public sealed class MeteorShower : IDisposable {
       radiant = ((Vector3)(Planetarium.Rotation * unit)).normalized;
       altitude = Math.Asin(Mathf.Clamp(Vector3.Dot(radiant, up), -1, 1));
     }
-    double rate = MeteorMath.HourlyRate(night, local, altitude, day, 6) * world.RateScale, meteoric = rate > 0 ? Math.Max(0, rate - 6 * day * world.RateScale) / rate : 0;
+    double rate = MeteorMath.HourlyRate(night, local, altitude, darkness, 6) * world.RateScale, meteoric = rate > 0 ? Math.Max(0, rate - 6 * darkness * world.RateScale) / rate : 0;
     if (Time.frameCount % 30 == 0 || NightStatus.Length == 0)
       NightStatus = (body == FlightGlobals.GetHomeBody() ? "" : body.bodyName + ": ") + (night.Storm ? "meteor storm tonight" : night.Shower ? "meteor shower tonight (ZHR " + Math.Round(night.Zhr) + ")" : "sporadic meteors");
     if (random.NextDouble() < rate / 3600.0 * dt) SpawnAnywhere(observer, random.NextDouble() < meteoric ? radiant : RandomRadiant(up));
@@ -571,7 +571,7 @@ public sealed class MeteorShower : IDisposable {
 
     Vector3 cam = camera.transform.position;
     float far = camera.farClipPlane * 0.45f;
-    float pixel = 0.017453292f * camera.fieldOfView / Mathf.Max(1, camera.pixelHeight);
+    float pixel = Mathf.Deg2Rad * camera.fieldOfView / Mathf.Max(1, camera.pixelHeight);
     double ambient = Math.Max(0, Math.Min(1, FlightGlobals.getStaticPressure(FlightGlobals.getAltitudeAtPos((Vector3d)cam, body), body) / Math.Max(1e-6, body.atmospherePressureSeaLevel)));
     Vector3 camUp = Up(cam);
     var matrix = Matrix4x4.TRS(cam, Quaternion.identity, Vector3.one);
@@ -595,13 +595,13 @@ public sealed class MeteorShower : IDisposable {
       } else if (m.Bolide && !m.Fragmented && s > 0.5 && s < 0.8) { m.Fragmented = true; for (int i = 2 + random.Next(4); i-- > 0; ) SpawnFragment(m, now, false); }
       Vector3 start = body.transform.TransformPoint(m.Start), end = body.transform.TransformPoint(m.End);
       Vector3 along = (end - start).normalized;
-      float f2 = Mathf.Clamp01((float)s);
-      Vector3 head = Vector3.Lerp(start, end, f2);
+      float progress = Mathf.Clamp01((float)s);
+      Vector3 head = Vector3.Lerp(start, end, progress);
       float distance = (head - cam).magnitude;
       Vector3 toMeteor = (head - cam) / Mathf.Max(1, distance);
       float elevation = Mathf.Asin(Mathf.Clamp(Vector3.Dot(toMeteor, camUp), -1, 1));
-      double zenith = MeteorMath.AirMass(elevation);
-      Color air = new Color((float)MeteorMath.Transmission(world.Tau[0], zenith, ambient), (float)MeteorMath.Transmission(world.Tau[1], zenith, ambient), (float)MeteorMath.Transmission(world.Tau[2], zenith, ambient));
+      double airMass = MeteorMath.AirMass(elevation);
+      Color air = new Color((float)MeteorMath.Transmission(world.Tau[0], airMass, ambient), (float)MeteorMath.Transmission(world.Tau[1], airMass, ambient), (float)MeteorMath.Transmission(world.Tau[2], airMass, ambient));
       float cloudPass = clouds == null ? 1 : clouds.Transmission(cam, toMeteor, distance, FogCeiling);
       if (elevation < -0.02f) cloudPass = 0; // below the horizon
       Color light = new Color(air.r * cloudPass, air.g * cloudPass, air.b * cloudPass, 1);
@@ -611,26 +611,26 @@ public sealed class MeteorShower : IDisposable {
       float scintillation = 1 + 0.14f * Mathf.Sin((float)now * 43 + m.Phase) * Mathf.Sin((float)now * 11.7f + m.Phase * 1.7f);
       float wakeFactor = m.Bolide ? 4f : 2.2f;
       float tailFrom = Mathf.Clamp01((float)(s - wakeTail * 5 / m.Duration));
-      if (tailFrom < f2) {
-        Streak(m, m.Wake, start, end, along, tailFrom, f2, now, wakeTail, wakeFactor, cam, far, coreHalf * (m.Bolide ? 4.5f : 3.4f), false);
+      if (tailFrom < progress) {
+        Streak(m, m.Wake, start, end, along, tailFrom, progress, now, wakeTail, wakeFactor, cam, far, coreHalf * (m.Bolide ? 4.5f : 3.4f), false);
         currentSeed = m.Phase;
         Draw(m.Wake, streakMaterial, matrix, camera, light, Mathf.Min(3f, brightness * wakeFactor * 0.38f));
         if (bloomMaterial != null && brightness * wakeFactor > 0.25f && (!m.Fragment || m.Sparks != null)) {
           if (m.Bloom == null) m.Bloom = Take();
-          Streak(m, m.Bloom, start, end, along, tailFrom, f2, now, wakeTail * 0.8, wakeFactor, cam, far, coreHalf * (m.Bolide ? 18 : 12), false);
+          Streak(m, m.Bloom, start, end, along, tailFrom, progress, now, wakeTail * 0.8, wakeFactor, cam, far, coreHalf * (m.Bolide ? 18 : 12), false);
           Draw(m.Bloom, bloomMaterial, matrix, camera, light, Mathf.Min(1.2f, brightness * wakeFactor * 0.05f));
         }
         float coreFrom = Mathf.Clamp01((float)(s - wakeTail * 2 / m.Duration));
-        Streak(m, m.Core, start, end, along, coreFrom, f2, now, wakeTail * 0.35, wakeFactor, cam, far, coreHalf, true);
+        Streak(m, m.Core, start, end, along, coreFrom, progress, now, wakeTail * 0.35, wakeFactor, cam, far, coreHalf, true);
         Draw(m.Core, streakMaterial, matrix, camera, light, Mathf.Min(8f, brightness * wakeFactor * scintillation));
         if (CloudGlow && m.CloudBand != null && clouds != null && clouds.Ready) {
-          if (flux > 0.25 && CloudBand(m, clouds, start, end, along, tailFrom, f2, now, wakeTail, wakeFactor, cam, far))
+          if (flux > 0.25 && CloudBand(m, clouds, start, end, along, tailFrom, progress, now, wakeTail, wakeFactor, cam, far))
             Draw(m.CloudBand, softMaterial, matrix, camera, new Color(air.r, air.g, air.b), Mathf.Min(0.25f + 0.2f * m.Covered, brightness * wakeFactor * (m.Bolide ? 0.018f : 0.011f) * (1 + 1.6f * m.Covered)));
         }
       }
       if (s < 1) {
         float fade = Profile(m, s) / wakeFactor;
-        Head(m.Point, start, end, along, f2, cam, far, coreHalf * (m.Bolide ? 3.2f : 2.4f),
+        Head(m.Point, start, end, along, progress, cam, far, coreHalf * (m.Bolide ? 3.2f : 2.4f),
             coreHalf * (m.Bolide ? 7 : 5), Color.Lerp(Color.white, m.Head, 0.5f), fade);
         Draw(m.Point, pointMaterial, matrix, camera, light, Mathf.Min(10f, brightness * wakeFactor * 1.5f * scintillation));
         if (glintMaterial != null && (m.Bolide || m.Magnitude < -1.5) && brightness * wakeFactor * fade > 0.4f) {
@@ -638,9 +638,9 @@ public sealed class MeteorShower : IDisposable {
           PlasmaHead(m, head, along, cam, far, coreHalf * (m.Bolide ? 2.4f : 1.8f), now);
           Draw(m.Plasma, softMaterial, matrix, camera, light, Mathf.Min(4f, brightness * wakeFactor * fade * 0.35f * scintillation));
         }
-        if (m.Sparks != null) EmitSparks(m, f2, now);
+        if (m.Sparks != null) EmitSparks(m, progress, now);
         if (m.Bolide) {
-          Quad(m.Halo, head, cam, far, 0.017453292f * (0.25f + 0.2f * fade), 0.6f);
+          Quad(m.Halo, head, cam, far, Mathf.Deg2Rad * (0.25f + 0.2f * fade), 0.6f);
           Draw(m.Halo, softMaterial, matrix, camera, Multiply(Color.Lerp(Color.white, m.Glow, 0.5f), light), brightness * wakeFactor * fade * 0.05f);
           if (glintMaterial != null && fade > 0.6f) Draw(m.Halo, glintMaterial, matrix, camera, Multiply(Color.Lerp(Color.white, m.Head, 0.3f), light), Mathf.Min(1.5f, brightness * wakeFactor * (fade - 0.6f) * 0.03f));
           float strength = Mathf.Clamp((float)(flux * Profile(m, s) / wakeFactor - 300) * 6e-5f * Brightness, 0, 0.05f) * Mathf.Max(0.3f, cloudPass);
@@ -735,7 +735,7 @@ public sealed class MeteorShower : IDisposable {
       float e = 1f - Mathf.Min(f, 1);
       Color hue = e < 0.2f ? Color.Lerp(m.Head, m.Glow, e / 0.2f) : Color.Lerp(m.Glow, m.Tail, (e - 0.2f) / 0.8f);
       float e2 = Mathf.Clamp01((f - 0.6f) / 0.5f);
-      float halfWidth = 0.017453292f * (1.6f + 1.6f * e2 * e2 * (3 - 2 * e2)) * reach;
+      float halfWidth = Mathf.Deg2Rad * (1.6f + 1.6f * e2 * e2 * (3 - 2 * e2)) * reach;
       for (int j = 0; j <= cross; j++) {
         float off = j / (float)cross * 2 - 1;
         Vector3 dir = (toTrail + across * Mathf.Tan(halfWidth * off)).normalized;
@@ -819,7 +819,7 @@ public sealed class MeteorShower : IDisposable {
       // A train is not a ray: the air along it drifts and writhes. The
       // displacement grows with age, plus a lateral shear that makes the
       // trail lag behind. Entirely cosmetic.
-      Vector3 drift = ((Vector3)body.transform.TransformDirection(m.Shear)) * ((u - 0.5f) * (float)Math.Max(0, age));
+      Vector3 drift = body.transform.TransformDirection(m.Shear) * ((u - 0.5f) * (float)Math.Max(0, age));
       float writhe = Mathf.Min(600f, (float)Math.Max(0, age - 0.5) * m.CoilRate);
       float phase = (float)(2 * Math.PI * (u * m.CoilK + m.Phase * 0.37f));
       Vector3 radial = Up(Vector3.Lerp(start, end, s));
@@ -851,22 +851,22 @@ public sealed class MeteorShower : IDisposable {
   private void BuildSparks(Meteor m, double now, Vector3 cam, float far, float pixel) {
     Begin();
     for (int i = m.SparkList.Count - 1; i >= 0; i--) {
-      var k = m.SparkList[i];
-      double age = now - k.Born;
-      if (age > k.Life) { m.SparkList.RemoveAt(i); continue; }
-      float fade = (float)(age / k.Life);
-      float strength = k.Strength * (1f - fade) * (1f - fade) * (0.65f + 0.35f * Mathf.Sin(((float)now) * 55 + i * 1.3f));
-      Vector3 offset = k.Drift * (float)((1 - Math.Exp(-age * 3)) / 3);
+      var spark = m.SparkList[i];
+      double age = now - spark.Born;
+      if (age > spark.Life) { m.SparkList.RemoveAt(i); continue; }
+      float fade = (float)(age / spark.Life);
+      float strength = spark.Strength * (1f - fade) * (1f - fade) * (0.65f + 0.35f * Mathf.Sin(((float)now) * 55 + i * 1.3f));
+      Vector3 offset = spark.Drift * (float)((1 - Math.Exp(-age * 3)) / 3);
       float scale;
-      Vector3 position = Place(body.transform.TransformPoint(k.Position + offset), cam, far, out scale);
+      Vector3 position = Place(body.transform.TransformPoint(spark.Position + offset), cam, far, out scale);
       Vector3 n = position.normalized;
       Vector3 u = Vector3.Cross(n, Mathf.Abs(n.y) > 0.9f ? Vector3.forward : Vector3.up).normalized;
       Vector3 v = Vector3.Cross(u, n).normalized;
-      float half = k.Size * pixel * scale;
+      float half = spark.Size * pixel * scale;
       int start = vertices.Count;
       vertices.Add(position + (-u - v) * half); vertices.Add(position + (u - v) * half);
       vertices.Add(position + (u + v) * half); vertices.Add(position + (-u + v) * half);
-      var colour = ToColour(Color.Lerp(k.Colour, new Color(1f, 0.3f, 0.15f), fade), strength);
+      var colour = ToColour(Color.Lerp(spark.Colour, new Color(1f, 0.3f, 0.15f), fade), strength);
       for (int j = 0; j < 4; j++) colours.Add(colour);
       uvs.Add(new Vector2(0, 0)); uvs.Add(new Vector2(1, 0)); uvs.Add(new Vector2(1, 1)); uvs.Add(new Vector2(0, 1));
       indices.Add(start); indices.Add(start + 1); indices.Add(start + 2); indices.Add(start); indices.Add(start + 2); indices.Add(start + 3);
