@@ -71,14 +71,14 @@ public static class SolarEclipseMath {
         if (d + rs <= rm)
             return 1.0;
         double u = GlowPhysics.Clamp(limbDarkening, 0.0, 1.0);
-        double peak = rs * rs * ((1.0 - u) * 0.5 + u / 3.0);
+        double totalFlux = rs * rs * ((1.0 - u) * 0.5 + u / 3.0);
         double lower = Math.Max(0.0, d - rm);
         double upper = Math.Min(rs, d + rm);
         double flux = 0.0;
         // Central part of the sun disc lying wholly inside the moon.
         if (rm > d) {
             double split = Math.Min(rs, rm - d);
-            flux += RingFlux(split, rs, u);
+            flux += CentralDiscFlux(split, rs, u);
             lower = Math.Max(lower, split);
         }
         // Rings partly covered by the moon, integrated numerically.
@@ -88,24 +88,24 @@ public static class SolarEclipseMath {
             for (int i = 0; i < bins; i++) {
                 double r = lower + (i + 0.5) * step;
                 double x = r / rs;
-                double ring = Math.Sqrt(Math.Max(0.0, 1.0 - x * x));
+                double mu = Math.Sqrt(Math.Max(0.0, 1.0 - x * x));
                 double arc = Math.Acos(GlowPhysics.Clamp((r * r + d * d - rm * rm) / (2.0 * r * d), -1.0, 1.0)) / Math.PI;
-                flux += (1.0 - u * (1.0 - ring)) * r * arc * step;
+                flux += (1.0 - u * (1.0 - mu)) * r * arc * step;
             }
         }
-        if (!(peak > 0.0))
+        if (!(totalFlux > 0.0))
             return 0.0;
-        return GlowPhysics.Clamp(flux / peak, 0.0, 1.0);
+        return GlowPhysics.Clamp(flux / totalFlux, 0.0, 1.0);
     }
 
     // Limb-darkened flux of the central sun disc of radius r, in closed form.
-    static double RingFlux(double r, double rs, double u)
+    static double CentralDiscFlux(double r, double rs, double u)
     {
         if (r <= 0.0)
             return 0.0;
         double x = Math.Min(1.0, r / rs);
-        double ring = Math.Sqrt(Math.Max(0.0, 1.0 - x * x));
-        return (1.0 - u) * r * r * 0.5 + u * rs * rs * (1.0 - ring * ring * ring) / 3.0;
+        double mu = Math.Sqrt(Math.Max(0.0, 1.0 - x * x));
+        return (1.0 - u) * r * r * 0.5 + u * rs * rs * (1.0 - mu * mu * mu) / 3.0;
     }
 
     /// <summary>
