@@ -140,8 +140,7 @@ public static class SolarEclipseMath {
             return (float)stock;
         double deepStart = GlowPhysics.Smooth(0.77, 0.995, GlowPhysics.Clamp(obscuration / maxFraction, 0.0, 1.0));
         double thickness = GlowPhysics.Smooth(0.35, 0.70, maxFraction);
-        double thickGeometry = Math.Max(stock, 0.36 * deepStart * thickness);
-        return (float)thickGeometry;
+        return (float)Math.Max(stock, 0.36 * deepStart * thickness);
     }
 
     /// <summary>
