@@ -655,7 +655,7 @@ public sealed class CinematicLightEffects : IDisposable
     /// The result is independent of the EclipseCeiling output cap.</summary>
     public double CloudFluxObscuration(double height)
     {
-        if (EclipsePreviewEnabled) return SolarEclipseMath.FluxObscuration(renderedEclipse.sunAngularRadius, renderedEclipse.moonAngularRadius, renderedEclipse.separation, 0.60);
+        if (EclipsePreviewEnabled) return SolarEclipseMath.FluxObscuration(renderedEclipse.sunAngularRadius, renderedEclipse.moonAngularRadius, renderedEclipse.separation, SolarEclipseMath.PhotosphereLimbDarkening);
         if (host == null || camera == null || EclipseStar == null || EclipseOccluder == null) return 0.0;
         Vector3d cameraPosition = camera.transform.position;
         Vector3d obPos = host.position + (cameraPosition - host.position).normalized
@@ -668,7 +668,7 @@ public sealed class CinematicLightEffects : IDisposable
         SolarEclipseMath.DiscEclipse e = SolarEclipseMath.Evaluate(d, starR, bodyD, EclipseOccluder.Radius,
             System.Math.Atan2(Vector3d.Cross(toStar / d, toBody / bodyD).magnitude, Vector3d.Dot(toStar / d, toBody / bodyD)));
         if (e.obscuration <= 0f) return 0.0;
-        return SolarEclipseMath.FluxObscuration(e.sunAngularRadius, e.moonAngularRadius, e.separation, 0.60);
+        return SolarEclipseMath.FluxObscuration(e.sunAngularRadius, e.moonAngularRadius, e.separation, SolarEclipseMath.PhotosphereLimbDarkening);
     }
 
     public double CloudObscuration(double height)
