@@ -480,8 +480,8 @@ public sealed class CinematicLightEffects : IDisposable
                 effectCommands.Blit(BuiltinRenderTextureType.CameraTarget, eclipseTemporary);
                 effectCommands.Blit(eclipseTemporary, BuiltinRenderTextureType.CameraTarget, eclipseMaterial, 0);
                 effectCommands.ReleaseTemporaryRT(eclipseTemporary);
-                string occultorKind = bestEclipse.totality ? "total" : bestEclipse.annular ? "annular" : "partial";
-                if (writeReport) EclipseStatus = (EclipsePreviewEnabled ? "PREVIEW " : "eclipse ") + occultorKind
+                string eclipsePhase = bestEclipse.totality ? "total" : bestEclipse.annular ? "annular" : "partial";
+                if (writeReport) EclipseStatus = (EclipsePreviewEnabled ? "PREVIEW " : "eclipse ") + eclipsePhase
                     + " via " + bestBody.name + "; obscuration=" + bestEclipse.obscuration.ToString("0.000")
                     + "; max=" + EclipseMaximumCoverage.ToString("0.000") + "; dusk=" + EclipseVisualDusk.ToString("0.000")
                     + "; geometry=" + EclipseGeometryReport
@@ -492,7 +492,7 @@ public sealed class CinematicLightEffects : IDisposable
                 if (cloudTime) { cloudOpticalSummary = columns.OpticalSummary(); nextCloudLightLog = Time.unscaledTime + 5f; }
                 if (writeReport || cloudTime)
                 {
-                    CloudLightStatus = "NativeCloudMaterialLighting; shaderFeature=" + eclipseMaterial.GetFloat("_MGCloudLightRevision").ToString() + "; mask=" + (nativeMask ? "active" : "inactive") + "; detail=" + CloudDetailLight.ToString("0.00") + "; bands=" + CloudShaftLight.ToString("0.00") + "; sourceGlow=" + CloudSourceGlow.ToString("0.00") + "; atmosphere=" + SolarEclipseMath.AtmosphereFade(altitude, host.atmosphere ? host.atmosphereDepth : 0.0).ToString("0.000") + "; coverage=" + bestEclipse.obscuration.ToString("0.000") + "; dusk=" + EclipseVisualDusk.ToString("0.000") + "; phase=" + occultorKind + "; path=" + (keepNative ? "native EVE (screen cloud overlays OFF)" : "residual/experimental") + "; " + cloudOpticalSummary + "; " + screenClouds.Status + "; occultorType=" + EclipseOccultorType.ToString() + "; occultorStyle=" + EclipseOccultorStyleWeight.ToString("0.000") + "; realism=" + Realism.Status + "; " + RealismCloudBridge.Status;
+                    CloudLightStatus = "NativeCloudMaterialLighting; shaderFeature=" + eclipseMaterial.GetFloat("_MGCloudLightRevision").ToString() + "; mask=" + (nativeMask ? "active" : "inactive") + "; detail=" + CloudDetailLight.ToString("0.00") + "; bands=" + CloudShaftLight.ToString("0.00") + "; sourceGlow=" + CloudSourceGlow.ToString("0.00") + "; atmosphere=" + SolarEclipseMath.AtmosphereFade(altitude, host.atmosphere ? host.atmosphereDepth : 0.0).ToString("0.000") + "; coverage=" + bestEclipse.obscuration.ToString("0.000") + "; dusk=" + EclipseVisualDusk.ToString("0.000") + "; phase=" + eclipsePhase + "; path=" + (keepNative ? "native EVE (screen cloud overlays OFF)" : "residual/experimental") + "; " + cloudOpticalSummary + "; " + screenClouds.Status + "; occultorType=" + EclipseOccultorType.ToString() + "; occultorStyle=" + EclipseOccultorStyleWeight.ToString("0.000") + "; realism=" + Realism.Status + "; " + RealismCloudBridge.Status;
                     CloudLightStatus += (AtmosphereShaderAvailable ? "; atmosphereShader=body-specific" : "; atmosphereShader=legacy bundle: pending Unity build") + "; corona=existing";
                 }
                 if (cloudTime)
@@ -501,7 +501,7 @@ public sealed class CinematicLightEffects : IDisposable
                     float diagnosticMaskPower = eclipseMaterial.HasProperty("_MGCoronaCloudMaskPower") ? eclipseMaterial.GetFloat("_MGCoronaCloudMaskPower") : 2.15f;
                     Debug.Log(string.Format(System.Globalization.CultureInfo.InvariantCulture,
                         "[MunGlow.Corona] mode={0}; phase={1}; coverage={2:0.000000}; gain={3:0.###}; strength={4:0.###}; hdrCeiling={5:0.###}; stellarWeight={6:0.######}; cloudAttenuation={7}; probeSeconds={8:0.0}; cloudDisplayPower={9:0.00}; {10}",
-                        EclipsePreviewEnabled ? "simulation" : "real", occultorKind, bestEclipse.obscuration,
+                        EclipsePreviewEnabled ? "simulation" : "real", eclipsePhase, bestEclipse.obscuration,
                         eclipseMaterial.GetFloat("_MGEclipseCoronaStrength"), eclipseMaterial.GetFloat("_MGEclipseStrength"),
                         eclipseMaterial.GetFloat("_MGEclipseCeiling"), eclipseMaterial.GetFloat("_MGEclipseStellarWeight"),
                         eclipseMaterial.GetFloat("_MGEclipseCloudAttenuation"), CoronaMaskProbeRemaining, diagnosticMaskPower,
