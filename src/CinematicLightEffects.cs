@@ -401,12 +401,12 @@ public sealed class CinematicLightEffects : IDisposable
                     float moonRadians = (float)bestEclipse.moonAngularRadius;
                     float sunRadians = (float)bestEclipse.sunAngularRadius;
                     float separationRadians = (float)bestEclipse.separation;
-                    float moonPlanet = moonRadians / texelRadians;
-                    float sunPlanet = sunRadians / texelRadians;
-                    float separationPlanet = separationRadians / texelRadians;
-                    float planetRadius = Mathf.Max(moonPlanet + 4.0f, sunPlanet + separationPlanet + 4.0f)
-                        + Mathf.Max(1.0f, moonPlanet * 0.04f);
-                    moonScreen = new Vector4(offscreenPoint.x, offscreenPoint.y, moonPlanet, planetRadius);
+                    float moonPixels = moonRadians / texelRadians;
+                    float sunPixels = sunRadians / texelRadians;
+                    float separationPixels = separationRadians / texelRadians;
+                    float boundPixels = Mathf.Max(moonPixels + 4.0f, sunPixels + separationPixels + 4.0f)
+                        + Mathf.Max(1.0f, moonPixels * 0.04f);
+                    moonScreen = new Vector4(offscreenPoint.x, offscreenPoint.y, moonPixels, boundPixels);
                 }
                 eclipseMaterial.SetVector("_MGEclipseMoonScreen", moonScreen);
                 eclipseMaterial.SetVector("_MGEclipseSunDir", sunRelative.normalized);
