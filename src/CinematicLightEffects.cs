@@ -580,19 +580,19 @@ public sealed class CinematicLightEffects : IDisposable
         if (body == null || star == null) return false;
         Vector3d observer = observerWorld;
         Vector3d fromCenter = observer - body.position;
-        double altitude = fromCenter.magnitude;
+        double centerDistance = fromCenter.magnitude;
         double planetRadius = System.Math.Max(1.0, body.Radius);
-        if (altitude <= 0.0) return false;
+        if (centerDistance <= 0.0) return false;
 
         Vector3d toSun = star.position - observer;
         double distanceToSun = toSun.magnitude;
         if (distanceToSun <= 0.0) return false;
 
-        Vector3 observerToCenter = (Vector3)fromCenter.normalized;
+        Vector3 centerToObserver = (Vector3)fromCenter.normalized;
         Vector3 observerToSun = (Vector3)toSun.normalized;
-        float cosAngleToSun = Vector3.Dot(observerToCenter, observerToSun);
+        float cosAngleToSun = Vector3.Dot(centerToObserver, observerToSun);
         double horizonCos = -System.Math.Sqrt(System.Math.Max(0.0,
-            1.0 - System.Math.Pow(System.Math.Min(1.0, planetRadius / altitude), 2.0)));
+            1.0 - System.Math.Pow(System.Math.Min(1.0, planetRadius / centerDistance), 2.0)));
         double sunRadius = SolarEclipseMath.EffectiveStarRadius(star.name, star.Radius, body.name, body.Radius, distanceToSun);
         float sunAngularRadius = (float)System.Math.Asin(System.Math.Min(1.0 - 1e-6, sunRadius / distanceToSun));
         return cosAngleToSun > horizonCos - sunAngularRadius;
