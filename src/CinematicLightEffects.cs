@@ -372,7 +372,7 @@ public sealed class CinematicLightEffects : IDisposable
                 EnsureEclipseMaterial();
                 SetCameraRays(eclipseMaterial, view);
                 columns.Bind(eclipseMaterial, view); screenClouds.Bind(eclipseMaterial, renderer, view, columns.Ready);
-                Vector3 observer = (Vector3)(Vector3d)view.transform.position;
+                Vector3 observer = view.transform.position;
                 Vector3 sunRelative = (Vector3)(bestStar.position - (Vector3d)observer);
                 Vector3 bodyRelative = (Vector3)(bestBody.position - (Vector3d)observer);
                 if (EclipsePreviewEnabled && bestStar != null && bestBody != null)
@@ -381,7 +381,7 @@ public sealed class CinematicLightEffects : IDisposable
                     Vector3 reference = Vector3.Cross(towardSun, view.transform.up);
                     if (reference.sqrMagnitude < 1.0e-8f) reference = Vector3.Cross(towardSun, view.transform.right);
                     reference.Normalize();
-                    bodyRelative = towardSun * Mathf.Cos((float)bestEclipse.separation) + reference * Mathf.Sin((float)bestEclipse.separation);
+                    bodyRelative = towardSun * Mathf.Cos(bestEclipse.separation) + reference * Mathf.Sin(bestEclipse.separation);
                 }
                 Vector3 up = view.transform.up;
                 if (host != null)
@@ -398,9 +398,9 @@ public sealed class CinematicLightEffects : IDisposable
                 Vector3 offscreenPoint = view.WorldToViewportPoint(offscreenSample);
                 if (offscreenPoint.z > 0.0001f && texelRadians > 0.0000001f)
                 {
-                    float moonRadians = (float)bestEclipse.moonAngularRadius;
-                    float sunRadians = (float)bestEclipse.sunAngularRadius;
-                    float separationRadians = (float)bestEclipse.separation;
+                    float moonRadians = bestEclipse.moonAngularRadius;
+                    float sunRadians = bestEclipse.sunAngularRadius;
+                    float separationRadians = bestEclipse.separation;
                     float moonPixels = moonRadians / texelRadians;
                     float sunPixels = sunRadians / texelRadians;
                     float separationPixels = separationRadians / texelRadians;
@@ -412,9 +412,9 @@ public sealed class CinematicLightEffects : IDisposable
                 eclipseMaterial.SetVector("_MGEclipseSunDir", sunRelative.normalized);
                 eclipseMaterial.SetVector("_MGEclipseMoonDir", bodyRelative.normalized);
                 eclipseMaterial.SetVector("_MGEclipseUp", up.normalized);
-                eclipseMaterial.SetFloat("_MGEclipseSunRadius", (float)bestEclipse.sunAngularRadius);
-                eclipseMaterial.SetFloat("_MGEclipseMoonRadius", (float)bestEclipse.moonAngularRadius);
-                eclipseMaterial.SetFloat("_MGEclipseSeparation", (float)bestEclipse.separation);
+                eclipseMaterial.SetFloat("_MGEclipseSunRadius", bestEclipse.sunAngularRadius);
+                eclipseMaterial.SetFloat("_MGEclipseMoonRadius", bestEclipse.moonAngularRadius);
+                eclipseMaterial.SetFloat("_MGEclipseSeparation", bestEclipse.separation);
                 eclipseMaterial.SetFloat("_MGEclipseObscuration", bestEclipse.obscuration);
                 eclipseMaterial.SetFloat("_MGEclipseStrength", EclipseStrength);
                 eclipseMaterial.SetFloat("_MGEclipseCoronaStrength", EclipseCoronaStrength);
