@@ -527,9 +527,9 @@ public sealed class CinematicLightEffects : IDisposable
                     Material material = Aureole(active++);
                     columns.Bind(material, view);
                     SetCameraRays(material, view);
-                    material.SetVector("_MGPlanetCentre", (Vector4)rayCentre);
+                    material.SetVector("_MGPlanetCentre", rayCentre);
                     material.SetVector("_MGRadii", new Vector4((float)host.Radius, (float)(host.Radius + host.atmosphereDepth), 0, 0));
-                    material.SetVector("_MGSourceDirection", (Vector4)sample.Direction);
+                    material.SetVector("_MGSourceDirection", sample.Direction);
                     material.SetFloat("_MGAngularRadius", (float)sample.AngularRadius);
                     Color colour;
                     if (!haloColours.TryGetValue(sample.Source, out colour)) colour = sample.Colour;
@@ -755,8 +755,8 @@ public sealed class CinematicLightEffects : IDisposable
         Vector3[] corners = { new Vector3(-1, -1, 1), new Vector3(1, -1, 1), new Vector3(-1, 1, 1), new Vector3(1, 1, 1) };
         string[] names = { "_MGRay00", "_MGRay10", "_MGRay01", "_MGRay11" };
         for (int index = 0; index < 4; index++)
-            material.SetVector(names[index], (Vector4)view.cameraToWorldMatrix.MultiplyVector(inverse.MultiplyPoint(corners[index])).normalized);
-        material.SetVector("_MGCameraForward", (Vector4)view.transform.forward);
+            material.SetVector(names[index], view.cameraToWorldMatrix.MultiplyVector(inverse.MultiplyPoint(corners[index])).normalized);
+        material.SetVector("_MGCameraForward", view.transform.forward);
     }
 
     public void Clear()
@@ -804,10 +804,10 @@ public sealed class CinematicLightEffects : IDisposable
         material.SetVector("_MGPlanetCentre", host == null ? Vector4.zero : (Vector4)(Vector3)(host.position - (Vector3d)view.transform.position));
         Vector3 helper = Mathf.Abs(direction.y) > 0.9f ? Vector3.forward : Vector3.up;
         Vector3 right = Vector3.Cross(direction, helper).normalized;
-        material.SetVector("_MGSourceDirection", (Vector4)direction);
+        material.SetVector("_MGSourceDirection", direction);
         material.SetFloat("_MGDiscRadius", radius);
-        material.SetVector("_MGDiscRight", (Vector4)right);
-        material.SetVector("_MGDiscUp", (Vector4)Vector3.Cross(direction, right).normalized);
+        material.SetVector("_MGDiscRight", right);
+        material.SetVector("_MGDiscUp", Vector3.Cross(direction, right).normalized);
         return true;
     }
 
