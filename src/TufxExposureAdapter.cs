@@ -82,7 +82,7 @@ public sealed class TufxExposureAdapter
                 }
             }
 
-            double speedScale = Math.Min((double)realDelta, 0.1) / (double)scaledDelta;
+            double speedScale = Math.Min(realDelta, 0.1) / scaledDelta;
             float up = (float)(GlowPhysics.Clamp(GlowPhysics.Finite(SpeedUp) ? SpeedUp : 2.4, 0.05, 10.0) * speedScale);
             float down = (float)(GlowPhysics.Clamp(GlowPhysics.Finite(SpeedDown) ? SpeedDown : 0.65, 0.05, 10.0) * speedScale);
             OptionalRenderApi.Set(scope.Up, "value", up);
