@@ -74,8 +74,8 @@ public sealed class TufxExposureAdapter
                 {
                     double lower = Math.Min(minValue, maxValue);
                     double upper = Math.Max(minValue, maxValue);
-                    double display = RealismMath.Clamp(MaximumEclipseGain, 1.0, 8.0);
-                    double limit = Math.Max(lower, Math.Log(keyValue / display, 2.0));
+                    double maximumGain = RealismMath.Clamp(MaximumEclipseGain, 1.0, 8.0);
+                    double limit = Math.Max(lower, Math.Log(keyValue / maximumGain, 2.0));
                     lower = lower + (limit - lower) * dusk;
                     OptionalRenderApi.Set(scope.Min, "value", (float)lower);
                     OptionalRenderApi.Set(scope.Max, "value", (float)Math.Max(upper, lower));     // keep the native min ≤ max invariant
