@@ -372,7 +372,7 @@ public sealed class CinematicLightEffects : IDisposable
                 EnsureEclipseMaterial();
                 SetCameraRays(eclipseMaterial, view);
                 columns.Bind(eclipseMaterial, view); screenClouds.Bind(eclipseMaterial, renderer, view, columns.Ready);
-                Vector3 observer = (Vector3)(Vector3d)view.transform.position;
+                Vector3 observer = view.transform.position;
                 Vector3 sunRelative = (Vector3)(bestStar.position - (Vector3d)observer);
                 Vector3 bodyRelative = (Vector3)(bestBody.position - (Vector3d)observer);
                 if (EclipsePreviewEnabled && bestStar != null && bestBody != null)
@@ -381,7 +381,7 @@ public sealed class CinematicLightEffects : IDisposable
                     Vector3 reference = Vector3.Cross(towardSun, view.transform.up);
                     if (reference.sqrMagnitude < 1.0e-8f) reference = Vector3.Cross(towardSun, view.transform.right);
                     reference.Normalize();
-                    bodyRelative = towardSun * Mathf.Cos((float)bestEclipse.separation) + reference * Mathf.Sin((float)bestEclipse.separation);
+                    bodyRelative = towardSun * Mathf.Cos(bestEclipse.separation) + reference * Mathf.Sin(bestEclipse.separation);
                 }
                 Vector3 up = view.transform.up;
                 if (host != null)
@@ -398,23 +398,23 @@ public sealed class CinematicLightEffects : IDisposable
                 Vector3 offscreenPoint = view.WorldToViewportPoint(offscreenSample);
                 if (offscreenPoint.z > 0.0001f && texelRadians > 0.0000001f)
                 {
-                    float moonRadians = (float)bestEclipse.moonAngularRadius;
-                    float sunRadians = (float)bestEclipse.sunAngularRadius;
-                    float separationRadians = (float)bestEclipse.separation;
-                    float moonPlanet = moonRadians / texelRadians;
-                    float sunPlanet = sunRadians / texelRadians;
-                    float separationPlanet = separationRadians / texelRadians;
-                    float planetRadius = Mathf.Max(moonPlanet + 4.0f, sunPlanet + separationPlanet + 4.0f)
-                        + Mathf.Max(1.0f, moonPlanet * 0.04f);
-                    moonScreen = new Vector4(offscreenPoint.x, offscreenPoint.y, moonPlanet, planetRadius);
+                    float moonRadians = bestEclipse.moonAngularRadius;
+                    float sunRadians = bestEclipse.sunAngularRadius;
+                    float separationRadians = bestEclipse.separation;
+                    float moonPixels = moonRadians / texelRadians;
+                    float sunPixels = sunRadians / texelRadians;
+                    float separationPixels = separationRadians / texelRadians;
+                    float boundPixels = Mathf.Max(moonPixels + 4.0f, sunPixels + separationPixels + 4.0f)
+                        + Mathf.Max(1.0f, moonPixels * 0.04f);
+                    moonScreen = new Vector4(offscreenPoint.x, offscreenPoint.y, moonPixels, boundPixels);
                 }
                 eclipseMaterial.SetVector("_MGEclipseMoonScreen", moonScreen);
                 eclipseMaterial.SetVector("_MGEclipseSunDir", sunRelative.normalized);
                 eclipseMaterial.SetVector("_MGEclipseMoonDir", bodyRelative.normalized);
                 eclipseMaterial.SetVector("_MGEclipseUp", up.normalized);
-                eclipseMaterial.SetFloat("_MGEclipseSunRadius", (float)bestEclipse.sunAngularRadius);
-                eclipseMaterial.SetFloat("_MGEclipseMoonRadius", (float)bestEclipse.moonAngularRadius);
-                eclipseMaterial.SetFloat("_MGEclipseSeparation", (float)bestEclipse.separation);
+                eclipseMaterial.SetFloat("_MGEclipseSunRadius", bestEclipse.sunAngularRadius);
+                eclipseMaterial.SetFloat("_MGEclipseMoonRadius", bestEclipse.moonAngularRadius);
+                eclipseMaterial.SetFloat("_MGEclipseSeparation", bestEclipse.separation);
                 eclipseMaterial.SetFloat("_MGEclipseObscuration", bestEclipse.obscuration);
                 eclipseMaterial.SetFloat("_MGEclipseStrength", EclipseStrength);
                 eclipseMaterial.SetFloat("_MGEclipseCoronaStrength", EclipseCoronaStrength);
@@ -480,8 +480,8 @@ public sealed class CinematicLightEffects : IDisposable
                 effectCommands.Blit(BuiltinRenderTextureType.CameraTarget, eclipseTemporary);
                 effectCommands.Blit(eclipseTemporary, BuiltinRenderTextureType.CameraTarget, eclipseMaterial, 0);
                 effectCommands.ReleaseTemporaryRT(eclipseTemporary);
-                string occultorKind = bestEclipse.totality ? "total" : bestEclipse.annular ? "annular" : "partial";
-                if (writeReport) EclipseStatus = (EclipsePreviewEnabled ? "PREVIEW " : "eclipse ") + occultorKind
+                string eclipsePhase = bestEclipse.totality ? "total" : bestEclipse.annular ? "annular" : "partial";
+                if (writeReport) EclipseStatus = (EclipsePreviewEnabled ? "PREVIEW " : "eclipse ") + eclipsePhase
                     + " via " + bestBody.name + "; obscuration=" + bestEclipse.obscuration.ToString("0.000")
                     + "; max=" + EclipseMaximumCoverage.ToString("0.000") + "; dusk=" + EclipseVisualDusk.ToString("0.000")
                     + "; geometry=" + EclipseGeometryReport
@@ -492,7 +492,7 @@ public sealed class CinematicLightEffects : IDisposable
                 if (cloudTime) { cloudOpticalSummary = columns.OpticalSummary(); nextCloudLightLog = Time.unscaledTime + 5f; }
                 if (writeReport || cloudTime)
                 {
-                    CloudLightStatus = "NativeCloudMaterialLighting; shaderFeature=" + eclipseMaterial.GetFloat("_MGCloudLightRevision").ToString() + "; mask=" + (nativeMask ? "active" : "inactive") + "; detail=" + CloudDetailLight.ToString("0.00") + "; bands=" + CloudShaftLight.ToString("0.00") + "; sourceGlow=" + CloudSourceGlow.ToString("0.00") + "; atmosphere=" + SolarEclipseMath.AtmosphereFade(altitude, host.atmosphere ? host.atmosphereDepth : 0.0).ToString("0.000") + "; coverage=" + bestEclipse.obscuration.ToString("0.000") + "; dusk=" + EclipseVisualDusk.ToString("0.000") + "; phase=" + occultorKind + "; path=" + (keepNative ? "native EVE (screen cloud overlays OFF)" : "residual/experimental") + "; " + cloudOpticalSummary + "; " + screenClouds.Status + "; occultorType=" + EclipseOccultorType.ToString() + "; occultorStyle=" + EclipseOccultorStyleWeight.ToString("0.000") + "; realism=" + Realism.Status + "; " + RealismCloudBridge.Status;
+                    CloudLightStatus = "NativeCloudMaterialLighting; shaderFeature=" + eclipseMaterial.GetFloat("_MGCloudLightRevision").ToString() + "; mask=" + (nativeMask ? "active" : "inactive") + "; detail=" + CloudDetailLight.ToString("0.00") + "; bands=" + CloudShaftLight.ToString("0.00") + "; sourceGlow=" + CloudSourceGlow.ToString("0.00") + "; atmosphere=" + SolarEclipseMath.AtmosphereFade(altitude, host.atmosphere ? host.atmosphereDepth : 0.0).ToString("0.000") + "; coverage=" + bestEclipse.obscuration.ToString("0.000") + "; dusk=" + EclipseVisualDusk.ToString("0.000") + "; phase=" + eclipsePhase + "; path=" + (keepNative ? "native EVE (screen cloud overlays OFF)" : "residual/experimental") + "; " + cloudOpticalSummary + "; " + screenClouds.Status + "; occultorType=" + EclipseOccultorType.ToString() + "; occultorStyle=" + EclipseOccultorStyleWeight.ToString("0.000") + "; realism=" + Realism.Status + "; " + RealismCloudBridge.Status;
                     CloudLightStatus += (AtmosphereShaderAvailable ? "; atmosphereShader=body-specific" : "; atmosphereShader=legacy bundle: pending Unity build") + "; corona=existing";
                 }
                 if (cloudTime)
@@ -501,7 +501,7 @@ public sealed class CinematicLightEffects : IDisposable
                     float diagnosticMaskPower = eclipseMaterial.HasProperty("_MGCoronaCloudMaskPower") ? eclipseMaterial.GetFloat("_MGCoronaCloudMaskPower") : 2.15f;
                     Debug.Log(string.Format(System.Globalization.CultureInfo.InvariantCulture,
                         "[MunGlow.Corona] mode={0}; phase={1}; coverage={2:0.000000}; gain={3:0.###}; strength={4:0.###}; hdrCeiling={5:0.###}; stellarWeight={6:0.######}; cloudAttenuation={7}; probeSeconds={8:0.0}; cloudDisplayPower={9:0.00}; {10}",
-                        EclipsePreviewEnabled ? "simulation" : "real", occultorKind, bestEclipse.obscuration,
+                        EclipsePreviewEnabled ? "simulation" : "real", eclipsePhase, bestEclipse.obscuration,
                         eclipseMaterial.GetFloat("_MGEclipseCoronaStrength"), eclipseMaterial.GetFloat("_MGEclipseStrength"),
                         eclipseMaterial.GetFloat("_MGEclipseCeiling"), eclipseMaterial.GetFloat("_MGEclipseStellarWeight"),
                         eclipseMaterial.GetFloat("_MGEclipseCloudAttenuation"), CoronaMaskProbeRemaining, diagnosticMaskPower,
@@ -527,9 +527,9 @@ public sealed class CinematicLightEffects : IDisposable
                     Material material = Aureole(active++);
                     columns.Bind(material, view);
                     SetCameraRays(material, view);
-                    material.SetVector("_MGPlanetCentre", (Vector4)rayCentre);
+                    material.SetVector("_MGPlanetCentre", rayCentre);
                     material.SetVector("_MGRadii", new Vector4((float)host.Radius, (float)(host.Radius + host.atmosphereDepth), 0, 0));
-                    material.SetVector("_MGSourceDirection", (Vector4)sample.Direction);
+                    material.SetVector("_MGSourceDirection", sample.Direction);
                     material.SetFloat("_MGAngularRadius", (float)sample.AngularRadius);
                     Color colour;
                     if (!haloColours.TryGetValue(sample.Source, out colour)) colour = sample.Colour;
@@ -580,19 +580,19 @@ public sealed class CinematicLightEffects : IDisposable
         if (body == null || star == null) return false;
         Vector3d observer = observerWorld;
         Vector3d fromCenter = observer - body.position;
-        double altitude = fromCenter.magnitude;
+        double centerDistance = fromCenter.magnitude;
         double planetRadius = System.Math.Max(1.0, body.Radius);
-        if (altitude <= 0.0) return false;
+        if (centerDistance <= 0.0) return false;
 
         Vector3d toSun = star.position - observer;
         double distanceToSun = toSun.magnitude;
         if (distanceToSun <= 0.0) return false;
 
-        Vector3 observerToCenter = (Vector3)fromCenter.normalized;
+        Vector3 centerToObserver = (Vector3)fromCenter.normalized;
         Vector3 observerToSun = (Vector3)toSun.normalized;
-        float cosAngleToSun = Vector3.Dot(observerToCenter, observerToSun);
+        float cosAngleToSun = Vector3.Dot(centerToObserver, observerToSun);
         double horizonCos = -System.Math.Sqrt(System.Math.Max(0.0,
-            1.0 - System.Math.Pow(System.Math.Min(1.0, planetRadius / altitude), 2.0)));
+            1.0 - System.Math.Pow(System.Math.Min(1.0, planetRadius / centerDistance), 2.0)));
         double sunRadius = SolarEclipseMath.EffectiveStarRadius(star.name, star.Radius, body.name, body.Radius, distanceToSun);
         float sunAngularRadius = (float)System.Math.Asin(System.Math.Min(1.0 - 1e-6, sunRadius / distanceToSun));
         return cosAngleToSun > horizonCos - sunAngularRadius;
@@ -655,7 +655,7 @@ public sealed class CinematicLightEffects : IDisposable
     /// The result is independent of the EclipseCeiling output cap.</summary>
     public double CloudFluxObscuration(double height)
     {
-        if (EclipsePreviewEnabled) return SolarEclipseMath.FluxObscuration(renderedEclipse.sunAngularRadius, renderedEclipse.moonAngularRadius, renderedEclipse.separation, 0.60);
+        if (EclipsePreviewEnabled) return SolarEclipseMath.FluxObscuration(renderedEclipse.sunAngularRadius, renderedEclipse.moonAngularRadius, renderedEclipse.separation, SolarEclipseMath.PhotosphereLimbDarkening);
         if (host == null || camera == null || EclipseStar == null || EclipseOccluder == null) return 0.0;
         Vector3d cameraPosition = camera.transform.position;
         Vector3d obPos = host.position + (cameraPosition - host.position).normalized
@@ -668,7 +668,7 @@ public sealed class CinematicLightEffects : IDisposable
         SolarEclipseMath.DiscEclipse e = SolarEclipseMath.Evaluate(d, starR, bodyD, EclipseOccluder.Radius,
             System.Math.Atan2(Vector3d.Cross(toStar / d, toBody / bodyD).magnitude, Vector3d.Dot(toStar / d, toBody / bodyD)));
         if (e.obscuration <= 0f) return 0.0;
-        return SolarEclipseMath.FluxObscuration(e.sunAngularRadius, e.moonAngularRadius, e.separation, 0.60);
+        return SolarEclipseMath.FluxObscuration(e.sunAngularRadius, e.moonAngularRadius, e.separation, SolarEclipseMath.PhotosphereLimbDarkening);
     }
 
     public double CloudObscuration(double height)
@@ -755,8 +755,8 @@ public sealed class CinematicLightEffects : IDisposable
         Vector3[] corners = { new Vector3(-1, -1, 1), new Vector3(1, -1, 1), new Vector3(-1, 1, 1), new Vector3(1, 1, 1) };
         string[] names = { "_MGRay00", "_MGRay10", "_MGRay01", "_MGRay11" };
         for (int index = 0; index < 4; index++)
-            material.SetVector(names[index], (Vector4)view.cameraToWorldMatrix.MultiplyVector(inverse.MultiplyPoint(corners[index])).normalized);
-        material.SetVector("_MGCameraForward", (Vector4)view.transform.forward);
+            material.SetVector(names[index], view.cameraToWorldMatrix.MultiplyVector(inverse.MultiplyPoint(corners[index])).normalized);
+        material.SetVector("_MGCameraForward", view.transform.forward);
     }
 
     public void Clear()
@@ -804,10 +804,10 @@ public sealed class CinematicLightEffects : IDisposable
         material.SetVector("_MGPlanetCentre", host == null ? Vector4.zero : (Vector4)(Vector3)(host.position - (Vector3d)view.transform.position));
         Vector3 helper = Mathf.Abs(direction.y) > 0.9f ? Vector3.forward : Vector3.up;
         Vector3 right = Vector3.Cross(direction, helper).normalized;
-        material.SetVector("_MGSourceDirection", (Vector4)direction);
+        material.SetVector("_MGSourceDirection", direction);
         material.SetFloat("_MGDiscRadius", radius);
-        material.SetVector("_MGDiscRight", (Vector4)right);
-        material.SetVector("_MGDiscUp", (Vector4)Vector3.Cross(direction, right).normalized);
+        material.SetVector("_MGDiscRight", right);
+        material.SetVector("_MGDiscUp", Vector3.Cross(direction, right).normalized);
         return true;
     }
 

@@ -74,15 +74,15 @@ public sealed class TufxExposureAdapter
                 {
                     double lower = Math.Min(minValue, maxValue);
                     double upper = Math.Max(minValue, maxValue);
-                    double display = RealismMath.Clamp(MaximumEclipseGain, 1.0, 8.0);
-                    double limit = Math.Max(lower, Math.Log(keyValue / display, 2.0));
+                    double maximumGain = RealismMath.Clamp(MaximumEclipseGain, 1.0, 8.0);
+                    double limit = Math.Max(lower, Math.Log(keyValue / maximumGain, 2.0));
                     lower = lower + (limit - lower) * dusk;
                     OptionalRenderApi.Set(scope.Min, "value", (float)lower);
                     OptionalRenderApi.Set(scope.Max, "value", (float)Math.Max(upper, lower));     // keep the native min ≤ max invariant
                 }
             }
 
-            double speedScale = Math.Min((double)realDelta, 0.1) / (double)scaledDelta;
+            double speedScale = Math.Min(realDelta, 0.1) / scaledDelta;
             float up = (float)(GlowPhysics.Clamp(GlowPhysics.Finite(SpeedUp) ? SpeedUp : 2.4, 0.05, 10.0) * speedScale);
             float down = (float)(GlowPhysics.Clamp(GlowPhysics.Finite(SpeedDown) ? SpeedDown : 0.65, 0.05, 10.0) * speedScale);
             OptionalRenderApi.Set(scope.Up, "value", up);
