@@ -490,7 +490,7 @@ public sealed class EveCloudColumns : IDisposable
                         Mathf.Lerp(plane[x0 + y0 * Resolution].r, plane[x1 + y0 * Resolution].r, wx),
                         Mathf.Lerp(plane[x0 + y1 * Resolution].r, plane[x1 + y1 * Resolution].r, wx), wy);
                     double obliquity = Math.Max(0.08,
-                        (double)Mathf.Abs(Vector3.Dot((planet - origin).normalized, ray)));
+                        Mathf.Abs(Vector3.Dot((planet - origin).normalized, ray)));
                     optical += Math.Min(40.0, Math.Max(0f, red) / obliquity);
                 }
                 double transfer = Math.Exp(-optical);
@@ -570,7 +570,7 @@ public sealed class EveCloudColumns : IDisposable
                 Mathf.Lerp(plane[x0 + y0 * Resolution].r, plane[x1 + y0 * Resolution].r, wx),
                 Mathf.Lerp(plane[x0 + y1 * Resolution].r, plane[x1 + y1 * Resolution].r, wx), wy);
             double obliquity = Math.Max(0.08,
-                (double)Mathf.Abs(Vector3.Dot((planet - origin).normalized, direction)));
+                Mathf.Abs(Vector3.Dot((planet - origin).normalized, direction)));
             optical += Math.Min(40.0, Math.Max(0f, red) / obliquity);
         }
         return (float)Math.Exp(-optical);
