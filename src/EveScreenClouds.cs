@@ -62,14 +62,14 @@ public sealed class EveScreenClouds
                 return Report("EVE screen clouds: renderer inactive; fallback columns");
             }
             object historyRT = history.GetValue(renderer);
-            object renderRT = screenRenderer.GetValue(null);
-            if (historyRT == null || renderRT == null)
+            object toScreenRenderer = screenRenderer.GetValue(null);
+            if (historyRT == null || toScreenRenderer == null)
             {
                 return Report("EVE screen clouds: reconstruction unavailable; fallback columns");
             }
             RenderTexture cloudRT = historyItem.Invoke(historyRT,
                 new object[] { (bool)flip.GetValue(renderer), false, 0 }) as RenderTexture;
-            Material compositeMaterial = composite.GetValue(renderRT) as Material;
+            Material compositeMaterial = composite.GetValue(toScreenRenderer) as Material;
             if (cloudRT == null || !cloudRT.IsCreated() || compositeMaterial == null)
             {
                 return Report("EVE screen clouds: texture/fade unavailable; fallback columns");
