@@ -105,9 +105,9 @@ public sealed class ScattererOceanGlints : IDisposable
                         scope.Colours.Add(Color.black);
                     }
                     Material mapped = scope.Materials[scheduled];
-                    float elevation = 2 * Mathf.PI * (sample + .5f) / count;
+                    float azimuth = 2 * Mathf.PI * (sample + .5f) / count;
                     Vector3 sampleDirection = count == 1 ? direction
-                        : (direction + (aside * Mathf.Cos(elevation) + up * Mathf.Sin(elevation))
+                        : (direction + (aside * Mathf.Cos(azimuth) + up * Mathf.Sin(azimuth))
                         * Mathf.Tan(angular) * .70710678f).normalized;
                     Color sampleColour = item.Colour * (Exposure * exposureScale / count);
                     scope.Directions[scheduled] = sampleDirection;
