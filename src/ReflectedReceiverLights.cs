@@ -34,8 +34,8 @@ public sealed class ReflectedReceiverLights : IDisposable
         if (host != lighting.Host) { DisposeSlots(); host = lighting.Host; revision = -1; }
         if (revision != lighting.Revision) {
             revision = lighting.Revision;
-            var v = FlightGlobals.ActiveVessel;
-            Vector3d observer = v == null ? lighting.Observer : v.GetWorldPos3D();
+            var observerVessel = FlightGlobals.ActiveVessel;
+            Vector3d observer = observerVessel == null ? lighting.Observer : observerVessel.GetWorldPos3D();
             var samples = lighting.SampleReflectedLights(observer, lighting.Catalog.Bodies.Count, false);
             var ranked = new List<Ranked>();
             foreach (var sample in samples) {
@@ -79,8 +79,8 @@ public sealed class ReflectedReceiverLights : IDisposable
         float exposure = (float)CloudLayerMath.ExposureScale(Mathf.Max(total.r, total.g, total.b), Ceiling);
         ActiveSources = ActiveLights = 0;
         var names = "";
-        var v2 = FlightGlobals.ActiveVessel;
-        Vector3d origin = v2 == null ? lighting.Observer : v2.GetWorldPos3D();
+        var originVessel = FlightGlobals.ActiveVessel;
+        Vector3d origin = originVessel == null ? lighting.Observer : originVessel.GetWorldPos3D();
         ordered.Clear(); ordered.AddRange(slots);
         bool multisample = FiniteDiscSpecular || Shadows && DiscShadows;
         if (multisample)
