@@ -121,13 +121,13 @@ public sealed class ReflectedReceiverLights : IDisposable
             Vector3 right = (slot.Right - direction * Vector3.Dot(slot.Right, direction)).normalized;
             if (right.sqrMagnitude < .5f) right = Vector3.Cross(direction, up).normalized;
             slot.Right = right;
-            Vector3 up2 = Vector3.Cross(right, direction).normalized;
+            Vector3 discUp = Vector3.Cross(right, direction).normalized;
             for (int i = 0; i < desired; i++) {
                 double x, y, z;
                 ExtendedSourceMath.DiscOffset(i, desired, angular, out x, out y, out z);
                 var obj = i == 0 ? slot.Object : slot.ExtraObjects[i - 1];
                 var light = i == 0 ? slot.Light : slot.ExtraLights[i - 1];
-                obj.transform.rotation = Quaternion.LookRotation(-(direction * (float)z + right * (float)x + up2 * (float)y).normalized);
+                obj.transform.rotation = Quaternion.LookRotation(-(direction * (float)z + right * (float)x + discUp * (float)y).normalized);
                 light.color = slot.Light.color;
                 light.intensity = intensity * exposure / desired;
                 light.shadows = Shadows ? LightShadows.Soft : LightShadows.None;
