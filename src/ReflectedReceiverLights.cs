@@ -34,8 +34,8 @@ public sealed class ReflectedReceiverLights : IDisposable
         if (host != lighting.Host) { DisposeSlots(); host = lighting.Host; revision = -1; }
         if (revision != lighting.Revision) {
             revision = lighting.Revision;
-            var v = FlightGlobals.ActiveVessel;
-            Vector3d observer = v == null ? lighting.Observer : v.GetWorldPos3D();
+            var observerVessel = FlightGlobals.ActiveVessel;
+            Vector3d observer = observerVessel == null ? lighting.Observer : observerVessel.GetWorldPos3D();
             var samples = lighting.SampleReflectedLights(observer, lighting.Catalog.Bodies.Count, false);
             var ranked = new List<Ranked>();
             foreach (var sample in samples) {
@@ -79,8 +79,8 @@ public sealed class ReflectedReceiverLights : IDisposable
         float exposure = (float)CloudLayerMath.ExposureScale(Mathf.Max(total.r, total.g, total.b), Ceiling);
         ActiveSources = ActiveLights = 0;
         var names = "";
-        var v2 = FlightGlobals.ActiveVessel;
-        Vector3d origin = v2 == null ? lighting.Observer : v2.GetWorldPos3D();
+        var originVessel = FlightGlobals.ActiveVessel;
+        Vector3d origin = originVessel == null ? lighting.Observer : originVessel.GetWorldPos3D();
         ordered.Clear(); ordered.AddRange(slots);
         bool multisample = FiniteDiscSpecular || Shadows && DiscShadows;
         if (multisample)
@@ -121,13 +121,13 @@ public sealed class ReflectedReceiverLights : IDisposable
             Vector3 right = (slot.Right - direction * Vector3.Dot(slot.Right, direction)).normalized;
             if (right.sqrMagnitude < .5f) right = Vector3.Cross(direction, up).normalized;
             slot.Right = right;
-            Vector3 up2 = Vector3.Cross(right, direction).normalized;
+            Vector3 discUp = Vector3.Cross(right, direction).normalized;
             for (int i = 0; i < desired; i++) {
                 double x, y, z;
                 ExtendedSourceMath.DiscOffset(i, desired, angular, out x, out y, out z);
                 var obj = i == 0 ? slot.Object : slot.ExtraObjects[i - 1];
                 var light = i == 0 ? slot.Light : slot.ExtraLights[i - 1];
-                obj.transform.rotation = Quaternion.LookRotation(-(direction * (float)z + right * (float)x + up2 * (float)y).normalized);
+                obj.transform.rotation = Quaternion.LookRotation(-(direction * (float)z + right * (float)x + discUp * (float)y).normalized);
                 light.color = slot.Light.color;
                 light.intensity = intensity * exposure / desired;
                 light.shadows = Shadows ? LightShadows.Soft : LightShadows.None;
