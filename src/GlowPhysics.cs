@@ -36,8 +36,8 @@ public static class GlowPhysics
     {
         if (!Finite(incident) || !Finite(albedo) || !Finite(radius) || !Finite(distance) || !Finite(phase) ||
             incident <= 0 || radius <= 0 || distance <= radius) return 0;
-        var solidAngle = radius / distance;
-        return incident * Clamp(albedo, 0, 1) * solidAngle * solidAngle * Clamp(phase, 0, 1);
+        var angularRadius = radius / distance;
+        return incident * Clamp(albedo, 0, 1) * angularRadius * angularRadius * Clamp(phase, 0, 1);
     }
     /// <summary>Horizon dip in degrees for an observer at the given radius.</summary>
     public static double HorizonDip(double radius, double observerRadius)
@@ -86,7 +86,7 @@ public static class GlowPhysics
     /// <summary>Squared angular radius of a small sphere. Exactly zero inside its radius.</summary>
     public static double AngularArea(double radius, double distance)
     {
-        var solidAngle = distance > radius && radius > 0 ? radius / distance : 0;
-        return solidAngle * solidAngle;
+        var angularRadius = distance > radius && radius > 0 ? radius / distance : 0;
+        return angularRadius * angularRadius;
     }
 }
