@@ -9,19 +9,19 @@ public static class AtmosphereMath
         cosine = Math.Max(-1.0, Math.Min(1.0, cosine));
         var projection = radius * cosine;
         var entry = Math.Max(0.0, Math.Min(distance, -projection));
-        var entryRadius = radius * radius + 2.0 * projection * entry
+        var entryRadiusSquared = radius * radius + 2.0 * projection * entry
             + entry * entry;
-        if (entryRadius < ground * ground - 0.01) return -1.0;
+        if (entryRadiusSquared < ground * ground - 0.01) return -1.0;
         if (topHeight <= 0 || scaleHeight <= 0) return 0.0;
 
         var topRadius = ground + topHeight;
         var root = projection * projection + topRadius * topRadius - radius * radius;
         if (root <= 0) return 0.0;
 
-        var root2 = Math.Sqrt(root);
+        var halfChord = Math.Sqrt(root);
 
-        var start = Math.Max(0.0, -projection - root2);
-        var end = Math.Min(distance, -projection + root2);
+        var start = Math.Max(0.0, -projection - halfChord);
+        var end = Math.Min(distance, -projection + halfChord);
         if (end <= start) return 0.0;
 
         const int Nd = 256;
