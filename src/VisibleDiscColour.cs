@@ -74,7 +74,7 @@ public sealed class VisibleDiscColour
         }
         if (weightSum < 0.05) return entry.Colour;
         Color map = BodyCatalog.Chroma(weighted);
-        float confidence = Mathf.SmoothStep(0f, 1f, (float)Math.Min(1.0, weightSum / ((double)snapshot.Samples.Length / 64.0)));
+        float confidence = Mathf.SmoothStep(0f, 1f, (float)Math.Min(1.0, weightSum / (snapshot.Samples.Length / 64.0)));
         return Color.Lerp(entry.Colour, map, confidence);
     }
 }
