@@ -118,7 +118,7 @@ public sealed class MoonSurface : MonoBehaviour
         bakedRadiances = new Color[terms];
         for (int t = 0; t < terms; t++) {
             bakedDirections[t] = sourceRenderer.transform.InverseTransformDirection((Vector3)Frame.Terms[t].Direction).normalized;
-            Color c = Frame.Terms[t].SurfaceRadiance; bakedRadiances[t] = c;
+            bakedRadiances[t] = Frame.Terms[t].SurfaceRadiance;
         }
         float maximum = 0;
         for (int p = 0; p < pixels.Length; p++) {
