@@ -128,7 +128,7 @@ public sealed class MoonSurface : MonoBehaviour
                 float n = Mathf.Max(0, Vector3.Dot(normals[p], bakedDirections[t]));
                 float lighting = Frame.Body.LunarSurface ? (float)MoonMath.SurfaceReflection(n, viewCos) : n;
                 Color radiance = Frame.Terms[t].SurfaceRadiance;
-                // R3.2's direct and secondary energy simply accumulate.
+                // Direct and secondary energy simply accumulate.
                 color.r += radiance.r * lighting; color.g += radiance.g * lighting; color.b += radiance.b * lighting;
             }
             float colorMaximum = Mathf.Max(color.r, color.g, color.b);
