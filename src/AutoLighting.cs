@@ -98,13 +98,13 @@ public sealed class AutoLighting {
  public void Tick(){
   Vessel v=FlightGlobals.ActiveVessel;
   if(!HighLogic.LoadedSceneIsFlight||v==null||v.mainBody==null||MapView.MapIsEnabled){Cloud=null;VisibleBodies.Clear();Host=null;selected=null;Status="No flight observer / map";return;}
-  CelestialBody v0=v.mainBody;if(v0!=Host){Host=v0;selected=null;nextUpdate=0;Cloud=null;VisibleBodies.Clear();memoResult=null;}
+  CelestialBody mainBody=v.mainBody;if(mainBody!=Host){Host=mainBody;selected=null;nextUpdate=0;Cloud=null;VisibleBodies.Clear();memoResult=null;}
   if(Time.unscaledTime<nextUpdate)return;
   nextUpdate=Time.unscaledTime+(float)Interval;
   if(count!=FlightGlobals.Bodies.Count||(Catalog.Stars.Count==0&&Time.unscaledTime>=nextCatalogScan)){Catalog.Load(settings);count=FlightGlobals.Bodies.Count;nextCatalogScan=Time.unscaledTime+10;}
   Revision++;illuminationCache.Clear();approximateFluxCache.Clear();layerSampleCache.Clear();
   Observer=v.GetWorldPos3D();
-  if(UseFlightCamera&&FlightCamera.fetch!=null){Camera ca=BodyCatalog.RuntimeObject(FlightCamera.fetch,"mainCamera") as Camera;if(ca!=null&&ca.isActiveAndEnabled)Observer=ca.transform.position;}
+  if(UseFlightCamera&&FlightCamera.fetch!=null){Camera camera=BodyCatalog.RuntimeObject(FlightCamera.fetch,"mainCamera") as Camera;if(camera!=null&&camera.isActiveAndEnabled)Observer=camera.transform.position;}
   Vector3d up=(Observer-Host.position).normalized;
   BodyCatalog.Entry hostEntry=Catalog.Get(Host);var cloudHeight=hostEntry!=null&&hostEntry.CloudHeight>=0?hostEntry.CloudHeight:CloudAltitude;CloudPoint=Host.position+up*(Host.Radius+(Host.atmosphere?Math.Min(cloudHeight,Host.atmosphereDepth*.9):0));
   Cloud=null;VisibleBodies.Clear();
@@ -119,16 +119,16 @@ public sealed class AutoLighting {
    double vis=Visibility(Observer,b.Body,null);if(vis<=0)continue;
    TrySample(b,ref sampled);
    Reflection term=new Reflection();term.Body=b;term.AngularDiameter=angular;term.ObserverDistance=dist;term.Visible=vis;term.Direction=vc/dist;term.SurfaceFade=SurfaceNight;
-   double cloudDistance=(b.Body.position-CloudPoint).magnitude;Vector3d rtc=(b.Body.position-CloudPoint).normalized;
+   double cloudDistance=(b.Body.position-CloudPoint).magnitude;Vector3d cloudToBody=(b.Body.position-CloudPoint).normalized;
    double cv=Visibility(CloudPoint,b.Body,null);
    Color cloud=Color.black;double surface=0;
    foreach(StarRay ray in GetIllumination(b).Rays){
-    Color altitudeRay=BodyCatalog.Multiply(ray.Colour,Catalog.DiscColour.Evaluate(b,-rtc,ray.Direction));
+    Color directionalColour=BodyCatalog.Multiply(ray.Colour,Catalog.DiscColour.Evaluate(b,-cloudToBody,ray.Direction));
     if(DirectDiscHdr&&DirectDiscExposure>0){double directGain=ray.Incident*b.Albedo/.12*DirectDiscExposure;if(directGain>0){Term direct=new Term();direct.Star=ray.Star;direct.Direction=ray.Direction;direct.Secondary=false;direct.Incident=ray.Incident;direct.Radiance=ray.Colour*(float)Math.Min(8,directGain);direct.Radiance.a=1;direct.SurfaceRadiance=direct.Radiance;term.Terms.Add(direct);term.DirectTerms++;double directIr=MoonMath.Lambert(Vector3d.Dot(ray.Direction,-term.Direction));surface+=ray.Incident*b.Albedo*directIr*GlowPhysics.AngularArea(b.Body.Radius,dist)*DirectDiscExposure;}}
-    double rtsIr=MoonMath.Lambert(Vector3d.Dot(ray.Direction,-rtc));
+    double rtsIr=MoonMath.Lambert(Vector3d.Dot(ray.Direction,-cloudToBody));
     double cc=GlowPhysics.SecondaryIrradiance(ray.Incident,b.Albedo,b.Body.Radius,cloudDistance,rtsIr)*cv*OutputMultiplier(b);
     if(cc<=0)continue;
-    cloud.r+=(float)cc*altitudeRay.r;cloud.g+=(float)cc*altitudeRay.g;cloud.b+=(float)cc*altitudeRay.b;
+    cloud.r+=(float)cc*directionalColour.r;cloud.g+=(float)cc*directionalColour.g;cloud.b+=(float)cc*directionalColour.b;
    }
    if(SecondarySurfaceLighting&&MaxSecondaryTerms>0)AddSecondarySurfaceTerms(term,b,dist,ref surface,ref sampled);
    Color sky=AtmosphereTint?ReflectedAtmosphericColour(CloudPoint,b.Body):Color.white;
