@@ -230,7 +230,7 @@ public sealed class AutoLighting {
   approximateFluxCache[body.Body]=result;return result;
  }
  void AddSecondarySurfaceTerms(Reflection targetFrame,BodyCatalog.Entry target,double observerDistance,ref double surfaceScore,ref bool sampled){
-  List<SecondaryCandidate> areas=new List<SecondaryCandidate>();
+  List<SecondaryCandidate> candidates=new List<SecondaryCandidate>();
   foreach(BodyCatalog.Entry source in Catalog.Bodies){
    if(source==target||source.Body==target.Body)continue;
    Vector3d sourceOffset=source.Body.position-target.Body.position;double distance=sourceOffset.magnitude;
@@ -238,12 +238,12 @@ public sealed class AutoLighting {
    double apparentRadius=source.Body.Radius/distance;
    double potential=ApproximateIncident(source)*source.Albedo*apparentRadius*apparentRadius*OutputMultiplier(source);
    if(potential<MinimumSecondaryFlux*.1)continue;
-   SecondaryCandidate candidate=new SecondaryCandidate();candidate.Source=source;candidate.TargetToSource=sourceOffset;candidate.Distance=distance;candidate.Potential=potential;areas.Add(candidate);
+   SecondaryCandidate candidate=new SecondaryCandidate();candidate.Source=source;candidate.TargetToSource=sourceOffset;candidate.Distance=distance;candidate.Potential=potential;candidates.Add(candidate);
   }
-  areas.Sort(delegate(SecondaryCandidate a,SecondaryCandidate b){return b.Potential.CompareTo(a.Potential);});
-  if(areas.Count>MaxSecondaryCandidates)areas.RemoveRange(MaxSecondaryCandidates,areas.Count-MaxSecondaryCandidates);
+  candidates.Sort(delegate(SecondaryCandidate a,SecondaryCandidate b){return b.Potential.CompareTo(a.Potential);});
+  if(candidates.Count>MaxSecondaryCandidates)candidates.RemoveRange(MaxSecondaryCandidates,candidates.Count-MaxSecondaryCandidates);
   List<Term> ranked=new List<Term>();List<double> incidents=new List<double>(),scores=new List<double>();
-  foreach(SecondaryCandidate candidateSource in areas){
+  foreach(SecondaryCandidate candidateSource in candidates){
    BodyCatalog.Entry source=candidateSource.Source;
    double visibility=Visibility(target.Body.position,source.Body,target.Body);if(visibility<=0)continue;
    TrySample(source,ref sampled);
