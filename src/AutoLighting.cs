@@ -124,7 +124,7 @@ public sealed class AutoLighting {
    Color cloud=Color.black;double surface=0;
    foreach(StarRay ray in GetIllumination(b).Rays){
     Color directionalColour=BodyCatalog.Multiply(ray.Colour,Catalog.DiscColour.Evaluate(b,-cloudToBody,ray.Direction));
-    if(DirectDiscHdr&&DirectDiscExposure>0){double directGain=ray.Incident*b.Albedo/.12*DirectDiscExposure;if(directGain>0){Term direct=new Term();direct.Star=ray.Star;direct.Direction=ray.Direction;direct.Secondary=false;direct.Incident=ray.Incident;direct.Radiance=ray.Colour*(float)Math.Min(8,directGain);direct.Radiance.a=1;direct.SurfaceRadiance=direct.Radiance;term.Terms.Add(direct);term.DirectTerms++;double directIr=MoonMath.Lambert(Vector3d.Dot(ray.Direction,-term.Direction));surface+=ray.Incident*b.Albedo*directIr*GlowPhysics.AngularArea(b.Body.Radius,dist)*DirectDiscExposure;}}
+    if(DirectDiscHdr&&DirectDiscExposure>0){double directGain=ray.Incident*b.Albedo/GlowPhysics.ReferenceAlbedo*DirectDiscExposure;if(directGain>0){Term direct=new Term();direct.Star=ray.Star;direct.Direction=ray.Direction;direct.Secondary=false;direct.Incident=ray.Incident;direct.Radiance=ray.Colour*(float)Math.Min(8,directGain);direct.Radiance.a=1;direct.SurfaceRadiance=direct.Radiance;term.Terms.Add(direct);term.DirectTerms++;double directIr=MoonMath.Lambert(Vector3d.Dot(ray.Direction,-term.Direction));surface+=ray.Incident*b.Albedo*directIr*GlowPhysics.AngularArea(b.Body.Radius,dist)*DirectDiscExposure;}}
     double rtsIr=MoonMath.Lambert(Vector3d.Dot(ray.Direction,-cloudToBody));
     double cc=GlowPhysics.SecondaryIrradiance(ray.Incident,b.Albedo,b.Body.Radius,cloudDistance,rtsIr)*cv*OutputMultiplier(b);
     if(cc<=0)continue;

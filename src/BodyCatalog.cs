@@ -30,9 +30,9 @@ public sealed class BodyCatalog
         public string Origin = "fallback";
         public string FluxMode = "";
         public double SurfaceBrightnessMultiplier = 1.0;
-        public double Albedo = 0.12;
-        public double Irradiance = 1360.0;
-        public double ReferenceDistance = 13599840256.0;
+        public double Albedo = GlowPhysics.ReferenceAlbedo;
+        public double Irradiance = GlowPhysics.ReferenceIrradiance;
+        public double ReferenceDistance = GlowPhysics.ReferenceDistance;
         public double AtmosphereOpticalScale = 1.0;
         public bool HasAtmosphere;
         public bool HasPqs;
@@ -131,8 +131,8 @@ public sealed class BodyCatalog
             e.Kind = e.Star ? "star" : e.Excluded ? "technical" :
                      e.GasGiantLike ? "gas giant" :
                      e.HasAtmosphere ? "atmospheric body" : "airless body";
-            double bodyAlbedo = RuntimeNumber(body, "albedo", 0.12);
-            if (!GlowPhysics.Finite(bodyAlbedo) || bodyAlbedo < 0 || bodyAlbedo > 1) bodyAlbedo = 0.12;
+            double bodyAlbedo = RuntimeNumber(body, "albedo", GlowPhysics.ReferenceAlbedo);
+            if (!GlowPhysics.Finite(bodyAlbedo) || bodyAlbedo < 0 || bodyAlbedo > 1) bodyAlbedo = GlowPhysics.ReferenceAlbedo;
             e.Albedo = Number(p, "albedo", bodyAlbedo, 0, 1);
             e.Colour = Color.white;
             if (e.HasAtmosphere)
@@ -149,7 +149,7 @@ public sealed class BodyCatalog
             if (light != null)
             {
                 e.HasPhysicalLuminosity = light.HasValue("luminosity");
-                e.Irradiance = Number(light, "luminosity", 1360.0, 0.0, 1.0e12);
+                e.Irradiance = Number(light, "luminosity", GlowPhysics.ReferenceIrradiance, 0.0, 1.0e12);
                 string rgb = ValueAny(light, "sunlightColor", "scaledSunlightColor", "IVASunColor");
                 e.Colour = ParseColour(rgb, Color.white);
                 e.IntensityCurve = ParseCurve(light.GetNode("IntensityCurve"));
@@ -219,7 +219,7 @@ public sealed class BodyCatalog
 
     private double FindReferenceDistance(ConfigNode settings)
     {
-        double d = 13599840256.0;
+        double d = GlowPhysics.ReferenceDistance;
         foreach (CelestialBody body in FlightGlobals.Bodies)
         {
             ConfigNode cfg; configs.TryGetValue(body.name, out cfg);
