@@ -121,10 +121,10 @@ public static class SkyAlign {
     /// <summary>Smallest eigenvector of the weighted direction scatter; weights are the excess over the seventieth percentile.</summary>
     static double[] Pole(List<double[]> d, List<double> v) {
         List<double> sorted = new List<double>(v); sorted.Sort();
-        double th = sorted[(int)(sorted.Count * 0.7)];
+        double threshold = sorted[(int)(sorted.Count * 0.7)];
         double[,] C = new double[3, 3];
         for (int i = 0; i < d.Count; i++) {
-            double wgt = Math.Max(0, v[i] - th);
+            double wgt = Math.Max(0, v[i] - threshold);
             for (int a = 0; a < 3; a++)
                 for (int b = 0; b < 3; b++) C[a, b] += wgt * d[i][a] * d[i][b];
         }
