@@ -30,19 +30,19 @@ public static class VisualLookPresets
         }; }
     }
 
-    public static bool WithinSettingsRanges(Look l)
+    public static bool WithinSettingsRanges(Look look)
     {
-        return In(l.AureoleBrightness, 0.0, 20.0)
-            && In(l.AureoleWidth,      0.25, 6.0)
-            && In(l.AureoleFalloff,    0.25, 3.0)
-            && In(l.AureoleWarmth,     0.0, 1.0)
-            && In(l.AureoleCeiling,    0.0, 0.5)
-            && In(l.RimBrightness,     0.0, 32.0)
-            && In(l.RimCeiling,        0.0, 1.0)
-            && In(l.DiscBrightness,    0.0, 5.0)
-            && In(l.DiscKnee,          0.25, 8.0)
-            && In(l.DiscCeiling,       0.3, 16.0)
-            && l.DiscCeiling >= l.DiscKnee + 0.05f;
+        return In(look.AureoleBrightness, 0.0, 20.0)
+            && In(look.AureoleWidth,      0.25, 6.0)
+            && In(look.AureoleFalloff,    0.25, 3.0)
+            && In(look.AureoleWarmth,     0.0, 1.0)
+            && In(look.AureoleCeiling,    0.0, 0.5)
+            && In(look.RimBrightness,     0.0, 32.0)
+            && In(look.RimCeiling,        0.0, 1.0)
+            && In(look.DiscBrightness,    0.0, 5.0)
+            && In(look.DiscKnee,          0.25, 8.0)
+            && In(look.DiscCeiling,       0.3, 16.0)
+            && look.DiscCeiling >= look.DiscKnee + 0.05f;
     }
 
     private static bool In(double v, double lo, double hi)
