@@ -98,13 +98,13 @@ public sealed class AutoLighting {
  public void Tick(){
   Vessel v=FlightGlobals.ActiveVessel;
   if(!HighLogic.LoadedSceneIsFlight||v==null||v.mainBody==null||MapView.MapIsEnabled){Cloud=null;VisibleBodies.Clear();Host=null;selected=null;Status="No flight observer / map";return;}
-  CelestialBody v0=v.mainBody;if(v0!=Host){Host=v0;selected=null;nextUpdate=0;Cloud=null;VisibleBodies.Clear();memoResult=null;}
+  CelestialBody mainBody=v.mainBody;if(mainBody!=Host){Host=mainBody;selected=null;nextUpdate=0;Cloud=null;VisibleBodies.Clear();memoResult=null;}
   if(Time.unscaledTime<nextUpdate)return;
   nextUpdate=Time.unscaledTime+(float)Interval;
   if(count!=FlightGlobals.Bodies.Count||(Catalog.Stars.Count==0&&Time.unscaledTime>=nextCatalogScan)){Catalog.Load(settings);count=FlightGlobals.Bodies.Count;nextCatalogScan=Time.unscaledTime+10;}
   Revision++;illuminationCache.Clear();approximateFluxCache.Clear();layerSampleCache.Clear();
   Observer=v.GetWorldPos3D();
-  if(UseFlightCamera&&FlightCamera.fetch!=null){Camera ca=BodyCatalog.RuntimeObject(FlightCamera.fetch,"mainCamera") as Camera;if(ca!=null&&ca.isActiveAndEnabled)Observer=ca.transform.position;}
+  if(UseFlightCamera&&FlightCamera.fetch!=null){Camera camera=BodyCatalog.RuntimeObject(FlightCamera.fetch,"mainCamera") as Camera;if(camera!=null&&camera.isActiveAndEnabled)Observer=camera.transform.position;}
   Vector3d up=(Observer-Host.position).normalized;
   BodyCatalog.Entry hostEntry=Catalog.Get(Host);var cloudHeight=hostEntry!=null&&hostEntry.CloudHeight>=0?hostEntry.CloudHeight:CloudAltitude;CloudPoint=Host.position+up*(Host.Radius+(Host.atmosphere?Math.Min(cloudHeight,Host.atmosphereDepth*.9):0));
   Cloud=null;VisibleBodies.Clear();
@@ -119,16 +119,16 @@ public sealed class AutoLighting {
    double vis=Visibility(Observer,b.Body,null);if(vis<=0)continue;
    TrySample(b,ref sampled);
    Reflection term=new Reflection();term.Body=b;term.AngularDiameter=angular;term.ObserverDistance=dist;term.Visible=vis;term.Direction=vc/dist;term.SurfaceFade=SurfaceNight;
-   double cloudDistance=(b.Body.position-CloudPoint).magnitude;Vector3d rtc=(b.Body.position-CloudPoint).normalized;
+   double cloudDistance=(b.Body.position-CloudPoint).magnitude;Vector3d cloudToBody=(b.Body.position-CloudPoint).normalized;
    double cv=Visibility(CloudPoint,b.Body,null);
    Color cloud=Color.black;double surface=0;
    foreach(StarRay ray in GetIllumination(b).Rays){
-    Color altitudeRay=BodyCatalog.Multiply(ray.Colour,Catalog.DiscColour.Evaluate(b,-rtc,ray.Direction));
-    if(DirectDiscHdr&&DirectDiscExposure>0){double directGain=ray.Incident*b.Albedo/.12*DirectDiscExposure;if(directGain>0){Term direct=new Term();direct.Star=ray.Star;direct.Direction=ray.Direction;direct.Secondary=false;direct.Incident=ray.Incident;direct.Radiance=ray.Colour*(float)Math.Min(8,directGain);direct.Radiance.a=1;direct.SurfaceRadiance=direct.Radiance;term.Terms.Add(direct);term.DirectTerms++;double directIr=MoonMath.Lambert(Vector3d.Dot(ray.Direction,-term.Direction));surface+=ray.Incident*b.Albedo*directIr*GlowPhysics.AngularArea(b.Body.Radius,dist)*DirectDiscExposure;}}
-    double rtsIr=MoonMath.Lambert(Vector3d.Dot(ray.Direction,-rtc));
+    Color directionalColour=BodyCatalog.Multiply(ray.Colour,Catalog.DiscColour.Evaluate(b,-cloudToBody,ray.Direction));
+    if(DirectDiscHdr&&DirectDiscExposure>0){double directGain=ray.Incident*b.Albedo/GlowPhysics.ReferenceAlbedo*DirectDiscExposure;if(directGain>0){Term direct=new Term();direct.Star=ray.Star;direct.Direction=ray.Direction;direct.Secondary=false;direct.Incident=ray.Incident;direct.Radiance=ray.Colour*(float)Math.Min(8,directGain);direct.Radiance.a=1;direct.SurfaceRadiance=direct.Radiance;term.Terms.Add(direct);term.DirectTerms++;double directIr=MoonMath.Lambert(Vector3d.Dot(ray.Direction,-term.Direction));surface+=ray.Incident*b.Albedo*directIr*GlowPhysics.AngularArea(b.Body.Radius,dist)*DirectDiscExposure;}}
+    double rtsIr=MoonMath.Lambert(Vector3d.Dot(ray.Direction,-cloudToBody));
     double cc=GlowPhysics.SecondaryIrradiance(ray.Incident,b.Albedo,b.Body.Radius,cloudDistance,rtsIr)*cv*OutputMultiplier(b);
     if(cc<=0)continue;
-    cloud.r+=(float)cc*altitudeRay.r;cloud.g+=(float)cc*altitudeRay.g;cloud.b+=(float)cc*altitudeRay.b;
+    cloud.r+=(float)cc*directionalColour.r;cloud.g+=(float)cc*directionalColour.g;cloud.b+=(float)cc*directionalColour.b;
    }
    if(SecondarySurfaceLighting&&MaxSecondaryTerms>0)AddSecondarySurfaceTerms(term,b,dist,ref surface,ref sampled);
    Color sky=AtmosphereTint?ReflectedAtmosphericColour(CloudPoint,b.Body):Color.white;
@@ -230,7 +230,7 @@ public sealed class AutoLighting {
   approximateFluxCache[body.Body]=result;return result;
  }
  void AddSecondarySurfaceTerms(Reflection targetFrame,BodyCatalog.Entry target,double observerDistance,ref double surfaceScore,ref bool sampled){
-  List<SecondaryCandidate> areas=new List<SecondaryCandidate>();
+  List<SecondaryCandidate> candidates=new List<SecondaryCandidate>();
   foreach(BodyCatalog.Entry source in Catalog.Bodies){
    if(source==target||source.Body==target.Body)continue;
    Vector3d sourceOffset=source.Body.position-target.Body.position;double distance=sourceOffset.magnitude;
@@ -238,12 +238,12 @@ public sealed class AutoLighting {
    double apparentRadius=source.Body.Radius/distance;
    double potential=ApproximateIncident(source)*source.Albedo*apparentRadius*apparentRadius*OutputMultiplier(source);
    if(potential<MinimumSecondaryFlux*.1)continue;
-   SecondaryCandidate candidate=new SecondaryCandidate();candidate.Source=source;candidate.TargetToSource=sourceOffset;candidate.Distance=distance;candidate.Potential=potential;areas.Add(candidate);
+   SecondaryCandidate candidate=new SecondaryCandidate();candidate.Source=source;candidate.TargetToSource=sourceOffset;candidate.Distance=distance;candidate.Potential=potential;candidates.Add(candidate);
   }
-  areas.Sort(delegate(SecondaryCandidate a,SecondaryCandidate b){return b.Potential.CompareTo(a.Potential);});
-  if(areas.Count>MaxSecondaryCandidates)areas.RemoveRange(MaxSecondaryCandidates,areas.Count-MaxSecondaryCandidates);
+  candidates.Sort(delegate(SecondaryCandidate a,SecondaryCandidate b){return b.Potential.CompareTo(a.Potential);});
+  if(candidates.Count>MaxSecondaryCandidates)candidates.RemoveRange(MaxSecondaryCandidates,candidates.Count-MaxSecondaryCandidates);
   List<Term> ranked=new List<Term>();List<double> incidents=new List<double>(),scores=new List<double>();
-  foreach(SecondaryCandidate candidateSource in areas){
+  foreach(SecondaryCandidate candidateSource in candidates){
    BodyCatalog.Entry source=candidateSource.Source;
    double visibility=Visibility(target.Body.position,source.Body,target.Body);if(visibility<=0)continue;
    TrySample(source,ref sampled);
