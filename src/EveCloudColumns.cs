@@ -439,7 +439,7 @@ public sealed class EveCloudColumns : IDisposable
             Vector3 right = Vector3.Cross(moonDirection,
                 Mathf.Abs(moonDirection.y) > .9f ? Vector3.forward : Vector3.up).normalized;
             Vector3 up = Vector3.Cross(moonDirection, right).normalized;
-            float apparent = moonRadius + sunRadius * 0.25f;
+            float apparent = moonRadius + sunRadius * CloudRefreshInterval;
             Vector3 origin = host.position - (Vector3d)camera.transform.position;
             double minimum = 1.0;
             double maximum = 0.0;
