@@ -14,7 +14,7 @@ public sealed class CloudProfiles {
 		public double Diffuse = -1.0, EdgeStrength = -1.0;
 		public int LightMarchSteps;
 		// The reflected light keeps its computed colour: no tint.
-		public bool Colour { get { return TintR == 1.0 && TintG == 1.0 && TintB == 1.0; } }
+		public bool ColourPreserved { get { return TintR == 1.0 && TintG == 1.0 && TintB == 1.0; } }
 	}
 
 	private static readonly string[] SelfLitMarks = { "aurora", "lightning", "emissive", "emission" };

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Reflection;
 using UnityEngine;
 
-/// <summary>Reflection adapter that builds a private lunar copy of Scatterer's light volume.</summary>
+/// <summary>Reflection adapter that builds a private lunar copy of EVE's light volume.</summary>
 public sealed class LunarVolumeAdapter : IDisposable
 {
     private static readonly string[] vectorNames =

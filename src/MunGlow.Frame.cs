@@ -435,7 +435,7 @@ public sealed partial class MunGlow : MonoBehaviour
         {
             lastDiagnostic = Time.unscaledTime;
             Debug.Log("[MunGlow.Capabilities] receivers=" + receiverLights.Status + "; cloudDirectionalSources=1; lunarVolume=" + (lunarVolume == null ? "unavailable" : lunarVolume.Status) + "; post=" + postProcessing.Status + "; exposure=" + exposureAdapter.Status + "; glowStatus=" + cinematicEffects.HaloStatus + "; oceanGlintStatus=" + oceanGlints.Status);
-            Debug.Log("[MunGlow.Auto] " + lighting.Status + "; actual=" + actual.ToString("G5", CultureInfo.InvariantCulture) + "; appliedLayers=" + appliedLayerCount.ToString() + "; cloudStatus=" + status + "; master=" + on.ToString() + "; clouds=" + cloudLightingEnabled.ToString() + "; extended=" + (extendedCloudSource && phaseAdapterAvailable).ToString() + "; solar refresh=" + refreshCount.ToString() + "; recovery=" + recoveryCount.ToString());
+            Debug.Log("[MunGlow.Auto] " + lighting.Status + "; actual=" + peakCloudLuminance.ToString("G5", CultureInfo.InvariantCulture) + "; appliedLayers=" + appliedLayerCount.ToString() + "; cloudStatus=" + status + "; master=" + on.ToString() + "; clouds=" + cloudLightingEnabled.ToString() + "; extended=" + (extendedCloudSource && phaseAdapterAvailable).ToString() + "; solar refresh=" + refreshCount.ToString() + "; recovery=" + recoveryCount.ToString());
             foreach (KeyValuePair<string, string> item in layerDiagnostics)
                 Debug.Log("[MunGlow.LayerState] " + hostName + "/" + item.Key + "; " + item.Value);
             foreach (AutoLighting.Reflection reflection in lighting.VisibleBodies)

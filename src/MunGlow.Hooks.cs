@@ -146,7 +146,7 @@ public sealed partial class MunGlow : MonoBehaviour {
   Camera camera=Field(eveRenderer,"targetCamera") as Camera;
   if(!HighLogic.LoadedSceneIsFlight||FlightCamera.fetch==null||camera!=FlightCamera.fetch.mainCamera)return;
   scattererProbe.Inspect();
-  actual=0;appliedLayerCount=0;cloudCandidatesSeen=0;cloudMaterialsRecognized=0;layerDiagnostics.Clear();
+  peakCloudLuminance=0;appliedLayerCount=0;cloudCandidatesSeen=0;cloudMaterialsRecognized=0;layerDiagnostics.Clear();
   if(!(bool)Field(eveRenderer,"renderingEnabled")){status="EVE renderer disabled";return;}
   Restore();
   if(Time.unscaledTime<flightStartTime+cloudStartupDelay){status="Cloud lighting startup guard: waiting for EVE/Scatterer";return;}
@@ -214,7 +214,7 @@ public sealed partial class MunGlow : MonoBehaviour {
   Saved original=Capture(mat,layer);saved.Add(mat,original);Apply(mat);appliedLayerCount++;
   if(diagnosticLogging)layerDiagnostics[name??"EVE volume"]="material="+mat.shader.name+"; eclipse="+eclipseApplied+"; reflected="+(layer.target!=null)+"; march="+marchAllowed+"; altitude="+profile.Height.ToString("F0",CultureInfo.InvariantCulture);
   Color tint=new Color((float)profile.TintR,(float)profile.TintG,(float)profile.TintB,1f);Color colour=MultiplyColor(layer.colour,tint);
-  actual=Math.Max(actual,BodyCatalog.Luminance(colour)*profile.Intensity*CloudLayerMath.LunarWeight(layer.blend));
+  peakCloudLuminance=Math.Max(peakCloudLuminance,BodyCatalog.Luminance(colour)*profile.Intensity*CloudLayerMath.LunarWeight(layer.blend));
  }
  CloudLayerState PrepareLayer(CloudProfiles.Profile profile){
   CloudLayerState layer;

@@ -275,7 +275,7 @@ public sealed partial class MunGlow : MonoBehaviour
             lighting.ReflectedMultiplier=ReflectedLunarMultiplier;
             ReloadCloudLayerProfiles();
             try{PackReport.Run(lighting.Catalog,cloudProfiles);}catch(Exception e){Debug.LogWarning("[MunGlow.Pack] Check skipped: "+e.Message);}
-            foreach(var profile in cloudProfiles.All) Debug.Log("[MunGlow.Layer] "+profile.Body+"/"+profile.Name+"; "+profile.Reason+"; referenceAltitude="+profile.Height.ToString(CultureInfo.InvariantCulture)+"; colour preserved="+profile.Colour);
+            foreach(var profile in cloudProfiles.All) Debug.Log("[MunGlow.Layer] "+profile.Body+"/"+profile.Name+"; "+profile.Reason+"; referenceAltitude="+profile.Height.ToString(CultureInfo.InvariantCulture)+"; colour preserved="+profile.ColourPreserved);
             scattererType=FindType("Scatterer.Scatterer");
             Type eve=FindType("Atmosphere.DeferredRaymarchedVolumetricCloudsRenderer");
             Type skyNode=FindType("Scatterer.SkyNode");

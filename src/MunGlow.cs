@@ -121,7 +121,7 @@ public sealed partial class MunGlow : MonoBehaviour
 
 	private double lunarEclipse;
 
-	private double actual;
+	private double peakCloudLuminance;
 
 	private int settingsTab;
 
